@@ -8,6 +8,10 @@ namespace ALDADOR.Core.Models
         Families,
         Billing,
         Update,
-        Announcement
+        Announcement,
+        System,
+        Success,
+        Plan,
+        Financial
     }
 }

@@ -14,6 +14,9 @@ namespace ALDADOR.Core.Services
         Auth,
         FamilyLoaded,
         Tutorial,
-        Other
+        Other,
+        PluginConnected,
+        MaterialUpdated,
+        Success
     }
 }
