@@ -1,6 +1,6 @@
 /*
- * Stand-in for Autodesk's RevitAPI.dll. It only lets the add-in
- * compile here: members that need a running Revit throw this exception instead of answering.
+ * Stand-in for Autodesk's RevitAPI.dll. It only lets the add-in compile here: members that need
+ * a running Revit throw this exception instead of answering.
  */
 namespace Autodesk.Revit
 {
