@@ -20,7 +20,6 @@ using ALDADOR.Core.Models;
 using ALDADOR.Core.Services;
 using ALDADOR.UI.Utils;
 using ALDADOR.UI.Views;
-using ALDADOR.UI.Windows;
 
 namespace ALDADOR.UI.Views
 {

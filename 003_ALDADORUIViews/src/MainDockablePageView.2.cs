@@ -15,13 +15,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using ALDADOR.Core.Models;
 using ALDADOR.Core.Services;
 
 namespace ALDADOR.UI.Views;
 
-public partial class MainDockablePageView : Page, IComponentConnector
+public partial class MainDockablePageView : Page
 {
     private void OnConfirmationDoneClicked(object sender, RoutedEventArgs e)
     {

@@ -238,16 +238,18 @@ namespace ALDADOR.UI.Views
                         canVote = false;
                         // The boolean result alone picks the branch below: true confirms the vote
                         // and false shows the error.
-                        bool voted = await FamilyUsageService.Instance.VoteFamilyRatingAsync(family, starValue);
+                        var (voted, newAvg, newCount, _) = await FamilyUsageService.Instance.SubmitRatingAsync(family.AssetCode, starValue);
 
                         if (voted)
                         {
+                            family.RatingAvg = newAvg;
+                            family.RatingCount = newCount;
                             // Update labels
                             if (avgText != null)
                             {
                                 // Rebuilds the average from the family object after the call, so
                                 // it shows whatever RatingAvg and RatingCount the object holds
-                                // once VoteFamilyRatingAsync returns. This format has no
+                                // once SubmitRatingAsync returns. This format has no
                                 // zero-count branch.
                                 avgText.Text = $"★ {family.RatingAvg:0.0} ({family.RatingCount} {(family.RatingCount == 1 ? "avaliação" : "avaliações")})";
                             }
@@ -261,9 +263,9 @@ namespace ALDADOR.UI.Views
                         else
                         {
                             ratingStatusText.Text = "Erro ao registrar o voto na nuvem. Verifique sua conexão.";
-                            // Uses DangerBrush from the application resources when it exists and
-                            // is a SolidColorBrush; otherwise it uses IndianRed.
-                            ratingStatusText.Foreground = System.Windows.Application.Current.TryFindResource("DangerBrush") as SolidColorBrush ?? System.Windows.Media.Brushes.IndianRed;
+                            // Uses DangerBrush from the page's resources when it exists and is a
+                            // SolidColorBrush; otherwise it uses IndianRed.
+                            ratingStatusText.Foreground = TryFindResource("DangerBrush") as SolidColorBrush ?? System.Windows.Media.Brushes.IndianRed;
                             
                             // Revert visual feedback
                             int resetRating = FamilyUsageService.Instance.GetUserRating(family.AssetCode);
@@ -482,7 +484,7 @@ namespace ALDADOR.UI.Views
                         }
                     };
 
-                    // Same click flow as the family card, but it calls VoteTextureRatingAsync.
+                    // Same click flow as the family card, but it calls SubmitTextureRatingAsync.
                     star.MouseDown += async (s, e) =>
                     {
                         // Stops the click from reaching parent elements.
@@ -503,10 +505,12 @@ namespace ALDADOR.UI.Views
                         // Write to the captured local shared by all five stars' handlers.
                         canVote = false;
                         // The boolean result picks the confirmation or the error branch.
-                        bool voted = await TextureUsageService.Instance.VoteTextureRatingAsync(texture, starValue);
+                        var (voted, newAvg, newCount, _) = await TextureUsageService.Instance.SubmitTextureRatingAsync(texture.Id, starValue);
 
                         if (voted)
                         {
+                            texture.RatingAvg = newAvg;
+                            texture.RatingCount = newCount;
                             if (avgText != null)
                             {
                                 // Re-reads RatingAvg and RatingCount from the texture object after
@@ -522,7 +526,7 @@ namespace ALDADOR.UI.Views
                         {
                             ratingStatusText.Text = "Erro ao registrar o voto na nuvem. Verifique sua conexão.";
                             // DangerBrush when present as a SolidColorBrush, otherwise IndianRed.
-                            ratingStatusText.Foreground = System.Windows.Application.Current.TryFindResource("DangerBrush") as SolidColorBrush ?? System.Windows.Media.Brushes.IndianRed;
+                            ratingStatusText.Foreground = TryFindResource("DangerBrush") as SolidColorBrush ?? System.Windows.Media.Brushes.IndianRed;
                             
                             // Reverts to the stored vote if one exists, otherwise to the
                             // displayRating computed at build time, which matches the hover-out

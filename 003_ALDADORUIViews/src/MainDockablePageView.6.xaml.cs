@@ -9,7 +9,6 @@
  * set or loading fails.
  */
 using ALDADOR.Core.Services;
-using ALDADOR.UI.ViewModels;
 using ALDADOR.UI.Services;
 using System;
 using System.Windows;
@@ -96,7 +95,7 @@ namespace ALDADOR.UI.Views
                 // the placeholder.
                 ImageCacheService.Instance.LoadImageAsync(thumbUrl,
                     onSuccess: bitmap => img.Source = bitmap,
-                    onError: () => thumbBorder.Child = CreateTextureVectorFallback());
+                    onFailure: () => thumbBorder.Child = CreateTextureVectorFallback());
             }
             else
             {

@@ -318,11 +318,20 @@ public partial class MainDockablePageView : Page
             Padding = new Thickness(10, 8, 10, 8),
             Height = 38
         };
-        // The lambda awaits the apply flow, so the button's busy and success states are managed
-        // there and not here.
+        // Without access the click opens the "BIM Pro" checkout, as on the compact card; with
+        // access the lambda awaits the apply flow, which manages the button's busy and success
+        // states.
         btnApply.Click += async (s, ev) =>
         {
-            await OnApplyTextureClicked(texture, btnApply);
+            if (!hasAccess)
+            {
+                var checkout = new CheckoutWindow("BIM Pro", 19.90M);
+                checkout.ShowDialog();
+            }
+            else
+            {
+                await OnApplyTextureClicked(texture, btnApply);
+            }
         };
         stack.Children.Add(btnApply);
 

@@ -55,9 +55,9 @@ namespace ALDADOR.UI.Views
 
         private void UpdateFooterNexClockLiveStats()
         {
-            // BeginInvoke queues ApplyFooterNexClockLiveStats on the dispatcher instead of running
+            // BeginInvoke queues RefreshFooterNexClock on the dispatcher instead of running
             // it inline, so it runs after the current handler has returned.
-            Dispatcher.BeginInvoke(new Action(ApplyFooterNexClockLiveStats));
+            Dispatcher.BeginInvoke(new Action(RefreshFooterNexClock));
         }
 
 

@@ -41,7 +41,6 @@ namespace ALDADOR.UI.Views
         private int _recoverySecondsRemaining = 120;
         private System.Windows.Threading.DispatcherTimer _recoveryTimer;
         private string _selectedFilter = "Recentes";
-        private string _expandedAssetCode = null;
         private string _expandedTextureId = null;
         private string _selectedPersonalCategory = "Todas";
 

@@ -164,7 +164,7 @@ namespace ALDADOR.UI.Views
         private void ApplyThemeColors()
         {
             var theme = ALDADOR.Core.Services.ThemeService.Instance.CurrentTheme;
-            ALDADOR.UI.Views.ThemeManager.ApplyTheme(this, theme);
+            ThemeManager.ApplyTheme(this, theme);
         }
 
         private void OnPlayVideoCardClicked(object sender, MouseButtonEventArgs e)

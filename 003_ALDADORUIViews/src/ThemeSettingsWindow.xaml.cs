@@ -147,7 +147,7 @@ namespace ALDADOR.UI.Views
 
                 // Resource references keep the tab colours following a later theme change without
                 // rerunning this method.
-                TabBtnThemes.SetResourceReference(Border.BackgroundProperty, "Transparent");
+                TabBtnThemes.Background = Brushes.Transparent;
                 TxtTabThemes.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
                 TxtTabThemes.FontWeight = FontWeights.SemiBold;
 
@@ -168,7 +168,7 @@ namespace ALDADOR.UI.Views
                 TxtTabThemes.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
                 TxtTabThemes.FontWeight = FontWeights.Bold;
 
-                TabBtnSounds.SetResourceReference(Border.BackgroundProperty, "Transparent");
+                TabBtnSounds.Background = Brushes.Transparent;
                 TxtTabSounds.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
                 TxtTabSounds.FontWeight = FontWeights.SemiBold;
 
@@ -332,7 +332,7 @@ namespace ALDADOR.UI.Views
             if (sender == ChkSoundBilling)
                 SoundSettingsService.Instance.UpdateCategory(SoundNotificationCategory.Billing, ChkSoundBilling.IsChecked ?? false);
             else if (sender == ChkSoundNewFamily)
-                SoundSettingsService.Instance.UpdateCategory(SoundNotificationCategory.NewFamilyAlert, ChkSoundNewFamily.IsChecked ?? false);
+                SoundSettingsService.Instance.UpdateCategory(SoundNotificationCategory.NewFamily, ChkSoundNewFamily.IsChecked ?? false);
             else if (sender == ChkSoundAnnouncement)
                 SoundSettingsService.Instance.UpdateCategory(SoundNotificationCategory.Announcement, ChkSoundAnnouncement.IsChecked ?? false);
             else if (sender == ChkSoundAuth)
