@@ -32,8 +32,8 @@ public partial class MainDockablePageView : Page
 
     /// <summary>
     /// Builds one expanded card in a fixed order: header, preview, name, optional manufacturer and
-    /// description, map badges, rating box, specs, Apply button. Pro access changes only the plan
-    /// badge text and the Apply button caption; the Click handler is attached either way.
+    /// description, map badges, rating box, specs, Apply button. Pro access changes the plan badge
+    /// text, the Apply button caption and its click, which opens the checkout without access.
     /// </summary>
     private Border CreateExpandedTextureCard(BimTexture texture, bool isEligibleForPro)
     {

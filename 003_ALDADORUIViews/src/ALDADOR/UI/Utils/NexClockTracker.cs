@@ -3,11 +3,12 @@
  * While NexClockService's config is enabled and not paused, each tick asks the Revit bridge for
  * the active document, counts the elapsed seconds as active (input within IdleThresholdSeconds
  * while Revit is the foreground application) or idle, and adds them to the running work session
- * (Revit open to Revit closed), to the record of the current file and to the service totals
- * (AccumulateLiveTime). Each file period also goes into the flat session history: RecordSession
- * stores it when the file becomes active and the tracker then keeps that same object up to date,
- * so no second is counted twice. The work session is saved through SaveOrUpdateWorkSession every
- * 30 s, on file change and when the process exits. StatusTicked is raised after every tick.
+ * (Revit open to Revit closed) and to the record of the current file. The service totals get them
+ * through AccumulateLiveTime every 10 s, since each call makes an open NexClock panel redraw. Each
+ * file period also goes into the flat session history: RecordSession stores it with zero seconds
+ * when the file becomes active, and the tracker then keeps that same object up to date, so no
+ * second is counted twice. The work session is saved through SaveOrUpdateWorkSession every 30 s,
+ * on file change and when the process exits. StatusTicked is raised after every tick.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -37,6 +38,10 @@ namespace ALDADOR.UI.Utils
         private DateTime _lastTickUtc;
         private DateTime _lastSaveUtc;
         private double _pendingSeconds;
+        private string _version = "Revit";
+        private long _unflushedActive;
+        private long _unflushedIdle;
+        private DateTime _lastFlushUtc;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct LASTINPUTINFO
@@ -63,6 +68,7 @@ namespace ALDADOR.UI.Utils
 
             _lastTickUtc = DateTime.UtcNow;
             _lastSaveUtc = _lastTickUtc;
+            _lastFlushUtc = _lastTickUtc;
             _timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
             _timer.Tick += OnTick;
             _timer.Start();
@@ -106,7 +112,7 @@ namespace ALDADOR.UI.Utils
                 return;
             }
 
-            string version = $"Revit {bridge!.RevitVersion}";
+            string version = _version = $"Revit {bridge!.RevitVersion}";
             string user = string.IsNullOrEmpty(doc.AutodeskUsername) ? bridge.AutodeskUsername ?? string.Empty : doc.AutodeskUsername;
             if (_workSession == null)
             {
@@ -151,12 +157,18 @@ namespace ALDADOR.UI.Utils
                 record.CloseTime = now;
                 _workSession.EndTime = now;
                 _fileSession.EndTime = now;
-                NexClockService.Instance.AccumulateLiveTime(version, active, seconds);
+                if (active) _unflushedActive += seconds;
+                else _unflushedIdle += seconds;
             }
 
+            if ((now - _lastFlushUtc).TotalSeconds >= 10)
+            {
+                FlushLiveTime();
+            }
             if ((now - _lastSaveUtc).TotalSeconds >= 30)
             {
                 _lastSaveUtc = now;
+                FlushLiveTime();
                 NexClockService.Instance.SaveOrUpdateWorkSession(_workSession);
             }
         }
@@ -192,6 +204,7 @@ namespace ALDADOR.UI.Utils
                 StartTime = now,
                 EndTime = now
             };
+            FlushLiveTime();
             NexClockService.Instance.RecordSession(_fileSession);
             _lastSaveUtc = now;
             NexClockService.Instance.SaveOrUpdateWorkSession(_workSession);
@@ -202,6 +215,7 @@ namespace ALDADOR.UI.Utils
             try
             {
                 if (_workSession == null) return;
+                FlushLiveTime();
                 _workSession.IsActiveSession = false;
                 _workSession.EndTime = DateTime.UtcNow;
                 NexClockService.Instance.SaveOrUpdateWorkSession(_workSession);
@@ -209,6 +223,15 @@ namespace ALDADOR.UI.Utils
             catch
             {
             }
+        }
+
+        private void FlushLiveTime()
+        {
+            _lastFlushUtc = DateTime.UtcNow;
+            if (_unflushedActive > 0) NexClockService.Instance.AccumulateLiveTime(_version, true, _unflushedActive);
+            if (_unflushedIdle > 0) NexClockService.Instance.AccumulateLiveTime(_version, false, _unflushedIdle);
+            _unflushedActive = 0;
+            _unflushedIdle = 0;
         }
 
         private static double GetIdleSeconds()
