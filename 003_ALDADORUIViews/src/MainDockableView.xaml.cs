@@ -1,11 +1,14 @@
 /*
  * Declares the page's named controls as internal fields, each created with a new instance when the
- * page object is built, and wires them to the page's event handlers in InitializeComponent. The
+ * page object is built, wires them to the page's event handlers in InitializeComponent and then
+ * builds the page's visual tree from them there, in code, ending by setting the page's Content. The
  * fields are grouped into header, main tab bar, the ChromaTabs, NexClock and personal-library
  * sub-bars, sign-in and password recovery, families, home, textures, tools, ChromaTabs settings,
  * NexClock, personal library, tutorials, footer and colour picker. InitializeComponent attaches
  * handlers for clicks, key presses, focus, scrolling, resizing and value changes, and several
- * controls share a single handler.
+ * controls share a single handler. The layout is a DockPanel: header, the four navigation bars,
+ * the footer, and a Grid that stacks every view so that SwitchTab and the mode methods only toggle
+ * their Visibility.
  */
 using Microsoft.Win32;
 using System.Net.Http;
@@ -29,8 +32,8 @@ namespace ALDADOR.UI.Views
         internal Border SearchBoxContainer = new Border();
         /// <summary>
         /// Every field here starts as a fresh, empty control, so none is null. InitializeComponent
-        /// sets no text, layout or parent on any of them; it only attaches handlers and the three
-        /// slide transforms.
+        /// attaches the handlers and the three slide transforms, then gives each control its
+        /// starting text and places it once in the page's visual tree.
         /// </summary>
         internal TextBlock TxtSearchPlaceholder = new TextBlock();
         /// <summary>
@@ -435,7 +438,8 @@ namespace ALDADOR.UI.Views
         /// <summary>
         /// Attaches handlers to the fields and to a set of controls created here as locals, such as
         /// back buttons, quick-access Borders, hyperlinks and the custom-hex apply button. Those
-        /// locals are held by no field, so the handler link is their only tie to the page. The tab,
+        /// locals are held by no field; the layout code below places them in the tree beside the
+        /// fields. The tab,
         /// chip, category and tutorial ScrollViewers all share TabMenu_PreviewMouseWheel, which
         /// runs before the ScrollViewer handles the wheel itself. Each += adds a subscription, so
         /// calling this method twice would run every handler twice per event.
@@ -450,6 +454,8 @@ namespace ALDADOR.UI.Views
             BtnClearSearch.MouseDown += BtnClearSearch_MouseDown;
             var notificationIcon = new Border();
             notificationIcon.MouseDown += OnNotificationIconClicked;
+            var settingsIcon = new Border();
+            settingsIcon.MouseDown += OnSettingsIconClicked;
 
             // Main navigation
             var mainTabsScroll = new ScrollViewer();
@@ -617,10 +623,495 @@ namespace ALDADOR.UI.Views
             FooterNexClockWidget.MouseDown += OnFooterNexClockClicked;
             BtnFooterPauseResume.Click += OnFooterPauseResumeClicked;
             TxtReportBugLink.MouseDown += OnReportBugClicked;
+            var linkFooterExplore = new Hyperlink();
+            linkFooterExplore.Click += OnFooterExploreClicked;
 
             // Color picker
             var btnApplyCustomHex = new Button();
             btnApplyCustomHex.Click += OnApplyCustomHexClicked;
+
+            // ---------------- Layout ----------------
+            // Header: search box (or the ChromaTabs / NexClock title), settings gear, bell, avatar
+            TxtSearchPlaceholder.IsHitTestVisible = false;
+            TxtSearchPlaceholder.Margin = new Thickness(4, 0, 24, 0);
+            TxtGlobalSearch.Background = Brushes.Transparent;
+            TxtGlobalSearch.BorderThickness = new Thickness(0);
+            TxtGlobalSearch.VerticalContentAlignment = VerticalAlignment.Center;
+            TxtGlobalSearch.Margin = new Thickness(0, 0, 22, 0);
+            BtnClearSearch.HorizontalAlignment = HorizontalAlignment.Right;
+            Box(SearchBoxContainer, Add(new Grid(),
+                F(TxtSearchPlaceholder, "🔍 Buscar famílias, texturas...", 12, "TextMutedBrush"),
+                TxtGlobalSearch,
+                Hide(Clickable(BtnClearSearch, Txt("✕", 11), "Limpar busca"))), "SurfaceBrush", 4);
+            Box(HeaderNotificationBadge, F(TxtHeaderNotificationCount, "", 9, "AccentBrush", true), "AccentLightBrush", 1, 7);
+            HeaderNotificationBadge.HorizontalAlignment = HorizontalAlignment.Right;
+            HeaderNotificationBadge.VerticalAlignment = VerticalAlignment.Top;
+            HeaderNotificationBadge.Margin = new Thickness(0, -6, -8, 0);
+            HeaderNotificationBadge.Visibility = Visibility.Collapsed;
+            HeaderUserAvatar.Width = HeaderUserAvatar.Height = 30;
+            var header = Docked(Row(
+                    Clickable(settingsIcon, Txt("⚙", 16), "Configurações"),
+                    Clickable(notificationIcon, Add(new Grid(), Txt("🔔", 16), HeaderNotificationBadge), "Notificações"),
+                    HeaderUserAvatar), Dock.Right,
+                Add(new Grid { Margin = new Thickness(0, 0, 8, 0) }, SearchBoxContainer,
+                    Hide(F(HeaderChromaTabsTitle, "🎨 ChromaTabs", 15, "TextPrimaryBrush", true)),
+                    Hide(F(HeaderNexClockTitle, "⏱ NexClock", 15, "TextPrimaryBrush", true))));
+            header.Margin = new Thickness(10, 8, 10, 6);
+
+            // Main tab bar; each tab's Tag is the name OnTabClicked passes to SwitchTab
+            Bar(NavBar, Scroll(mainTabsScroll, Row(
+                Tab(TabHome, IconHome, TextHome, LineHome, "Início", "Home", "M8,0 L16,7 L14,7 L14,16 L10,16 L10,10 L6,10 L6,16 L2,16 L2,7 L0,7 Z"),
+                Tab(TabFamilies, IconFamilies, TextFamilies, LineFamilies, "Famílias", "Families", "M0,0 H7 V7 H0 Z M9,0 H16 V7 H9 Z M0,9 H7 V16 H0 Z M9,9 H16 V16 H9 Z"),
+                Tab(TabTextures, IconTextures, TextTextures, LineTextures, "Texturas", "Textures", "M0,0 H8 V8 H0 Z M8,8 H16 V16 H8 Z M10,0 H16 V6 H10 Z M0,10 H6 V16 H0 Z"),
+                Tab(TabTools, IconTools, TextTools, LineTools, "Ferramentas", "Tools", "M11,0 A5,5 0 0 0 6.5,7 L0,13.5 L2.5,16 L9,9.5 A5,5 0 0 0 16,5 L13,8 L9,7 L8,3 Z"),
+                Tab(TabTutorials, IconTutorials, TextTutorials, LineTutorials, "Tutoriais", "Tutorials", "M0,0 H16 V12 H0 Z M6,3 V9 L11,6 Z")), true));
+
+            // ChromaTabs, NexClock and personal-library bars (shown only in their modes)
+            Hide(Bar(ChromaTabsNavBar, Docked(Row(Btn(BtnChromaSave, "💾 Salvar"), Btn(BtnChromaExit, "✕ Sair")), Dock.Right,
+                Scroll(chromaTabsScroll, Row(
+                    Tab(TabChromaStandard, null, TextChromaStandard, LineChromaStandard, "Automático"),
+                    Tab(TabChromaAdvanced, null, TextChromaAdvanced, LineChromaAdvanced, "Por Regras")), true))));
+            DotNexClockStatus.Width = DotNexClockStatus.Height = DotLiveStatus.Width = DotLiveStatus.Height = 8;
+            DotNexClockStatus.SetResourceReference(Shape.FillProperty, "TextMutedBrush");
+            DotLiveStatus.SetResourceReference(Shape.FillProperty, "TextMutedBrush");
+            ChkNexClockActive.Content = "Ativar NexClock";
+            ChkNexClockActive.VerticalAlignment = VerticalAlignment.Center;
+            Hide(Bar(NexClockNavBar, Docked(ChkNexClockActive, Dock.Right,
+                Row(Btn(btnNexClockBack, "← Voltar"), DotNexClockStatus, F(TextNexClockStatus, "Desativado", 11.5, "TextSecondaryBrush")))));
+            Hide(Bar(PersonalLibraryNavBar, Docked(Btn(btnPersonalLibraryNavHelp, "❓ Ajuda"), Dock.Right,
+                Row(Btn(btnPersonalLibraryBack, "← Voltar"), F(TxtPersonalLibraryNavTitle, "Biblioteca Pessoal", 13, "TextPrimaryBrush", true)))));
+
+            // Authentication: title, tabs, banners, then the five panels the Show* methods toggle
+            BtnTabLogin.Child = F(TxtTabLogin, "Entrar", 12, "AccentBrush", true);
+            BtnTabRegister.Child = F(TxtTabRegister, "Criar Conta", 12, "TextSecondaryBrush", true);
+            foreach (var authTab in new[] { BtnTabLogin, BtnTabRegister })
+            {
+                authTab.Padding = new Thickness(6);
+                authTab.CornerRadius = new CornerRadius(6);
+                authTab.Background = Brushes.Transparent;
+                authTab.Cursor = System.Windows.Input.Cursors.Hand;
+                ((TextBlock)authTab.Child).TextAlignment = TextAlignment.Center;
+            }
+            TxtForgotCode.MaxLength = 8;
+            ChkAcceptTerms.Margin = new Thickness(0, 1, 6, 0);
+            Add(PanelLoginForm, Field("E-mail", TxtLoginEmail), Field("Senha", TxtLoginPassword),
+                LinkText(txtForgotPassword, "Esqueci minha senha"), Btn(BtnSubmitLogin, "Entrar", true));
+            Add(PanelRegisterForm, Field("Nome completo", TxtRegisterFullName), Field("E-mail", TxtRegisterEmail),
+                Field("Senha (mínimo 6 caracteres)", TxtRegisterPassword), Field("Confirmar senha", TxtRegisterConfirmPassword),
+                Docked(ChkAcceptTerms, Dock.Left, Links(new Run("Li e concordo com os "), Link(linkTermsOfUse, "Termos de Uso"),
+                    new Run(" e a "), Link(linkPrivacyPolicy, "Política de Privacidade"), new Run("."))),
+                Btn(BtnSubmitRegister, "Criar Conta", true));
+            Add(PanelConfirmationCard, Txt("📧 Enviamos um link de confirmação para:"),
+                F(TxtConfirmationTargetEmail, "", 13, "TextPrimaryBrush", true),
+                Txt("Abra o e-mail e clique no link para ativar sua conta. Depois, volte aqui e entre."),
+                Btn(btnConfirmationDone, "Já confirmei, entrar", true), Btn(btnConfirmationBackToLogin, "Voltar ao login", true));
+            Add(PanelForgotCodeForm, Txt("Código enviado para:"), F(TxtForgotCodeEmail, "", 13, "TextPrimaryBrush", true),
+                Field("Código de confirmação", TxtForgotCode), F(TxtForgotTimer, "", 11.5, "AccentBrush"),
+                LinkText(BtnResendForgotCode, "Reenviar código"), Btn(BtnVerifyForgotCode, "Verificar código", true),
+                Btn(btnCancelRecoveryCode, "Cancelar", true));
+            Add(PanelForgotNewPasswordForm, Field("Nova senha", TxtForgotNewPassword), Field("Confirmar nova senha", TxtForgotConfirmPassword),
+                Btn(BtnSubmitNewPassword, "Salvar nova senha", true), Btn(btnCancelRecoveryPassword, "Cancelar", true));
+            var authStack = Stack(
+                F(TxtAuthTitle, "Acesse sua Conta ALDADOR", 18, "TextPrimaryBrush", true), F(TxtAuthSubtitle, "", 12, "TextSecondaryBrush"),
+                Box(PanelAuthTabs, Add(new UniformGrid { Rows = 1 }, BtnTabLogin, BtnTabRegister), "SurfaceBrush", 3),
+                Hide(Box(AuthErrorBanner, F(TxtAuthError, "", 12, "TextPrimaryBrush"), "AccentLightBrush", 8)),
+                Hide(Box(AuthSuccessBanner, F(TxtAuthSuccess, "", 12, "TextPrimaryBrush"), "SurfaceBrush", 8)),
+                PanelLoginForm, Hide(PanelRegisterForm), Hide(PanelConfirmationCard), Hide(PanelForgotCodeForm), Hide(PanelForgotNewPasswordForm),
+                Busy(AuthProgressBar), F(TxtVersionAuth, "", 10, "TextMutedBrush"));
+            authStack.MaxWidth = 380;
+            View(ViewAuth, authStack);
+
+            // Home: greeting, banner carousel, quick access, productivity tip
+            HomeUserAvatar.Width = HomeUserAvatar.Height = 48;
+            BannerSlideViewport.Height = 135;
+            BannerSlideViewport.ClipToBounds = true;
+            Box(HomeBannerRoot, Stack(Add(BannerSlideViewport,
+                    Slide(Slide0, "Novas famílias BIM", "Confira as famílias adicionadas ao catálogo nos últimos 15 dias.", btnExploreNewFamilies, "Explorar novidades →"),
+                    Hide(Slide(Slide1, "Texturas e materiais", "Aplique texturas realistas direto nas faces do seu modelo.", btnExploreTextures, "Ver texturas →")),
+                    Hide(Slide(Slide2, "ChromaTabs", "Dê cores às abas das vistas do Revit, automaticamente ou por regras.", btnActivateChromaTabs, "Conhecer ChromaTabs →"))),
+                Row(Dot(DotSlide0, "0"), Dot(DotSlide1, "1"), Dot(DotSlide2, "2"))), "SurfaceBrush", 12);
+            ((Panel)DotSlide0.Parent).HorizontalAlignment = HorizontalAlignment.Center;
+            ImgProductivityTip.MaxHeight = 140;
+            View(ViewHome,
+                Row(HomeUserAvatar, Stack(F(TxtGreeting, "Olá, Projetista!", 18, "TextPrimaryBrush", true),
+                    Box(BadgeHomePlan, F(TxtHomePlan, "Free", 10.5, "AccentBrush", true), "AccentLightBrush", 3, 8),
+                    F(TxtHomeProfession, "", 11.5, "TextSecondaryBrush"))),
+                HomeBannerRoot,
+                Txt("Acesso rápido", 13, "TextPrimaryBrush", true),
+                Add(new UniformGrid { Columns = 2 },
+                    QuickCard(quickAccessFamilies, "🧱 Famílias", "Catálogo de famílias BIM"),
+                    QuickCard(quickAccessTextures, "🎨 Texturas", "Materiais para suas faces"),
+                    QuickCard(quickAccessTools, "🛠 Ferramentas", "ChromaTabs, NexClock e mais"),
+                    QuickCard(quickAccessTutorials, "🎓 Tutoriais", "Aprenda a usar o ALDADOR")),
+                Box(ProductivityTipContainer, Stack(Txt("💡 Dica de produtividade", 12, "AccentBrush", true), Hide(Wrap(TipImageContainer, ImgProductivityTip)),
+                    F(TxtTipTitle, "", 13, "TextPrimaryBrush", true), F(TxtTipContent, "", 12, "TextSecondaryBrush"),
+                    Hide(Btn(BtnTipAction, "")))));
+
+            // Families: filter chips, filter popup, personal categories, card grid
+            Box(BadgeActiveFiltersCount, F(TxtActiveFiltersCount, "0", 10, "AccentBrush", true), "AccentLightBrush", 1, 8);
+            PopupAdvancedFilters.PlacementTarget = BtnFilterPopup;
+            PopupAdvancedFilters.Placement = PlacementMode.Custom;
+            PopupAdvancedFilters.Child = Box(new Border { Width = 280 }, Stack(
+                Docked(Clickable(btnCloseFilterPopup, Txt("✕", 12), "Fechar"), Dock.Right, Txt("Filtrar por categoria", 13, "TextPrimaryBrush", true)),
+                F(TxtFiltersSummaryNotice, "", 11, "TextMutedBrush"),
+                new ScrollViewer { MaxHeight = 300, Content = PanelPopupCategoryList },
+                Btn(btnClearCategoryFilters, "Limpar filtros")), "CardBrush", 10);
+            PersonalCategoriesStack.Orientation = Orientation.Horizontal;
+            View(ViewFamilies,
+                Scroll(familyChipsScroll, Row(
+                    Chip(ChipRecent, TxtChipRecent, "Recentes", "Recentes"), Chip(ChipFavorites, TxtChipFavorites, "Favoritas", "Favoritas"),
+                    Chip(ChipPremium, TxtChipPremium, "Premium", "Premium"), Chip(ChipNew, TxtChipNew, "Novas", "Novas"),
+                    Hide(Chip(ChipPersonalLibrary, TxtChipPersonalLibrary, "PersonalLibrary", "☁ Biblioteca Pessoal")),
+                    Clickable(Box(BtnFilterPopup, Row(F(TxtFilterPopup, "☰ Categorias", 11.5, "TextSecondaryBrush"), Hide(BadgeActiveFiltersCount)), "SurfaceBrush", 5, 12), null, "Filtrar por categoria")), true),
+                PopupAdvancedFilters,
+                Hide(Wrap(PersonalCategoriesContainer, Scroll(personalCategoriesScroll, PersonalCategoriesStack, true))),
+                FamiliesGridContainer,
+                Busy(CatalogLoadingProgress));
+
+            // Textures: category chips (rebuilt by code), favourites sub-filter, grid
+            TextureCategoriesContainer.Orientation = Orientation.Horizontal;
+            View(ViewTextures,
+                Scroll(textureCategoriesScroll, Add(TextureCategoriesContainer, Chip(ChipTexAll, new TextBlock(), "Todos", "Todos")), true),
+                Hide(Wrap(TextureFavoritesSubFilterContainer, Row(Chip(SubChipFavAll, TxtSubChipFavAll, "FavAll", "Todos"),
+                    Chip(SubChipFavFree, TxtSubChipFavFree, "FavFree", "Grátis"), Chip(SubChipFavPro, TxtSubChipFavPro, "FavPro", "PRO")))),
+                Busy(TexturesLoadingProgress),
+                Hide(Box(TexturesEmptyState, Txt("Nenhuma textura encontrada para este filtro."), "SurfaceBrush")),
+                TexturesGridContainer);
+
+            // Tools: featured card and the three tool cards
+            View(ViewTools,
+                Txt("Ferramentas", 16, "TextPrimaryBrush", true),
+                Box(FeaturedToolCardBorder, Stack(
+                    Row(Box(new Border(), F(TxtFeaturedToolBadge, "DESTAQUE", 10, "AccentBrush", true), "AccentLightBrush", 2, 6),
+                        F(TxtFeaturedToolSubtitle, "Leitor de Template", 11, "TextSecondaryBrush")),
+                    F(TxtFeaturedToolTitle, "Personalização de Abas por Nome", 15, "TextPrimaryBrush", true),
+                    F(TxtFeaturedToolDesc, "", 11.5, "TextSecondaryBrush"),
+                    Btn(BtnFeaturedToolAction, "Configurar Cores do Template →")), "SurfaceBrush", 12),
+                Card("🎨 ChromaTabs", "Colore as abas das vistas do Revit automaticamente ou por regras de nome.", btnOpenChromaTabs, "Abrir ChromaTabs →"),
+                Card("⏱ NexClock", "Registra o tempo de uso do Revit por projeto, com sessões, metas e relatórios.", btnOpenNexClock, "Abrir NexClock →"),
+                Card("☁ Biblioteca Pessoal", "Sincronize suas famílias do Google Drive ou Dropbox e insira no projeto.", btnOpenPersonalLibrary, "Abrir Biblioteca →"));
+
+            // ChromaTabs settings: automatic panel and rules panel (with the colour picker popup)
+            RdoStandardFullFill.GroupName = RdoStandardBottomStrip.GroupName = "ChromaStandardStyle";
+            RdoStandardFullFill.Content = "Aba inteira";
+            RdoStandardBottomStrip.Content = "Fita inferior";
+            ChkStandardActive.Content = "Ativar cores automáticas";
+            ChkAdvancedActive.Content = "Ativar cores por regras";
+            foreach (var slider in new[] { SliderStandardStripThickness, SliderAdvancedStripThickness })
+            {
+                slider.Minimum = 1;
+                slider.Maximum = 12;
+                slider.IsSnapToTickEnabled = true;
+                slider.TickFrequency = 1;
+            }
+            ColorPickerPopup.PlacementTarget = RulesListPanel;
+            ColorPickerPopup.Placement = PlacementMode.Center;
+            ColorPickerPopup.StaysOpen = false;
+            PaletteColorsPanel.Width = 180;
+            TxtCustomHex.Width = 90;
+            ColorPickerPopup.Child = Box(new Border(), Stack(Txt("Escolha uma cor", 12, "TextPrimaryBrush", true), PaletteColorsPanel,
+                Row(Txt("Hex:"), TxtCustomHex, Btn(btnApplyCustomHex, "Aplicar"))), "CardBrush");
+            View(ViewChromaTabs,
+                Add(ChromaStandardPanel, ChkStandardActive,
+                    Txt("Cada vista aberta recebe uma cor própria, gerada a partir do seu nome."),
+                    Add(StandardControlsContainer, Row(RdoStandardFullFill, RdoStandardBottomStrip),
+                        Hide(Add(PanelStandardStripThickness, Row(Txt("Espessura da fita:"), F(TxtStandardStripThicknessVal, "4 px")), SliderStandardStripThickness)),
+                        Btn(BtnShuffleStandardColors, "🔀 Embaralhar cores"),
+                        Txt("Vistas abertas", 12, "TextPrimaryBrush", true), StandardCategoriesContainer),
+                    Btn(btnStandardTutorial, "🎓 Ver tutorial")),
+                Hide(Add(ChromaAdvancedPanel, ChkAdvancedActive,
+                    Txt("As abas cujo nome contém o texto de uma regra recebem a cor dessa regra."),
+                    Add(AdvancedRulesContainer, RulesListPanel, Btn(BtnAddRule, "+ Adicionar regra"),
+                        Row(Txt("Espessura da fita:"), F(TxtAdvancedStripThicknessVal, "4 px")), SliderAdvancedStripThickness, ColorPickerPopup),
+                    Btn(btnAdvancedTutorial, "🎓 Ver tutorial"))));
+
+            // NexClock: overview (hero card, live session, versions, recent sessions) and profile
+            BtnToggleHeroMode.Content = Row(F(TextToggleHeroModeIcon, "🎯"), F(TextToggleHeroModeLabel, "Metas"));
+            BtnHeroNexClockPlayPause.Content = Row(F(IconHeroNexClockPlayPause, "⏸"), F(TextHeroNexClockPlayPause, "Pausar"));
+            var milestones = Row();
+            foreach (var (badge, label) in new[] { (BadgeMilestone10h, "10 h"), (BadgeMilestone24h, "24 h"), (BadgeMilestone100h, "100 h"), (BadgeMilestone500h, "500 h"), (BadgeMilestone1000h, "1000 h") })
+                Add(milestones, Box(badge, Txt(label, 10.5, "TextPrimaryBrush", true), "SurfaceBrush", 4, 6));
+            Add(PanelNexClockOverview,
+                Box(new Border(), Stack(
+                    Row(Txt("👤"), F(TextNexClockAutodeskUser, "", 12, "TextSecondaryBrush")),
+                    Txt("Tempo total no Revit"), F(TextNexClockTotalHours, "", 24, "TextPrimaryBrush", true),
+                    F(TextNexClockTotalSessions, "", 11, "TextMutedBrush"),
+                    Row(Btn(BtnHeroNexClockPlayPause, null), Btn(BtnToggleHeroMode, null)),
+                    Add(PanelHeroProductivityView,
+                        Meter(ColNexClockActiveBar, ColNexClockIdleBar, new Border { Background = new SolidColorBrush(Color.FromRgb(16, 185, 129)) }, new Border { Background = new SolidColorBrush(Color.FromRgb(245, 158, 11)) }),
+                        Row(Txt("Ativo:"), F(TextNexClockActiveDuration)), Row(Txt("Ocioso:"), F(TextNexClockIdleDuration))),
+                    Hide(Add(PanelHeroGoalsView, Row(Txt("Próxima meta:"), F(TextNexClockNextGoalLabel, "", 12, "TextPrimaryBrush", true)),
+                        Meter(ColNexClockGoalProgressBar, ColNexClockGoalRemainingBar, Fill(new Border(), "AccentBrush"), Fill(new Border(), "BorderBrush")),
+                        F(TextNexClockGoalProgressPct, "", 11, "TextSecondaryBrush"), Txt("Conquistas", 12, "TextPrimaryBrush", true), milestones))), "SurfaceBrush", 12),
+                Box(new Border(), Stack(
+                    Row(DotLiveStatus, F(TextLiveSessionState, "", 11, "TextPrimaryBrush", true)),
+                    Row(F(BadgeCurrentDocType, "", 10, "AccentBrush", true), F(TextCurrentDocTitle, "Sem Documento Ativo", 13, "TextPrimaryBrush", true)),
+                    Box(BadgeCurrentActivity, F(TextCurrentActivity, "", 11, "TextPrimaryBrush", true), "SurfaceBrush", 3, 6),
+                    F(TextCurrentViewName, "", 11.5, "TextSecondaryBrush"), F(TextCurrentDocPath, "", 10, "TextMutedBrush"),
+                    Row(Txt("Ativo:"), F(TextCurrentSessionActive), Txt("Ocioso:"), F(TextCurrentSessionIdle))), "CardBrush"),
+                Txt("Por versão do Revit", 13, "TextPrimaryBrush", true), PanelNexClockVersions,
+                Txt("Sessões recentes", 13, "TextPrimaryBrush", true), PanelNexClockRecentSessions);
+            Add(PanelNexClockProfile,
+                Row(Box(new Border { Width = 48, Height = 48 }, F(TextProfileAvatarInitial, "?", 20, "AccentBrush", true), "AccentLightBrush", 0, 24),
+                    Stack(F(TextProfileUserName, "", 14, "TextPrimaryBrush", true), F(TextProfileProfession, "", 11.5, "TextSecondaryBrush"),
+                        F(TextProfileEmail, "", 11.5, "TextSecondaryBrush"), Row(Txt("Autodesk:"), F(TextProfileAutodeskUser, "", 11.5, "TextSecondaryBrush")))),
+                Add(new UniformGrid { Rows = 1 },
+                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Horas totais", 10.5), F(TextProfileTotalHours, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
+                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Sessões", 10.5), F(TextProfileTotalSessions, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
+                    Box(new Border(), Stack(Txt("Produtividade", 10.5), F(TextProfileProductivityPct, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8)),
+                Txt("Histórico de trabalho", 13, "TextPrimaryBrush", true), PanelNexClockWorkSessionsList);
+            TextProfileAvatarInitial.HorizontalAlignment = HorizontalAlignment.Center;
+            View(ViewNexClock,
+                Row(Clickable(Box(BtnNexClockTabOverview, F(TextNexClockTabOverview, "Visão Geral"), "CardBrush", 6, 6), null, null),
+                    Clickable(Box(BtnNexClockTabProfile, F(TextNexClockTabProfile, "Meu Perfil"), "SurfaceBrush", 6, 6), null, null)),
+                PanelNexClockOverview, Hide(PanelNexClockProfile));
+
+            // Personal library: disconnected and connected states
+            ImgConnectedCloudIcon.Width = ImgConnectedCloudIcon.Height = 24;
+            View(ViewPersonalLibrary,
+                Add(PanelCloudDisconnected, Txt("Conecte sua nuvem", 15, "TextPrimaryBrush", true),
+                    Txt("Conecte o Google Drive ou o Dropbox para sincronizar as famílias (.rfa) da pasta \".ALDADOR FAMILIAS\" e usá-las no Revit."),
+                    Btn(btnConnectGoogleDrive, "Conectar Google Drive"), Btn(btnConnectDropbox, "Conectar Dropbox"),
+                    Links(new Run("Dúvidas? "), Link(linkPersonalLibraryHelp, "Veja como funciona"))),
+                Hide(Add(PanelCloudConnected,
+                    Row(ImgConnectedCloudIcon, Stack(F(TxtConnectedCloudProvider, "", 14, "TextPrimaryBrush", true), F(TxtConnectedCloudEmail, "", 11.5, "TextSecondaryBrush"))),
+                    Row(Txt("Última sincronização:"), F(TxtConnectedLastSync, "", 12)), F(TxtConnectedItemsCount, "", 12, "TextSecondaryBrush"),
+                    Row(Btn(BtnSyncPersonalDrive, "🔄 Sincronizar"), Btn(btnOpenCloudFolder, "Abrir pasta na nuvem")),
+                    Hide(F(TxtSyncStatusFeedback, "", 11, "AccentBrush")),
+                    Row(Btn(btnGoToPersonalLibraryFamilies, "Ver minhas famílias →"), Btn(btnDisconnectCloud, "Desconectar")))),
+                Btn(btnPersonalLibraryHelp, "❓ Como funciona a Biblioteca Pessoal"));
+
+            // Tutorials
+            View(ViewTutorials,
+                Txt("Tutoriais", 16, "TextPrimaryBrush", true), Txt("Aprenda a usar as ferramentas do ALDADOR."),
+                Scroll(tutorialsScroll, Row(Box(new Border { Width = 250 }, Stack(
+                    Txt("▶ Biblioteca Pessoal com Google Drive e Dropbox", 13, "TextPrimaryBrush", true),
+                    Txt("Aprenda a sincronizar Google Drive ou Dropbox no Revit.", 11.5),
+                    Btn(btnWatchPersonalLibraryTutorial, "Assistir tutorial")))), true));
+
+            // Footer: NexClock widget and pause button on the left, links and version on the right
+            FooterBar.ColumnDefinitions.Add(new ColumnDefinition());
+            FooterBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            FooterBar.Margin = new Thickness(0);
+            FooterBar.SetResourceReference(Panel.BackgroundProperty, "SurfaceBrush");
+            FooterNexClockContainer.Orientation = Orientation.Horizontal;
+            FooterNexClockContainer.Margin = new Thickness(8, 4, 8, 4);
+            Add(FooterNexClockContainer,
+                Clickable(Box(FooterNexClockWidget, Stack(F(TextFooterNexClockTitle, "NexClock Ativo", 11, "TextPrimaryBrush", true),
+                    Row(Txt("Sessão:", 10.5), F(TextFooterSessionActive, "", 10.5), Txt("ativo ·", 10.5), F(TextFooterSessionIdle, "", 10.5), Txt("ocioso", 10.5)),
+                    Row(Txt("Total:", 10.5), F(TextFooterTotalDuration, "", 10.5), Txt("(", 10.5), F(TextFooterTotalActive, "", 10.5), Txt("ativo /", 10.5),
+                        F(TextFooterTotalIdle, "", 10.5), Txt("ocioso)", 10.5))), "CardBrush", 4, 6), null, "Abrir NexClock"),
+                Btn(BtnFooterPauseResume, "⏸ Pausar"));
+            BtnFooterPauseResume.VerticalAlignment = VerticalAlignment.Center;
+            var footerLinks = Stack(Links(Link(linkFooterExplore, "Explorar famílias")), LinkText(TxtReportBugLink, "🐞 Reportar bug"),
+                F(TxtVersionMain, "", 10, "TextMutedBrush"));
+            footerLinks.Margin = new Thickness(8, 4, 8, 0);
+            Grid.SetColumn(footerLinks, 1);
+            Add(FooterBar, FooterNexClockContainer, footerLinks);
+
+            // Page: header and bars on top, footer at the bottom, the stacked views fill the rest
+            var root = new DockPanel();
+            root.SetResourceReference(Panel.BackgroundProperty, "BackgroundPrimaryBrush");
+            foreach (var top in new FrameworkElement[] { header, NavBar, ChromaTabsNavBar, NexClockNavBar, PersonalLibraryNavBar })
+            {
+                DockPanel.SetDock(top, Dock.Top);
+                root.Children.Add(top);
+            }
+            DockPanel.SetDock(FooterBar, Dock.Bottom);
+            root.Children.Add(FooterBar);
+            root.Children.Add(Add(new Grid(), ViewAuth, ViewHome, ViewFamilies, ViewTextures, ViewTools, ViewChromaTabs,
+                ViewNexClock, ViewPersonalLibrary, ViewTutorials));
+            Content = root;
+
+            // ---------------- Layout helpers ----------------
+            // Adds children; in a StackPanel a child without its own margin gets a 6 px gap.
+            TPanel Add<TPanel>(TPanel panel, params UIElement[] children) where TPanel : Panel
+            {
+                foreach (var child in children)
+                {
+                    if (panel is StackPanel sp && child is FrameworkElement fe && child is not Popup && fe.Margin == default)
+                        fe.Margin = sp.Orientation == Orientation.Horizontal ? new Thickness(0, 0, 6, 0) : new Thickness(0, 0, 0, 6);
+                    panel.Children.Add(child);
+                }
+                return panel;
+            }
+            StackPanel Stack(params UIElement[] children) => Add(new StackPanel(), children);
+            StackPanel Row(params UIElement[] children) => Add(new StackPanel { Orientation = Orientation.Horizontal }, children);
+            T Hide<T>(T element) where T : UIElement
+            {
+                element.Visibility = Visibility.Collapsed;
+                return element;
+            }
+            // Gives a field TextBlock its starting text and look; Txt does the same for a new label.
+            TextBlock F(TextBlock tb, string text = "", double size = 12, string brush = "TextPrimaryBrush", bool bold = false)
+            {
+                tb.Text = text;
+                tb.FontSize = size;
+                tb.TextWrapping = TextWrapping.Wrap;
+                tb.VerticalAlignment = VerticalAlignment.Center;
+                if (bold) tb.FontWeight = FontWeights.Bold;
+                tb.SetResourceReference(TextBlock.ForegroundProperty, brush);
+                return tb;
+            }
+            TextBlock Txt(string text, double size = 12, string brush = "TextSecondaryBrush", bool bold = false) => F(new TextBlock(), text, size, brush, bold);
+            TextBlock LinkText(TextBlock tb, string text)
+            {
+                F(tb, text, 11.5, "AccentBrush");
+                tb.TextDecorations = TextDecorations.Underline;
+                tb.Cursor = System.Windows.Input.Cursors.Hand;
+                return tb;
+            }
+            TextBlock Links(params Inline[] inlines)
+            {
+                var tb = Txt("", 11.5);
+                tb.Inlines.AddRange(inlines);
+                return tb;
+            }
+            Hyperlink Link(Hyperlink link, string text)
+            {
+                link.Inlines.Add(text);
+                link.SetResourceReference(TextElement.ForegroundProperty, "AccentBrush");
+                return link;
+            }
+            Border Wrap(Border b, UIElement child)
+            {
+                b.Child = child;
+                return b;
+            }
+            Border Fill(Border b, string brush)
+            {
+                b.SetResourceReference(Border.BackgroundProperty, brush);
+                return b;
+            }
+            Border Box(Border b, UIElement? child, string background = "CardBrush", double padding = 10, double radius = 8)
+            {
+                b.Child = child;
+                b.Padding = new Thickness(padding);
+                b.CornerRadius = new CornerRadius(radius);
+                b.BorderThickness = new Thickness(1);
+                b.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+                return Fill(b, background);
+            }
+            // A Border reached through MouseDown: hit-testable background, hand cursor, tooltip.
+            Border Clickable(Border b, UIElement? child, string? tip)
+            {
+                if (child != null)
+                {
+                    b.Child = child;
+                    b.Padding = new Thickness(4);
+                    b.Background = Brushes.Transparent;
+                }
+                b.Cursor = System.Windows.Input.Cursors.Hand;
+                b.VerticalAlignment = VerticalAlignment.Center;
+                if (tip != null) b.ToolTip = tip;
+                return b;
+            }
+            Button Btn(Button b, string? text, bool stretch = false)
+            {
+                if (text != null) b.Content = text;
+                b.Padding = new Thickness(10, 4, 10, 4);
+                b.HorizontalAlignment = stretch ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
+                b.Cursor = System.Windows.Input.Cursors.Hand;
+                return b;
+            }
+            StackPanel Field(string label, Control box)
+            {
+                box.Padding = new Thickness(6, 4, 6, 4);
+                box.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
+                box.SetResourceReference(Control.BorderBrushProperty, "BorderBrush");
+                var caption = Txt(label, 11);
+                caption.Margin = new Thickness(0, 0, 0, 2);
+                return Stack(caption, box);
+            }
+            ScrollViewer Scroll(ScrollViewer sv, UIElement content, bool horizontal = false)
+            {
+                sv.Content = content;
+                sv.HorizontalScrollBarVisibility = horizontal ? ScrollBarVisibility.Hidden : ScrollBarVisibility.Disabled;
+                sv.VerticalScrollBarVisibility = horizontal ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+                return sv;
+            }
+            ScrollViewer View(ScrollViewer sv, params UIElement[] children) =>
+                Hide(Scroll(sv, Add(new StackPanel { Margin = new Thickness(12) }, children)));
+            DockPanel Docked(UIElement side, Dock dock, UIElement fill)
+            {
+                DockPanel.SetDock(side, dock);
+                return Add(new DockPanel(), side, fill);
+            }
+            Border Bar(Border b, UIElement child)
+            {
+                b.Child = child;
+                b.Padding = new Thickness(6, 2, 6, 2);
+                b.BorderThickness = new Thickness(0, 0, 0, 1);
+                b.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+                return b;
+            }
+            // A tab: optional icon (a Rectangle masked by the path, filled by the tab-visual code), label and underline.
+            Border Tab(Border tab, Rectangle? icon, TextBlock text, Border line, string label, string? tag = null, string? iconPath = null)
+            {
+                var content = new StackPanel();
+                if (icon != null)
+                {
+                    icon.Width = icon.Height = 16;
+                    icon.Margin = new Thickness(0, 0, 0, 3);
+                    icon.OpacityMask = new DrawingBrush(new GeometryDrawing(Brushes.Black, null, Geometry.Parse(iconPath!))) { Stretch = Stretch.Uniform };
+                    icon.SetResourceReference(Shape.FillProperty, "TextSecondaryBrush");
+                    content.Children.Add(icon);
+                }
+                F(text, label, 11.5, "TextSecondaryBrush").HorizontalAlignment = HorizontalAlignment.Center;
+                text.Margin = new Thickness(0, 0, 0, 4);
+                line.Height = 2;
+                line.Background = Brushes.Transparent;
+                content.Children.Add(text);
+                content.Children.Add(line);
+                tab.Tag = tag;
+                tab.Child = content;
+                tab.Padding = new Thickness(10, 6, 10, 0);
+                tab.Background = Brushes.Transparent;
+                tab.Cursor = System.Windows.Input.Cursors.Hand;
+                return tab;
+            }
+            // A filter chip; its Tag is the value the chip's click handler reads.
+            Border Chip(Border chip, TextBlock text, string tag, string label)
+            {
+                chip.Tag = tag;
+                return Clickable(Box(chip, F(text, label, 11.5, "TextSecondaryBrush"), "SurfaceBrush", 5, 12), null, null);
+            }
+            Border Dot(Border dot, string index)
+            {
+                dot.Tag = index;
+                dot.Width = dot.Height = 5;
+                dot.CornerRadius = new CornerRadius(3);
+                dot.Margin = new Thickness(3, 6, 3, 0);
+                dot.Cursor = System.Windows.Input.Cursors.Hand;
+                return Fill(dot, "TextMutedBrush");
+            }
+            Grid Slide(Grid slide, string title, string text, Button action, string actionText)
+            {
+                slide.Children.Add(Stack(Txt(title, 15, "TextPrimaryBrush", true), Txt(text, 11.5), Btn(action, actionText)));
+                return slide;
+            }
+            Border QuickCard(Border b, string title, string text)
+            {
+                b.Margin = new Thickness(0, 0, 6, 6);
+                return Clickable(Box(b, Stack(Txt(title, 13, "TextPrimaryBrush", true), Txt(text, 10.5)), "SurfaceBrush"), null, null);
+            }
+            Border Card(string title, string text, Button action, string actionText) =>
+                Box(new Border(), Stack(Txt(title, 13, "TextPrimaryBrush", true), Txt(text, 11.5), Btn(action, actionText)));
+            // Two star columns whose widths the code sets, each holding a coloured bar.
+            Grid Meter(ColumnDefinition first, ColumnDefinition second, Border firstBar, Border secondBar)
+            {
+                var grid = new Grid { Height = 8 };
+                grid.ColumnDefinitions.Add(first);
+                grid.ColumnDefinitions.Add(second);
+                Grid.SetColumn(secondBar, 1);
+                return Add(grid, firstBar, secondBar);
+            }
+            ProgressBar Busy(ProgressBar bar)
+            {
+                bar.IsIndeterminate = true;
+                bar.Height = 3;
+                return Hide(bar);
+            }
         }
     }
 }
