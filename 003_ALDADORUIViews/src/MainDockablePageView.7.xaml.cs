@@ -32,8 +32,8 @@ public partial class MainDockablePageView : Page
 
     /// <summary>
     /// Builds one expanded card in a fixed order: header, preview, name, optional manufacturer and
-    /// description, map badges, rating box, specs, Apply button. Pro access changes only the plan
-    /// badge text and the Apply button caption; the Click handler is attached either way.
+    /// description, map badges, rating box, specs, Apply button. Pro access changes the plan badge
+    /// text, the Apply button caption and its click, which opens the checkout without access.
     /// </summary>
     private Border CreateExpandedTextureCard(BimTexture texture, bool isEligibleForPro)
     {
@@ -318,11 +318,20 @@ public partial class MainDockablePageView : Page
             Padding = new Thickness(10, 8, 10, 8),
             Height = 38
         };
-        // The lambda awaits the apply flow, so the button's busy and success states are managed
-        // there and not here.
+        // Without access the click opens the "BIM Pro" checkout, as on the compact card; with
+        // access the lambda awaits the apply flow, which manages the button's busy and success
+        // states.
         btnApply.Click += async (s, ev) =>
         {
-            await OnApplyTextureClicked(texture, btnApply);
+            if (!hasAccess)
+            {
+                var checkout = new CheckoutWindow("BIM Pro", 19.90M);
+                checkout.ShowDialog();
+            }
+            else
+            {
+                await OnApplyTextureClicked(texture, btnApply);
+            }
         };
         stack.Children.Add(btnApply);
 
