@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using ALDADOR.Stubs.Backend;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -6,7 +7,8 @@ namespace ALDADOR.Tests;
 
 /// <summary>
 /// Points the roaming application data folder (where every service keeps its files) at a fresh
-/// temporary folder before any test touches a service.
+/// temporary folder, and starts the stand-in backend on a free local port with every backend
+/// setting pointed at it, before any test touches a service (the settings are read once).
 /// </summary>
 internal static class TestEnvironment
 {
@@ -14,10 +16,16 @@ internal static class TestEnvironment
 
     public static string AldadorDir => Path.Combine(AppDataRoot, "ALDADOR");
 
+    public static BackendServer Backend { get; private set; } = null!;
+
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(AppDataRoot);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppDataRoot);
+
+        Backend = BackendServer.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
+        foreach (var setting in new[] { "ALDADOR_SUPABASE_URL", "ALDADOR_MERCADOPAGO_URL", "ALDADOR_GOOGLE_URL", "ALDADOR_DROPBOX_URL" })
+            Environment.SetEnvironmentVariable(setting, Backend.BaseUrl);
     }
 }

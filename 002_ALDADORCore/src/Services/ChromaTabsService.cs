@@ -168,7 +168,7 @@ namespace ALDADOR.Core.Services
 
                 // A null response means there was no session token. It skips the update just as a
                 // failure status does.
-                var response = await SendAuthenticatedRequestAsync(HttpMethod.Get, "https://auth-service.example/auth/v1/user");
+                var response = await SendAuthenticatedRequestAsync(HttpMethod.Get, $"{SupabaseConfig.Url}/auth/v1/user");
 
                 if (response != null && response.IsSuccessStatusCode)
                 {
@@ -239,7 +239,7 @@ namespace ALDADOR.Core.Services
                 string jsonBody = JsonConvert.SerializeObject(updateReq);
                 var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
 
-                await SendAuthenticatedRequestAsync(HttpMethod.Put, "https://auth-service.example/auth/v1/user", content);
+                await SendAuthenticatedRequestAsync(HttpMethod.Put, $"{SupabaseConfig.Url}/auth/v1/user", content);
             }
             catch (Exception) { /* Fallback gracefully */ }
         }

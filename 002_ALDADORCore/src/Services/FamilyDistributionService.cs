@@ -105,7 +105,7 @@ namespace ALDADOR.Core.Services
                     queryParams.Add($"or=(name.ilike.*{encodedSearch}*,category.ilike.*{encodedSearch}*,subcategory.ilike.*{encodedSearch}*)");
                 }
 
-                var url = $"https://backend-project.example/rest/v1/assets?{string.Join("&", queryParams)}";
+                var url = $"{SupabaseConfig.Url}/rest/v1/assets?{string.Join("&", queryParams)}";
 
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 SetDefaultHeaders(request);
@@ -133,7 +133,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                var url = "https://backend-project.example/rest/v1/assets?select=category,subcategory&is_active=eq.true";
+                var url = $"{SupabaseConfig.Url}/rest/v1/assets?select=category,subcategory&is_active=eq.true";
 
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 SetDefaultHeaders(request);
@@ -189,7 +189,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                var url = $"https://backend-project.example/rest/v1/rpc/request_family_distribution";
+                var url = $"{SupabaseConfig.Url}/rest/v1/rpc/request_family_distribution";
 
                 var requestBody = new
                 {
@@ -296,7 +296,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                var url = $"https://backend-project.example/rest/v1/assets?asset_code=eq.{Uri.EscapeDataString(assetCode)}&select=id,asset_code,category,asset_versions(*)";
+                var url = $"{SupabaseConfig.Url}/rest/v1/assets?asset_code=eq.{Uri.EscapeDataString(assetCode)}&select=id,asset_code,category,asset_versions(*)";
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 SetDefaultHeaders(req, token);
                 using var resp = await HttpClient.SendAsync(req);
@@ -370,11 +370,11 @@ namespace ALDADOR.Core.Services
                 string relativePath = masterFileUrl.TrimStart('/');
                 if (relativePath.StartsWith("families/"))
                 {
-                    masterFileUrl = $"https://backend-project.example/storage/v1/object/authenticated/{relativePath}";
+                    masterFileUrl = $"{SupabaseConfig.Url}/storage/v1/object/authenticated/{relativePath}";
                 }
                 else
                 {
-                    masterFileUrl = $"https://backend-project.example/storage/v1/object/authenticated/families/{relativePath}";
+                    masterFileUrl = $"{SupabaseConfig.Url}/storage/v1/object/authenticated/families/{relativePath}";
                 }
             }
 
@@ -433,7 +433,7 @@ namespace ALDADOR.Core.Services
                 string? token = GetUserToken();
                 if (string.IsNullOrEmpty(token)) return false;
 
-                var url = "https://backend-project.example/rest/v1/rpc/confirm_family_distribution_event";
+                var url = $"{SupabaseConfig.Url}/rest/v1/rpc/confirm_family_distribution_event";
 
                 var requestBody = new
                 {

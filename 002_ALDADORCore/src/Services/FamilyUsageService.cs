@@ -212,7 +212,7 @@ public class FamilyUsageService
             var userToken = session?.AccessToken;
             var userId = session?.UserId;
 
-            var url = "https://api.example/rest/v1/rpc/record_asset_usage";
+            var url = $"{SupabaseConfig.Url}/rest/v1/rpc/record_asset_usage";
             var body = new 
             { 
                 p_asset_code = assetCode, 
@@ -251,7 +251,7 @@ public class FamilyUsageService
 
         try
         {
-            var url = "https://api.example/rest/v1/rpc/increment_asset_metric";
+            var url = $"{SupabaseConfig.Url}/rest/v1/rpc/increment_asset_metric";
             // Views carry no user id or token and do not touch the local cache.
             var body = new { p_asset_code = assetCode, p_metric_type = "views" };
 
@@ -313,7 +313,7 @@ public class FamilyUsageService
             var userToken = session?.AccessToken;
             var userId = session?.UserId;
 
-            var url = "https://api.example/rest/v1/rpc/submit_asset_rating";
+            var url = $"{SupabaseConfig.Url}/rest/v1/rpc/submit_asset_rating";
             var body = new 
             { 
                 p_asset_code = assetCode, 

@@ -376,7 +376,7 @@ namespace ALDADOR.Core.Services
 
                 var response = await SendAuthenticatedRequestAsync(
                     System.Net.Http.HttpMethod.Get,
-                    "https://project-ref.supabase.example/auth/v1/user");
+                    $"{SupabaseConfig.Url}/auth/v1/user");
 
                 if (response != null && response.IsSuccessStatusCode)
                 {
@@ -473,7 +473,7 @@ namespace ALDADOR.Core.Services
                 // The response is not checked; a failed push leaves the cloud copy as it was.
                 await SendAuthenticatedRequestAsync(
                     System.Net.Http.HttpMethod.Put,
-                    "https://project-ref.supabase.example/auth/v1/user",
+                    $"{SupabaseConfig.Url}/auth/v1/user",
                     content);
             }
             catch (Exception) { }

@@ -68,7 +68,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                string url = "https://backend.example/auth/v1/signup";
+                string url = $"{SupabaseConfig.Url}/auth/v1/signup";
                 // The full name travels as user metadata; on success the profile is built locally
                 // from the inputs with a Free plan instead of being read from the profiles table.
                 string jsonBody = JsonConvert.SerializeObject(new
@@ -133,7 +133,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                string url = "https://backend.example/auth/v1/token?grant_type=password";
+                string url = $"{SupabaseConfig.Url}/auth/v1/token?grant_type=password";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     email = email.Trim(),
@@ -222,7 +222,7 @@ namespace ALDADOR.Core.Services
                 if (stored == null || string.IsNullOrWhiteSpace(stored.RefreshToken))
                     return false;
 
-                string url = "https://backend.example/auth/v1/token?grant_type=refresh_token";
+                string url = $"{SupabaseConfig.Url}/auth/v1/token?grant_type=refresh_token";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     refresh_token = stored.RefreshToken.Trim()
@@ -273,7 +273,7 @@ namespace ALDADOR.Core.Services
             {
                 // Filters the profiles table by id equality; the id is URL-escaped, and a null id
                 // becomes an empty filter value.
-                string url = $"https://backend.example/rest/v1/profiles?id=eq.{Uri.EscapeDataString(userId ?? "")}&select=*";
+                string url = $"{SupabaseConfig.Url}/rest/v1/profiles?id=eq.{Uri.EscapeDataString(userId ?? "")}&select=*";
                 using (var request = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     // The user's access token is sent as the bearer instead of the project key.
@@ -369,7 +369,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                string url = "https://backend.example/auth/v1/resend";
+                string url = $"{SupabaseConfig.Url}/auth/v1/resend";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     type = "signup",
@@ -401,7 +401,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string url = "https://backend.example/auth/v1/recover";
+                string url = $"{SupabaseConfig.Url}/auth/v1/recover";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     email = email.Trim()
@@ -429,7 +429,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string url = "https://backend.example/auth/v1/recover";
+                string url = $"{SupabaseConfig.Url}/auth/v1/recover";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     email = email.Trim()
@@ -468,7 +468,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string url = "https://backend.example/auth/v1/verify";
+                string url = $"{SupabaseConfig.Url}/auth/v1/verify";
                 // A recovery-type verify checks the e-mailed code; on success the reply carries an
                 // access token for the recovery session, which UpdateUserPasswordAsync needs.
                 string jsonBody = JsonConvert.SerializeObject(new
@@ -542,7 +542,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string url = "https://backend.example/auth/v1/user";
+                string url = $"{SupabaseConfig.Url}/auth/v1/user";
                 string jsonBody = JsonConvert.SerializeObject(new
                 {
                     password = newPassword
@@ -592,7 +592,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string url = $"https://backend.example/rest/v1/profiles?id=eq.{Uri.EscapeDataString(userId)}";
+                string url = $"{SupabaseConfig.Url}/rest/v1/profiles?id=eq.{Uri.EscapeDataString(userId)}";
                 // full_name and updated_at are always sent; the round-trip format of a UTC time
                 // ends with Z. A null fullName throws here, and the method returns false.
                 var payload = new Dictionary<string, object>
@@ -638,7 +638,7 @@ namespace ALDADOR.Core.Services
                 // error do not affect the result.
                 try
                 {
-                    string authUrl = "https://backend.example/auth/v1/user";
+                    string authUrl = $"{SupabaseConfig.Url}/auth/v1/user";
                     string authBody = JsonConvert.SerializeObject(new { data = new { full_name = fullName.Trim() } });
                     using (var authReq = new HttpRequestMessage(new HttpMethod("PUT"), authUrl))
                     {

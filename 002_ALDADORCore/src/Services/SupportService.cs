@@ -63,7 +63,7 @@ namespace ALDADOR.Core.Services
 
     public static class SupportService
     {
-        private const string SupabaseUrl = "https://backend-project.example";
+        private static readonly string SupabaseUrl = SupabaseConfig.Url;
         private const string SupabaseApiKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
 
         /// <summary>

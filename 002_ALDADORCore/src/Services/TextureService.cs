@@ -36,7 +36,7 @@ namespace ALDADOR.Core.Services
 
     public class TextureService
     {
-        private const string TexturesApiUrl = "https://backend-project.example/rest/v1/textures";
+        private static readonly string TexturesApiUrl = $"{SupabaseConfig.Url}/rest/v1/textures";
         private const string SupabaseApiKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
 
         /// <summary>

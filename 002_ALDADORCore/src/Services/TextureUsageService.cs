@@ -137,7 +137,7 @@ namespace ALDADOR.Core.Services
                 var session = SessionStorageService.LoadSession();
                 var token = session?.AccessToken;
 
-                string rpcUrl = "https://backend.example/rest/v1/rpc/record_texture_usage";
+                string rpcUrl = $"{SupabaseConfig.Url}/rest/v1/rpc/record_texture_usage";
                 var payload = new { p_texture_id = textureId, p_is_new_user = isFirstTime };
 
                 using var reqRpc = new HttpRequestMessage(HttpMethod.Post, rpcUrl);
@@ -151,7 +151,7 @@ namespace ALDADOR.Core.Services
                 if (resRpc.IsSuccessStatusCode) return;
 
                 // Fallback to PATCH if RPC fails
-                string getUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=downloads_count,unique_users_count";
+                string getUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=downloads_count,unique_users_count";
                 using var reqGet = new HttpRequestMessage(HttpMethod.Get, getUrl);
                 reqGet.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 using var resGet = await _httpClient.SendAsync(reqGet);
@@ -169,7 +169,7 @@ namespace ALDADOR.Core.Services
                     }
                 }
 
-                string patchUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
+                string patchUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
                 using var reqPatch = new HttpRequestMessage(new HttpMethod("PATCH"), patchUrl);
                 reqPatch.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 if (!string.IsNullOrEmpty(token))
@@ -194,7 +194,7 @@ namespace ALDADOR.Core.Services
             if (string.IsNullOrWhiteSpace(textureId)) return;
             try
             {
-                string getUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=views_count";
+                string getUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=views_count";
                 using var reqGet = new HttpRequestMessage(HttpMethod.Get, getUrl);
                 reqGet.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 using var resGet = await _httpClient.SendAsync(reqGet);
@@ -210,7 +210,7 @@ namespace ALDADOR.Core.Services
                     }
                 }
 
-                string patchUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
+                string patchUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
                 using var reqPatch = new HttpRequestMessage(new HttpMethod("PATCH"), patchUrl);
                 reqPatch.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 var patchPayload = new { views_count = currentViews + 1 };
@@ -244,7 +244,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                string getUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=rating_avg,rating_count";
+                string getUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}&select=rating_avg,rating_count";
                 using var reqGet = new HttpRequestMessage(HttpMethod.Get, getUrl);
                 reqGet.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 using var resGet = await _httpClient.SendAsync(reqGet);
@@ -267,7 +267,7 @@ namespace ALDADOR.Core.Services
                                 : (double)stars;
                 int newCount = currentCount + 1;
 
-                string patchUrl = $"https://backend.example/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
+                string patchUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
                 using var reqPatch = new HttpRequestMessage(new HttpMethod("PATCH"), patchUrl);
                 reqPatch.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 if (!string.IsNullOrEmpty(token))
@@ -280,7 +280,7 @@ namespace ALDADOR.Core.Services
 
                 try
                 {
-                    string insertUrl = $"https://backend.example/rest/v1/asset_ratings";
+                    string insertUrl = $"{SupabaseConfig.Url}/rest/v1/asset_ratings";
                     using var reqRating = new HttpRequestMessage(HttpMethod.Post, insertUrl);
                     reqRating.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                     if (!string.IsNullOrEmpty(token))

@@ -39,8 +39,8 @@ namespace ALDADOR.Core.Services
             return h;
         }
 
-        private const string VersionEndpoint =
-            "https://backend.example/rest/v1/plugin_versions" +
+        private static readonly string VersionEndpoint =
+            $"{SupabaseConfig.Url}/rest/v1/plugin_versions" +
             "?select=version,display_version,release_notes,download_url,published_at" +
             "&is_active=eq.true&order=published_at.desc&limit=1";
 
@@ -78,7 +78,7 @@ namespace ALDADOR.Core.Services
             CancellationToken ct = default)
         {
             // Only allow downloads from our own Supabase storage
-            if (!downloadUrl.StartsWith("https://backend.example/", StringComparison.OrdinalIgnoreCase))
+            if (!downloadUrl.StartsWith($"{SupabaseConfig.Url}/", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("URL de download invalida.");
 
             Directory.CreateDirectory(PendingUpdateDir);

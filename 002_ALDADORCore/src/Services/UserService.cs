@@ -1,0 +1,70 @@
+/*
+ * Holds the signed-in user for the whole add-in. Setting CurrentUser raises ProfileChanged, and
+ * AuthStateChanged when the signed-in state flips. TryAutoLoginAsync signs in from the session
+ * SessionStorageService kept from the last sign-in, refreshing the tokens first when the access
+ * token has expired; RefreshProfileAsync re-reads the signed-in user's profile the same way.
+ */
+using System;
+using System.Threading.Tasks;
+using ALDADOR.Core.Models;
+
+namespace ALDADOR.Core.Services
+{
+    public class UserService
+    {
+        private static readonly Lazy<UserService> _instance = new Lazy<UserService>(() => new UserService());
+        public static UserService Instance => _instance.Value;
+
+        public event Action<UserProfile?>? ProfileChanged;
+        public event Action<bool>? AuthStateChanged;
+
+        private UserProfile? _currentUser;
+        public UserProfile? CurrentUser
+        {
+            get => _currentUser;
+            set
+            {
+                bool wasLoggedIn = IsLoggedIn;
+                _currentUser = value;
+                ProfileChanged?.Invoke(value);
+                if (wasLoggedIn != IsLoggedIn) AuthStateChanged?.Invoke(IsLoggedIn);
+            }
+        }
+
+        public bool IsLoggedIn => CurrentUser?.IsAuthenticated == true;
+
+        public async Task<bool> TryAutoLoginAsync()
+        {
+            var profile = await LoadProfileFromSessionAsync();
+            if (profile == null) return false;
+            CurrentUser = profile;
+            return true;
+        }
+
+        public async Task RefreshProfileAsync()
+        {
+            if (!IsLoggedIn) return;
+            var profile = await LoadProfileFromSessionAsync();
+            if (profile != null) CurrentUser = profile;
+        }
+
+        /// <summary>
+        /// The profile of the stored session's user, or null when there is no session, its tokens
+        /// cannot be refreshed, or the profile cannot be read.
+        /// </summary>
+        private static async Task<UserProfile?> LoadProfileFromSessionAsync()
+        {
+            var session = SessionStorageService.LoadSession();
+            if (session == null || string.IsNullOrWhiteSpace(session.AccessToken)) return null;
+
+            if (session.ExpiresAt <= DateTime.UtcNow)
+            {
+                if (!await SupabaseAuthService.RefreshSessionAsync()) return null;
+                session = SessionStorageService.LoadSession();
+                if (session == null) return null;
+            }
+
+            return await SupabaseAuthService.GetProfileAsync(session.UserId, session.AccessToken);
+        }
+    }
+}
