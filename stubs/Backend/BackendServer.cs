@@ -16,6 +16,7 @@ public sealed class BackendServer : IAsyncDisposable
         AuthApi.Map,
         RestApi.Map,
         StorageApi.Map,
+        TexturesApi.Map,
     };
 
     private readonly WebApplication _app;
