@@ -157,7 +157,7 @@ namespace ALDADOR.Core.Services
                         }
                     }
 
-                    return distinctCategories;
+                    return distinctCategories.Distinct().ToList();
                 }
             }
             catch (Exception)
