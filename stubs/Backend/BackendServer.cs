@@ -18,6 +18,7 @@ public sealed class BackendServer : IAsyncDisposable
         StorageApi.Map,
         TexturesApi.Map,
         FamilyCatalogApi.Map,
+        SupportApi.Map,
     };
 
     private readonly WebApplication _app;
