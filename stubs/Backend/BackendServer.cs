@@ -1,7 +1,8 @@
 /*
- * Hosts the stand-in backend (the online sign-in, database, functions and storage services the
- * ALDADOR services call) on Kestrel at a given address, with its in-memory state seeded from the
- * seed folder beside the program. Each area of the backend is one Map in the Areas list.
+ * Hosts the stand-in backend (the online sign-in, database, functions and storage services, and
+ * the Google Drive and Dropbox services, that the ALDADOR services call) on Kestrel at a given
+ * address, with its in-memory state seeded from the seed folder beside the program. Each area of
+ * the backend is one Map in the Areas list.
  */
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -17,6 +18,8 @@ public sealed class BackendServer : IAsyncDisposable
         RestApi.Map,
         StorageApi.Map,
         TexturesApi.Map,
+        GoogleDriveStandIn.Map,
+        DropboxStandIn.Map,
     };
 
     private readonly WebApplication _app;
