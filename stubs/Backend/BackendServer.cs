@@ -16,6 +16,7 @@ public sealed class BackendServer : IAsyncDisposable
         AuthApi.Map,
         RestApi.Map,
         StorageApi.Map,
+        MercadoPagoStandIn.Map,
     };
 
     private readonly WebApplication _app;
