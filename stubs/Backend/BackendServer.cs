@@ -17,6 +17,7 @@ public sealed class BackendServer : IAsyncDisposable
         RestApi.Map,
         StorageApi.Map,
         MercadoPagoStandIn.Map,
+        FamilyCatalogApi.Map,
     };
 
     private readonly WebApplication _app;

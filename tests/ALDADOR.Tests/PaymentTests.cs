@@ -47,12 +47,12 @@ public class PaymentTests
     }
 
     [Fact]
-    public async Task FamilyPurchaseByCard_FindsNothingPaidUntilApproved_ThenTheFamilyIsBought()
+    public async Task FamilyPurchaseByCard_FindsNothingPaidUntilApproved_ThenTheFamilyIsBoughtAndDistributed()
     {
         var user = await SignedInUserAsync();
-        const string assetCode = "FAM-CARD-01";
+        const string assetCode = "FAM-MESA-004";
 
-        var preference = await MercadoPagoService.CreateCardPreferenceAsync(49.90m, "Compra Família Poltrona - ALDADOR", user.Email, user.FullName, null, assetCode);
+        var preference = await MercadoPagoService.CreateCardPreferenceAsync(24.90m, "Compra Família Mesa de Jantar Oval - ALDADOR", user.Email, user.FullName, null, assetCode);
         Assert.True(preference.Success, preference.ErrorMessage);
         Assert.StartsWith(TestEnvironment.Backend.BaseUrl, preference.InitPoint);
         Assert.False(string.IsNullOrEmpty(preference.ExternalReference));
@@ -60,6 +60,7 @@ public class PaymentTests
         Assert.True(search.Success && search.IsPending && !search.IsApproved && search.PaymentId == 0);
         await PurchasesService.Instance.SyncWithCloudAsync();
         Assert.False(PurchasesService.Instance.IsPurchased(assetCode));
+        Assert.False((await FamilyDistributionService.Instance.RequestDistributionAsync(assetCode))!.Success);
 
         BillingTestSupport.Approve(preference.ExternalReference);
         search = await MercadoPagoService.SearchPaymentByExternalReferenceAsync(preference.ExternalReference);
@@ -71,6 +72,7 @@ public class PaymentTests
         PurchasesService.Instance.PurchasesChanged -= count;
         Assert.True(PurchasesService.Instance.IsPurchased(assetCode));
         Assert.Equal(1, changes);
+        Assert.True((await FamilyDistributionService.Instance.RequestDistributionAsync(assetCode))!.Success);
     }
 
     [Fact]
