@@ -18,6 +18,7 @@ public sealed class BackendServer : IAsyncDisposable
         RestApi.Map,
         StorageApi.Map,
         TexturesApi.Map,
+        MercadoPagoStandIn.Map,
         FamilyCatalogApi.Map,
         SupportApi.Map,
         GoogleDriveStandIn.Map,
