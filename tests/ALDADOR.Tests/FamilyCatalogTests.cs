@@ -292,6 +292,7 @@ public class FamilyCatalogTests
         finally
         {
             watcher.CatalogChanged -= onChange;
+            FamilyCatalogWatcherService.PollInterval = TimeSpan.FromMinutes(5);
             lock (State.Sync) State.Table("assets").Remove(row);
         }
     }

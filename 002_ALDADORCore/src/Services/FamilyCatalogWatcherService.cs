@@ -25,18 +25,16 @@ namespace ALDADOR.Core.Services
         private readonly HashSet<string> _knownCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private Timer? _timer;
         private bool _hasBaseline;
-        private int _polling;
 
         public void Start()
         {
             if (_timer != null) return;
-            _timer = new Timer(_ => _ = PollAsync(), null, TimeSpan.Zero, PollInterval);
+            _timer = new Timer(_ => _ = PollAsync(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            _timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         private async Task PollAsync()
         {
-            // A poll still running when the timer fires again is not overlapped.
-            if (Interlocked.Exchange(ref _polling, 1) == 1) return;
             try
             {
                 var families = await FamilyDistributionService.Instance.GetCatalogAsync(limit: 20);
@@ -67,7 +65,8 @@ namespace ALDADOR.Core.Services
             }
             finally
             {
-                Interlocked.Exchange(ref _polling, 0);
+                // The next poll is armed only once this one ended, so polls never overlap.
+                _timer?.Change(PollInterval, Timeout.InfiniteTimeSpan);
             }
         }
     }
