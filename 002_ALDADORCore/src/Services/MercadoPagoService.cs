@@ -22,7 +22,7 @@ namespace ALDADOR.Core.Services
 {
     public static class MercadoPagoService
     {
-        public static string ApiUrl { get; } = (Environment.GetEnvironmentVariable("ALDADOR_MERCADOPAGO_URL") ?? "https://api.mercadopago.com").TrimEnd('/');
+        private static readonly string ApiUrl = (Environment.GetEnvironmentVariable("ALDADOR_MERCADOPAGO_URL") ?? "https://api.mercadopago.com").TrimEnd('/');
 
         private const string AccessToken = "YOUR_MERCADOPAGO_ACCESS_TOKEN";
 
