@@ -1,10 +1,11 @@
 /*
  * The add-in's start in Revit (ALDADOR.addin names this class). OnStartup reads the running Revit
- * version, creates the Revit bridge there (its external events need Revit's API context) and hands
- * it to the UI through RevitBridge.Current, registers the ALDADOR dockable pane, builds the ribbon
- * and subscribes to Revit's events: Idling keeps ActiveDocument/ActiveView current and refreshes
- * the ChromaTabs snapshot; view activation and document open/create/save-as/close/change
- * invalidate that snapshot and raise the bridge's ViewStateChanged. OnShutdown undoes all of it.
+ * version, records the add-in's folder for UpdateService, creates the Revit bridge there (its
+ * external events need Revit's API context) and hands it to the UI through RevitBridge.Current,
+ * registers the ALDADOR dockable pane, builds the ribbon and subscribes to Revit's events: Idling
+ * keeps ActiveDocument/ActiveView current and refreshes the ChromaTabs snapshot; view activation
+ * and document open/create/save-as/close/change invalidate that snapshot and raise the bridge's
+ * ViewStateChanged. OnShutdown undoes all of it.
  */
 using System;
 using Autodesk.Revit.DB;
@@ -37,6 +38,9 @@ namespace ALDADOR.Revit2025
             try
             {
                 RevitVersion = int.TryParse(application.ControlledApplication.VersionNumber, out int version) ? version : 2025;
+
+                // The folder a downloaded update is installed into when the page next loads.
+                UpdateService.Instance.SaveInstallPath(System.IO.Path.GetDirectoryName(typeof(App).Assembly.Location)!);
 
                 Bridge = new RevitBridgeService();
                 RevitBridge.Current = Bridge;

@@ -679,7 +679,7 @@ namespace ALDADOR.UI.Views
             // cloud instead.
             if (_purchasedFamily == null)
             {
-                var session = SessionStorageService.LoadSession();
+                var session = await SessionStorageService.LoadValidSessionAsync();
                 // Without a stored session or access token, the profile refresh is skipped and the
                 // flow continues with the old plan data.
                 if (session != null && !string.IsNullOrWhiteSpace(session.AccessToken))

@@ -128,7 +128,7 @@ namespace ALDADOR.UI.Views
             user.State = state;
 
             // Sincronizar com Supabase
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             // Without a stored session or access token the sync is skipped and the data is kept
             // only locally; FullName, AvatarUrl and PlanType are sent as they already are on the
             // profile.

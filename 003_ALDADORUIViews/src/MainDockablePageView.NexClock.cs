@@ -229,6 +229,7 @@ namespace ALDADOR.UI.Views
                         // rebuilt through LoadNexClockProfileUI rather than by removing this card
                         // locally.
                         NexClockService.Instance.DeleteWorkSessionsForDate(dayDate);
+                        ALDADOR.UI.Utils.NexClockTracker.Instance.OnDayCleared(dayDate);
                         LoadNexClockProfileUI();
                     }
                 };

@@ -298,25 +298,29 @@ namespace ALDADOR.UI.Views
         }
 
         /// <summary>
-        /// Per-user services are reinitialized first, so favorites, purchases and tracking data
-        /// match the new user before the layout redraws. The layout is updated directly on the UI
-        /// thread, or queued to it when the event arrives from another thread.
+        /// Per-user services are reinitialized first, so favorites, purchases, tracking data and
+        /// ChromaTabs rules match the new user before the layout and the bell badge redraw. The
+        /// layout is updated directly on the UI thread, or queued to it when the event arrives from
+        /// another thread.
         /// </summary>
         private void OnAuthStateChanged(bool isLoggedIn)
         {
             FavoritesService.Instance.InitializeForCurrentUser();
             PurchasesService.Instance.InitializeForCurrentUser();
             NexClockService.Instance.InitializeForCurrentUser();
+            ChromaTabsService.Instance.InitializeForCurrentUser();
 
             if (this.Dispatcher.CheckAccess())
             {
                 UpdateAuthLayout(isLoggedIn);
+                UpdateNotificationBadge();
             }
             else
             {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     UpdateAuthLayout(isLoggedIn);
+                    UpdateNotificationBadge();
                 }));
             }
         }

@@ -772,8 +772,8 @@ namespace ALDADOR.UI.Views
             TextureCategoriesContainer.Orientation = Orientation.Horizontal;
             View(ViewTextures,
                 Scroll(textureCategoriesScroll, Add(TextureCategoriesContainer, Chip(ChipTexAll, new TextBlock(), "Todos", "Todos")), true),
-                Hide(Wrap(TextureFavoritesSubFilterContainer, Row(Chip(SubChipFavAll, TxtSubChipFavAll, "FavAll", "Todos"),
-                    Chip(SubChipFavFree, TxtSubChipFavFree, "FavFree", "Grátis"), Chip(SubChipFavPro, TxtSubChipFavPro, "FavPro", "PRO")))),
+                Hide(Wrap(TextureFavoritesSubFilterContainer, Row(SubChip(SubChipFavAll, TxtSubChipFavAll, "FavAll", "Todos", true),
+                    SubChip(SubChipFavFree, TxtSubChipFavFree, "FavFree", "Grátis", false), SubChip(SubChipFavPro, TxtSubChipFavPro, "FavPro", "PRO", false)))),
                 Busy(TexturesLoadingProgress),
                 Hide(Box(TexturesEmptyState, Txt("Nenhuma textura encontrada para este filtro."), "SurfaceBrush")),
                 TexturesGridContainer);
@@ -1075,6 +1075,15 @@ namespace ALDADOR.UI.Views
             {
                 chip.Tag = tag;
                 return Clickable(Box(chip, F(text, label, 11.5, "TextSecondaryBrush"), "SurfaceBrush", 5, 12), null, null);
+            }
+            // The FilterChip*Style that OnTextureFavSubFilterClicked switches decides the look of
+            // these chips, so no local brush, padding or corner is set on them.
+            Border SubChip(Border chip, TextBlock text, string tag, string label, bool active)
+            {
+                chip.Tag = tag;
+                chip.SetResourceReference(FrameworkElement.StyleProperty, active ? "FilterChipActiveStyle" : "FilterChipInactiveStyle");
+                chip.Child = F(text, label, 11.5, active ? "AccentBrush" : "TextSecondaryBrush", active);
+                return Clickable(chip, null, null);
             }
             Border Dot(Border dot, string index)
             {

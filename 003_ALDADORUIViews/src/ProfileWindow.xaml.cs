@@ -433,7 +433,7 @@ namespace ALDADOR.UI.Views
             user.State = TxtEditState.Text.Trim().ToUpper();
 
             // Sincronizar com Supabase Auth se estiver online
-            StoredSession session = SessionStorageService.LoadSession();
+            StoredSession session = await SessionStorageService.LoadValidSessionAsync();
             // Only a stored session with an access token triggers the remote update; without one,
             // the change stays local.
             if (session != null && !string.IsNullOrWhiteSpace(session.AccessToken))
@@ -563,7 +563,7 @@ namespace ALDADOR.UI.Views
                             UserService.Instance.CurrentUser = user;
 
                             // 5) Salvar em background no Supabase com Base64
-                            var session = SessionStorageService.LoadSession();
+                            var session = await SessionStorageService.LoadValidSessionAsync();
                             // As in the save handler, the remote update runs only with a stored
                             // access token. It receives the new avatar string and null for
                             // profession.

@@ -420,10 +420,8 @@ namespace ALDADOR.UI.Views
                 // Cleared only in this branch; the PIX branch below leaves IsRecurring as it is.
                 user.IsRecurring = false;
 
-                // Saves the session only when one is stored. With no session, the change lives
-                // only on the in-memory user.
-                var sess = ALDADOR.Core.Services.SessionStorageService.LoadSession();
-                if (sess != null) ALDADOR.Core.Services.SessionStorageService.SaveSession(sess);
+                // Kept on disk for this user, so a re-read profile and the next start still show it.
+                ALDADOR.Core.Services.UserService.Instance.SaveScheduledDowngrade(user);
                 // The same object is assigned back, with the schedule fields already set on it.
                 ALDADOR.Core.Services.UserService.Instance.CurrentUser = user;
 
@@ -471,8 +469,7 @@ namespace ALDADOR.UI.Views
                 // Same schedule fields as the card branch, but IsRecurring is not touched.
                 user.DowngradeEffectiveDate = expirationDate;
 
-                var sess = ALDADOR.Core.Services.SessionStorageService.LoadSession();
-                if (sess != null) ALDADOR.Core.Services.SessionStorageService.SaveSession(sess);
+                ALDADOR.Core.Services.UserService.Instance.SaveScheduledDowngrade(user);
                 // The mutated user is assigned back to CurrentUser, as in the card branch.
                 ALDADOR.Core.Services.UserService.Instance.CurrentUser = user;
 

@@ -11,14 +11,12 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using QRCoder;
 
 namespace ALDADOR.Stubs.Backend;
 
 public static class MercadoPagoStandIn
 {
-    /// <summary>The QR image of every PIX payment: a tiny PNG.</summary>
-    private const string QrPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABAQAAAAA3bvkkAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg==";
-
     public static void Map(WebApplication app, BackendState state)
     {
         var closed = new TablePolicy { CanRead = (_, _) => false, CanWrite = (_, _) => false, CanInsert = (_, _) => false };
@@ -43,6 +41,7 @@ public static class MercadoPagoStandIn
             {
                 var payments = state.Table("mp_payments");
                 long paymentId = payments.Select(p => p.Value<long>("id")).DefaultIfEmpty(1_000_000_000).Max() + 1;
+                string pixCode = PixCode(amount, "MP" + paymentId);
                 var payment = new JObject
                 {
                     ["id"] = paymentId,
@@ -59,7 +58,7 @@ public static class MercadoPagoStandIn
                     ["point_of_interaction"] = new JObject
                     {
                         ["type"] = "PIX",
-                        ["transaction_data"] = new JObject { ["qr_code"] = PixCode(amount, "MP" + paymentId), ["qr_code_base64"] = QrPng }
+                        ["transaction_data"] = new JObject { ["qr_code"] = pixCode, ["qr_code_base64"] = QrPng(pixCode) }
                     }
                 };
                 payments.Add(payment);
@@ -149,6 +148,13 @@ public static class MercadoPagoStandIn
             if (n[k] - '0' != (sum % 11 < 2 ? 0 : 11 - sum % 11)) return false;
         }
         return true;
+    }
+
+    /// <summary>The QR image of a PIX copy-paste code, as base64 PNG.</summary>
+    private static string QrPng(string pixCode)
+    {
+        using var data = new QRCodeGenerator().CreateQrCode(pixCode, QRCodeGenerator.ECCLevel.M);
+        return Convert.ToBase64String(new PngByteQRCode(data).GetGraphic(4));
     }
 
     /// <summary>The PIX copy-paste code (BR Code): EMV fields for the receiver, amount and txid, closed by a CRC16.</summary>

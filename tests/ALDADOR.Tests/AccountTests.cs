@@ -149,6 +149,16 @@ public class AccountTests
         Assert.Equal(Path.Combine(TestEnvironment.AldadorDir, "avatars", id + ".png"), p.AvatarImagePath);
         Assert.Equal(png, File.ReadAllBytes(p.AvatarImagePath!));
 
+        // A downgrade scheduled in the plans window is kept on this computer across a re-read and the next start.
+        var due = DateTime.UtcNow.AddDays(20);
+        (p.ScheduledDowngradePlan, p.DowngradeEffectiveDate) = ("BIM Free", due);
+        users.SaveScheduledDowngrade(p);
+        await users.RefreshProfileAsync();
+        Assert.Equal(("BIM Free", due), (users.CurrentUser!.ScheduledDowngradePlan, users.CurrentUser.DowngradeEffectiveDate));
+        users.CurrentUser = null;
+        Assert.True(await users.TryAutoLoginAsync());
+        Assert.Equal(("BIM Free", due), (users.CurrentUser!.ScheduledDowngradePlan, users.CurrentUser.DowngradeEffectiveDate));
+
         // Another user's row is neither visible nor changed.
         Assert.Null(await SupabaseAuthService.GetProfileAsync(otherId, token));
         await SupabaseAuthService.UpdateProfileAsync(otherId, token, "Invasor");

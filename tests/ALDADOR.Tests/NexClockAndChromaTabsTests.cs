@@ -161,5 +161,11 @@ public class NexClockAndChromaTabsTests
         lock (State.Sync) user.UserMetadata["chromatabs_config"] = JsonConvert.SerializeObject(new ChromaTabsConfig { ColorSeed = 1, UpdatedAt = DateTime.UtcNow.AddDays(-2) });
         await chroma.SyncWithCloudAsync();
         Assert.Same(config, chroma.CurrentConfig);
+
+        // The next start reads this user's rules back; a new computer takes the account's copy, however old.
+        Assert.Equal("DEMOLIR", new ChromaTabsService().CurrentConfig.AdvancedRules.Single().FilterText);
+        File.Delete(localFile);
+        var fresh = new ChromaTabsService();
+        Assert.True(await EventuallyAsync(() => fresh.CurrentConfig.ColorSeed == 1));
     }
 }

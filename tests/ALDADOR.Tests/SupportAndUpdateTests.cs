@@ -34,6 +34,8 @@ public class SupportAndUpdateTests
     {
         var user = await SignedInUserAsync();
         byte[] jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+        // Revit stayed open past the token's hour: the session is renewed before the report is sent.
+        TestEnvironment.ExpireStoredSession();
         var urls = new List<string> { await SupportService.UploadAttachmentAsync(jpeg, "print_1.jpg"), await SupportService.UploadAttachmentAsync(jpeg, "print_1.jpg") };
         Assert.All(urls, u => Assert.Matches("^" + Regex.Escape(SupabaseConfig.Url + "/storage/v1/object/public/aldador-dist/support/") + "[0-9a-f]{10}_print_1\\.jpg$", u));
         Assert.NotEqual(urls[0], urls[1]);
@@ -45,7 +47,7 @@ public class SupportAndUpdateTests
             (row["user_email"]!.ToString(), row["status"]!.ToString(), (bool)row["user_notified"]!, row["plugin_version"]!.ToString(), row["description"]!.ToString()));
         Assert.Equal(urls, row["image_urls"]!.ToObject<List<string>>());
 
-        // The server no longer takes the token: the upload throws with its answer, so no ticket is filed.
+        // The server no longer takes a token the session still counts as valid: the upload throws with its answer.
         State.ExpireAccessToken(SessionStorageService.LoadSession()!.AccessToken);
         Assert.StartsWith("Falha ao enviar imagem para o Supabase: ", (await Assert.ThrowsAsync<Exception>(() => SupportService.UploadAttachmentAsync(jpeg, "print_1.jpg"))).Message);
 
@@ -88,8 +90,10 @@ public class SupportAndUpdateTests
     {
         var update = await UpdateService.Instance.CheckForUpdateAsync();
         Assert.Equal(("1.40", "V 1.40", ReleaseZipUrl), (update!.Version, update.DisplayVersion, update.DownloadUrl));
+        // Every start checks again; the inbox keeps one card per version.
         NotificationService.Instance.AddUpdateAvailableNotification(update);
-        var card = NotificationService.Instance.GetNotifications()[0];
+        NotificationService.Instance.AddUpdateAvailableNotification((await UpdateService.Instance.CheckForUpdateAsync())!);
+        var card = Assert.Single(NotificationService.Instance.GetNotifications(), n => n.ActionType == "download_update");
         Assert.Equal(("🚀 Nova versão disponível: V 1.40", "download_update", ReleaseZipUrl), (card.Title, card.ActionType, card.ActionPayload));
 
         // Later rows: a withdrawn 1.50 and an active re-release of this very version; neither is offered.
@@ -115,7 +119,7 @@ public class SupportAndUpdateTests
         var updates = UpdateService.Instance;
         string install = Directory.CreateDirectory(Path.Combine(TestEnvironment.AppDataRoot, "Addins", "ALDADOR")).FullName;
         File.WriteAllText(Path.Combine(install, "versao.txt"), "1.36\n");
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(TestEnvironment.AldadorDir).FullName, "install_path.txt"), install);
+        updates.SaveInstallPath(install); // as the add-in's start does
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => updates.DownloadAndPrepareAsync("https://outro-servidor.example/releases/ALDADOR_1.40.zip"));
         Assert.Equal("URL de download invalida.", refused.Message);

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using ALDADOR.Core.Services;
 using ALDADOR.Stubs.Backend;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,5 +28,14 @@ internal static class TestEnvironment
         Backend = BackendServer.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
         foreach (var setting in new[] { "ALDADOR_SUPABASE_URL", "ALDADOR_MERCADOPAGO_URL", "ALDADOR_GOOGLE_URL", "ALDADOR_DROPBOX_URL" })
             Environment.SetEnvironmentVariable(setting, Backend.BaseUrl);
+    }
+
+    /// <summary>The access token's hour has passed: the server no longer takes it and the stored session says so.</summary>
+    public static void ExpireStoredSession()
+    {
+        var stored = SessionStorageService.LoadSession()!;
+        Backend.State.ExpireAccessToken(stored.AccessToken);
+        stored.ExpiresAt = DateTime.UtcNow.AddMinutes(-5);
+        SessionStorageService.SaveSession(stored);
     }
 }

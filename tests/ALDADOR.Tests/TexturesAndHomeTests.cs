@@ -153,6 +153,7 @@ public class TexturesAndHomeTests
         usage.MarkTextureAsUsed(id);
         Assert.True(usage.IsTextureUsed(id) && new TextureUsageService().IsTextureUsed(id));
         Assert.Equal((1, 1), await CountersWhenAsync(id, 1));
+        TestEnvironment.ExpireStoredSession(); // counted after renewing the session
         usage.MarkTextureAsUsed(id);
         Assert.Equal((2, 1), await CountersWhenAsync(id, 2));
 

@@ -118,7 +118,10 @@ namespace ALDADOR.Core.Services
                     }
                     catch (Exception) { /* Fail silently, fallback to default */ }
                 }
+                // Defaults made for a missing or unreadable file never win over the account's
+                // copy on the next pull.
                 _config = ChromaTabsConfig.CreateDefault();
+                _config.UpdatedAt = DateTime.MinValue;
                 _isLoaded = true;
             }
         }

@@ -54,19 +54,7 @@ namespace ALDADOR.Core.Services
         /// </summary>
         private static async Task<string?> GetValidUserTokenAsync()
         {
-            var session = SessionStorageService.LoadSession();
-            if (session == null) return null;
-
-            if (session.ExpiresAt <= DateTime.UtcNow.AddMinutes(2) && !string.IsNullOrWhiteSpace(session.RefreshToken))
-            {
-                bool refreshed = await SupabaseAuthService.RefreshSessionAsync();
-                if (refreshed)
-                {
-                    session = SessionStorageService.LoadSession();
-                }
-            }
-
-            return session?.AccessToken;
+            return (await SessionStorageService.LoadValidSessionAsync())?.AccessToken;
         }
 
         /// <summary>
@@ -392,7 +380,7 @@ namespace ALDADOR.Core.Services
             string targetPath = Path.Combine(CacheDirectory, $"{fileName}.rfa");
 
             using var request = new HttpRequestMessage(HttpMethod.Get, masterFileUrl);
-            SetDefaultHeaders(request, GetUserToken());
+            SetDefaultHeaders(request, await GetValidUserTokenAsync());
 
             using var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
@@ -430,7 +418,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                string? token = GetUserToken();
+                string? token = await GetValidUserTokenAsync();
                 if (string.IsNullOrEmpty(token)) return false;
 
                 var url = $"{SupabaseConfig.Url}/rest/v1/rpc/confirm_family_distribution_event";

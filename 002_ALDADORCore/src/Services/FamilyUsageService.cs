@@ -208,7 +208,7 @@ public class FamilyUsageService
         try
         {
             // A missing session still sends the report, with a null user id and no bearer token.
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             var userToken = session?.AccessToken;
             var userId = session?.UserId;
 
@@ -309,7 +309,7 @@ public class FamilyUsageService
 
         try
         {
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             var userToken = session?.AccessToken;
             var userId = session?.UserId;
 

@@ -483,7 +483,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                var session = ALDADOR.Core.Services.SessionStorageService.LoadSession();
+                var session = await ALDADOR.Core.Services.SessionStorageService.LoadValidSessionAsync();
                 // Returns null when nobody is signed in or when sending throws, so callers must
                 // check for null before reading the response.
                 if (session == null || string.IsNullOrEmpty(session.AccessToken)) return null;

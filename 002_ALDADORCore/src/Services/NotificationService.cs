@@ -28,7 +28,10 @@ namespace ALDADOR.Core.Services
         {
             public List<NotificationItem> Active { get; set; } = new List<NotificationItem>();
             public List<NotificationItem> Trash { get; set; } = new List<NotificationItem>();
-            /// <summary>Keys of the expiry reminders already given, one per plan and expiry date.</summary>
+            /// <summary>
+            /// Keys of the expiry reminders already given, one per plan and expiry date, and of the
+            /// update notices, one per version.
+            /// </summary>
             public List<string> RemindedKeys { get; set; } = new List<string>();
         }
 
@@ -85,7 +88,8 @@ namespace ALDADOR.Core.Services
         public void AddUpdateAvailableNotification(UpdateInfo update)
         {
             if (update == null) return;
-            AddNotification(new NotificationItem
+            string key = $"update|{update.Version}";
+            var item = new NotificationItem
             {
                 Title = $"🚀 Nova versão disponível: {update.DisplayVersion}",
                 Message = string.IsNullOrWhiteSpace(update.ReleaseNotes)
@@ -95,6 +99,13 @@ namespace ALDADOR.Core.Services
                 ActionText = "⬇  Baixar Atualização",
                 ActionType = "download_update",
                 ActionPayload = update.DownloadUrl
+            };
+
+            Mutate(s =>
+            {
+                if (s.RemindedKeys.Contains(key)) return;
+                s.RemindedKeys.Add(key);
+                s.Active.Insert(0, item);
             });
         }
 

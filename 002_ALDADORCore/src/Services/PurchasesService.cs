@@ -59,7 +59,7 @@ namespace ALDADOR.Core.Services
 
         public async Task SyncWithCloudAsync()
         {
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             if (session == null || string.IsNullOrWhiteSpace(session.AccessToken)) return;
 
             try

@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace ALDADOR.Core.Services
@@ -51,6 +52,22 @@ namespace ALDADOR.Core.Services
                     return null;
                 }
             }
+        }
+
+        /// <summary>
+        /// The stored session with an access token the backend still takes: within two minutes of
+        /// ExpiresAt, or past it, the session is renewed first and read again. When it cannot be
+        /// renewed, the stored session is returned as it is.
+        /// </summary>
+        public static async Task<StoredSession?> LoadValidSessionAsync()
+        {
+            var session = LoadSession();
+            if (session != null && session.ExpiresAt <= DateTime.UtcNow.AddMinutes(2)
+                && !string.IsNullOrWhiteSpace(session.RefreshToken) && await SupabaseAuthService.RefreshSessionAsync())
+            {
+                session = LoadSession();
+            }
+            return session;
         }
 
         public static void SaveSession(string accessToken, string refreshToken, string userId, string email, int expiresInSeconds)

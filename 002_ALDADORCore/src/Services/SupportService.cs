@@ -84,7 +84,7 @@ namespace ALDADOR.Core.Services
             var storagePath = $"support/{uniqueFileName}";
             var url = $"{SupabaseUrl}/storage/v1/object/aldador-dist/{storagePath}";
 
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             if (session == null || string.IsNullOrWhiteSpace(session.AccessToken))
             {
                 throw new InvalidOperationException("Entre na sua conta ALDADOR antes de enviar um anexo.");
@@ -116,7 +116,7 @@ namespace ALDADOR.Core.Services
         public static async Task<bool> SubmitTicketAsync(string userEmail, string userName, string revitVersion, string pluginVersion, string description, List<string> imageUrls)
         {
             var url = $"{SupabaseUrl}/rest/v1/support_tickets";
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             if (session == null || string.IsNullOrWhiteSpace(session.AccessToken) || string.IsNullOrWhiteSpace(session.UserId))
             {
                 return false;
@@ -159,7 +159,7 @@ namespace ALDADOR.Core.Services
 
             try
             {
-                var session = SessionStorageService.LoadSession();
+                var session = await SessionStorageService.LoadValidSessionAsync();
                 if (session == null || string.IsNullOrWhiteSpace(session.AccessToken))
                 {
                     return;
@@ -225,7 +225,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                var session = SessionStorageService.LoadSession();
+                var session = await SessionStorageService.LoadValidSessionAsync();
                 if (session == null || string.IsNullOrWhiteSpace(session.AccessToken))
                 {
                     return;

@@ -134,7 +134,7 @@ namespace ALDADOR.Core.Services
         {
             try
             {
-                var session = SessionStorageService.LoadSession();
+                var session = await SessionStorageService.LoadValidSessionAsync();
                 var token = session?.AccessToken;
 
                 string rpcUrl = $"{SupabaseConfig.Url}/rest/v1/rpc/record_texture_usage";
@@ -238,7 +238,7 @@ namespace ALDADOR.Core.Services
                 return (false, 0, 0, "Você já avaliou este material anteriormente (limite de 1 avaliação por usuário).");
             }
 
-            var session = SessionStorageService.LoadSession();
+            var session = await SessionStorageService.LoadValidSessionAsync();
             string? token = session?.AccessToken;
             string? userId = session?.UserId;
 

@@ -143,6 +143,19 @@ namespace ALDADOR.Core.Services
             catch { }
         }
 
+        /// <summary>
+        /// Records the folder the add-in runs from, where ApplyPendingUpdate copies an update to.
+        /// </summary>
+        public void SaveInstallPath(string installPath)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(InstallPathFile)!);
+                File.WriteAllText(InstallPathFile, installPath, Encoding.UTF8);
+            }
+            catch { }
+        }
+
         public string ReadInstallPath()
         {
             if (!File.Exists(InstallPathFile)) return string.Empty;

@@ -2,11 +2,15 @@
  * Holds the signed-in user for the whole add-in. Setting CurrentUser raises ProfileChanged, and
  * AuthStateChanged when the signed-in state flips. TryAutoLoginAsync signs in from the session
  * SessionStorageService kept from the last sign-in, refreshing the tokens first when the access
- * token has expired; RefreshProfileAsync re-reads the signed-in user's profile the same way.
+ * token has expired; RefreshProfileAsync re-reads the signed-in user's profile the same way. A
+ * downgrade the user scheduled is kept only on this computer (downgrade_{uid}.json) and is put
+ * back on every profile loaded for that user.
  */
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using ALDADOR.Core.Models;
+using Newtonsoft.Json;
 
 namespace ALDADOR.Core.Services
 {
@@ -64,7 +68,36 @@ namespace ALDADOR.Core.Services
                 if (session == null) return null;
             }
 
-            return await SupabaseAuthService.GetProfileAsync(session.UserId, session.AccessToken);
+            var profile = await SupabaseAuthService.GetProfileAsync(session.UserId, session.AccessToken);
+            try
+            {
+                string path = GetDowngradePath(session.UserId);
+                if (profile != null && File.Exists(path)) JsonConvert.PopulateObject(File.ReadAllText(path), profile);
+            }
+            catch (Exception)
+            {
+            }
+            return profile;
         }
+
+        /// <summary>
+        /// Saves the user's scheduled downgrade (plan and effective date) beside the other
+        /// per-user files; nothing is sent to the backend.
+        /// </summary>
+        public void SaveScheduledDowngrade(UserProfile user)
+        {
+            try
+            {
+                string path = GetDowngradePath(user.Id);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllText(path, JsonConvert.SerializeObject(new { user.ScheduledDowngradePlan, user.DowngradeEffectiveDate }));
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private static string GetDowngradePath(string userId) => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALDADOR", $"downgrade_{userId}.json");
     }
 }

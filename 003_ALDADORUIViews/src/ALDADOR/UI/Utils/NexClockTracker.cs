@@ -8,7 +8,8 @@
  * file period also goes into the flat session history: RecordSession stores it with zero seconds
  * when the file becomes active, and the tracker then keeps that same object up to date, so no
  * second is counted twice. The work session is saved through SaveOrUpdateWorkSession every 30 s,
- * on file change and when the process exits. StatusTicked is raised after every tick.
+ * on file change and when the process exits; after its day is cleared a new one starts.
+ * StatusTicked is raised after every tick.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -208,6 +209,19 @@ namespace ALDADOR.UI.Utils
             NexClockService.Instance.RecordSession(_fileSession);
             _lastSaveUtc = now;
             NexClockService.Instance.SaveOrUpdateWorkSession(_workSession);
+        }
+
+        /// <summary>
+        /// Called after a day's history was cleared: a running work session of that day is
+        /// dropped, so its next save does not write the day back and only time tracked from now
+        /// on is saved. Its unflushed seconds still go to the totals, which a clear keeps.
+        /// </summary>
+        public void OnDayCleared(DateTime date)
+        {
+            if (_workSession == null || _workSession.StartTime.ToLocalTime().Date != date.Date) return;
+            FlushLiveTime();
+            _workSession = null;
+            _fileRecord = null;
         }
 
         private void EndWorkSession()
