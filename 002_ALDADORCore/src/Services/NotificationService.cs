@@ -101,12 +101,7 @@ namespace ALDADOR.Core.Services
                 ActionPayload = update.DownloadUrl
             };
 
-            Mutate(s =>
-            {
-                if (s.RemindedKeys.Contains(key)) return;
-                s.RemindedKeys.Add(key);
-                s.Active.Insert(0, item);
-            });
+            AddOnce(key, item);
         }
 
         /// <summary>
@@ -134,13 +129,16 @@ namespace ALDADOR.Core.Services
                 ActionType = "open_subscription"
             };
 
-            Mutate(s =>
-            {
-                if (s.RemindedKeys.Contains(key)) return;
-                s.RemindedKeys.Add(key);
-                s.Active.Insert(0, item);
-            });
+            AddOnce(key, item);
         }
+
+        /// <summary>Adds the item unless one with the same key was given before.</summary>
+        private void AddOnce(string key, NotificationItem item) => Mutate(s =>
+        {
+            if (s.RemindedKeys.Contains(key)) return;
+            s.RemindedKeys.Add(key);
+            s.Active.Insert(0, item);
+        });
 
         private static void Move(List<NotificationItem> from, List<NotificationItem> to, Func<NotificationItem, bool> match)
         {
