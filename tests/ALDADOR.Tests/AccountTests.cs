@@ -158,6 +158,10 @@ public class AccountTests
         users.CurrentUser = null;
         Assert.True(await users.TryAutoLoginAsync());
         Assert.Equal(("BIM Free", due), (users.CurrentUser!.ScheduledDowngradePlan, users.CurrentUser.DowngradeEffectiveDate));
+        (p.ScheduledDowngradePlan, p.DowngradeEffectiveDate) = ("BIM Free", DateTime.UtcNow.AddDays(-1));
+        users.SaveScheduledDowngrade(p);
+        await users.RefreshProfileAsync();
+        Assert.Equal<(string?, DateTime?)>((null, null), (users.CurrentUser!.ScheduledDowngradePlan, users.CurrentUser.DowngradeEffectiveDate));
 
         // Another user's row is neither visible nor changed.
         Assert.Null(await SupabaseAuthService.GetProfileAsync(otherId, token));

@@ -4,7 +4,7 @@
  * SessionStorageService kept from the last sign-in, refreshing the tokens first when the access
  * token has expired; RefreshProfileAsync re-reads the signed-in user's profile the same way. A
  * downgrade the user scheduled is kept only on this computer (downgrade_{uid}.json) and is put
- * back on every profile loaded for that user.
+ * back on every profile loaded for that user until its effective date passes.
  */
 using System;
 using System.IO;
@@ -72,7 +72,9 @@ namespace ALDADOR.Core.Services
             try
             {
                 string path = GetDowngradePath(session.UserId);
-                if (profile != null && File.Exists(path)) JsonConvert.PopulateObject(File.ReadAllText(path), profile);
+                var saved = File.Exists(path) ? JsonConvert.DeserializeObject<UserProfile>(File.ReadAllText(path)) : null;
+                if (profile != null && saved?.DowngradeEffectiveDate > DateTime.UtcNow)
+                    (profile.ScheduledDowngradePlan, profile.DowngradeEffectiveDate) = (saved.ScheduledDowngradePlan, saved.DowngradeEffectiveDate);
             }
             catch (Exception)
             {
