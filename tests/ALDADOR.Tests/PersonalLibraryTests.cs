@@ -17,16 +17,20 @@ public class PersonalLibraryTests
 
     /// <summary>
     /// The user's browser: opens the authorise address and follows its redirect to the loopback
-    /// address, where the service starts listening just after opening the browser.
+    /// address, where the service starts listening just after opening the browser. Like a user
+    /// pressing reload, it tries again until the loopback page answers, for up to a minute.
     /// </summary>
     private static void Browser(string url) => _ = Task.Run(async () =>
     {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var redirect = (await http.GetAsync(url)).Headers.Location!;
-        for (int attempt = 0; attempt < 100; attempt++)
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(10) };
+        for (var until = DateTime.UtcNow.AddMinutes(1); DateTime.UtcNow < until; await Task.Delay(100))
         {
-            try { await http.GetAsync(redirect); return; }
-            catch (HttpRequestException) { await Task.Delay(100); }
+            try
+            {
+                var redirect = (await http.GetAsync(url)).Headers.Location!;
+                if ((await http.GetAsync(redirect)).IsSuccessStatusCode) return;
+            }
+            catch (Exception) { }
         }
     });
 
