@@ -304,11 +304,10 @@ namespace ALDADOR.Revit2025.Services
                     else if (p.StorageType == StorageType.Double)
                     {
                         // Currency text is stripped before parsing. Example: "R$ 42,50/m²" fails
-                        // as invariant, because NumberStyles.Any reads the comma as a thousands
-                        // separator, and then parses as 42.5 with pt-BR. Values that parse in
-                        // neither culture are silently dropped.
+                        // as invariant, where thousands separators are not allowed, and then parses
+                        // as 42.5 with pt-BR. Values that parse in neither culture are silently dropped.
                         string clean = val.Replace("R$", "").Replace("/m²", "").Replace("/m2", "").Trim();
-                        if (double.TryParse(clean, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d))
+                        if (double.TryParse(clean, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double d))
                         {
                             p.Set(d);
                         }
