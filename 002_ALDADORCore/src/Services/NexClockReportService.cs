@@ -334,8 +334,8 @@ namespace ALDADOR.Core.Services
             sb.AppendLine("  <div class=\"hero-title\">TEMPO TOTAL DE TRABALHO NO REVIT</div>");
             sb.AppendLine($"  <div class=\"hero-total\">{NexClockSession.FormatMinutesAndSeconds(totalDaySec)}</div>");
             sb.AppendLine("  <div class=\"prog-track\">");
-            sb.AppendLine($"    <div class=\"prog-act\" style=\"width: {actPercent:F1}%;\"></div>");
-            sb.AppendLine($"    <div class=\"prog-idle\" style=\"width: {idlePercent:F1}%;\"></div>");
+            sb.AppendLine(FormattableString.Invariant($"    <div class=\"prog-act\" style=\"width: {actPercent:F1}%;\"></div>"));
+            sb.AppendLine(FormattableString.Invariant($"    <div class=\"prog-idle\" style=\"width: {idlePercent:F1}%;\"></div>"));
             sb.AppendLine("  </div>");
             sb.AppendLine("  <div class=\"prog-labels\">");
             // The same percentages that set the bar widths are printed beside each duration, so
