@@ -143,15 +143,17 @@ namespace ALDADOR.Core.Services
                 // velletro_42_img.jpg.
                 string albedoLocalPath = Path.Combine(textureDir, $"velletro_{safeId}_img{albedoExt}");
                 // A present, non-empty file counts as cached and is not fetched again, while a
-                // zero-byte file is fetched anew.
+                // zero-byte file is fetched anew. Each map is written to a .part file and moved into
+                // place only once complete, so a dropped download leaves no cut map behind.
                 if (!File.Exists(albedoLocalPath) || new FileInfo(albedoLocalPath).Length == 0)
                 {
                     progress?.Report(15);
                     using (var albedoStream = await _httpClient.GetStreamAsync(texture.AlbedoUrl))
-                    using (var fileStream = new FileStream(albedoLocalPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                    using (var fileStream = new FileStream(albedoLocalPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         await albedoStream.CopyToAsync(fileStream);
                     }
+                    File.Move(albedoLocalPath + ".part", albedoLocalPath, true);
                 }
 
                 progress?.Report(30);
@@ -169,10 +171,11 @@ namespace ALDADOR.Core.Services
                             // A failed fetch is swallowed and the path set to null, so both the
                             // result and the built metadata treat the bump map as absent.
                             using (var bumpStream = await _httpClient.GetStreamAsync(texture.BumpUrl))
-                            using (var fileStream = new FileStream(bumpLocalPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (var fileStream = new FileStream(bumpLocalPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 await bumpStream.CopyToAsync(fileStream);
                             }
+                            File.Move(bumpLocalPath + ".part", bumpLocalPath, true);
                         }
                         catch { bumpLocalPath = null; }
                     }
@@ -191,10 +194,11 @@ namespace ALDADOR.Core.Services
                         try
                         {
                             using (var roughStream = await _httpClient.GetStreamAsync(texture.RoughnessUrl))
-                            using (var fileStream = new FileStream(roughLocalPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (var fileStream = new FileStream(roughLocalPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 await roughStream.CopyToAsync(fileStream);
                             }
+                            File.Move(roughLocalPath + ".part", roughLocalPath, true);
                         }
                         catch { roughLocalPath = null; }
                     }
@@ -213,10 +217,11 @@ namespace ALDADOR.Core.Services
                         try
                         {
                             using (var normStream = await _httpClient.GetStreamAsync(texture.NormalUrl))
-                            using (var fileStream = new FileStream(normLocalPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (var fileStream = new FileStream(normLocalPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 await normStream.CopyToAsync(fileStream);
                             }
+                            File.Move(normLocalPath + ".part", normLocalPath, true);
                         }
                         catch { normLocalPath = null; }
                     }
@@ -235,10 +240,11 @@ namespace ALDADOR.Core.Services
                         try
                         {
                             using (var dispStream = await _httpClient.GetStreamAsync(texture.DisplacementUrl))
-                            using (var fileStream = new FileStream(dispLocalPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (var fileStream = new FileStream(dispLocalPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 await dispStream.CopyToAsync(fileStream);
                             }
+                            File.Move(dispLocalPath + ".part", dispLocalPath, true);
                         }
                         catch { dispLocalPath = null; }
                     }
