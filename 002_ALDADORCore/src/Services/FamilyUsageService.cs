@@ -5,7 +5,7 @@
  * Placing a family adds its code, persists it and fires a background usage report, while viewing a
  * family sends a view metric. A rating goes to the backend only after the code is marked used and
  * not yet rated. Once it passes those checks, the rating is stored locally and announced through
- * the event whether or not the backend call succeeds.
+ * the event only when the backend answers; a failed call stores nothing, so the vote can be sent again.
  */
 namespace ALDADOR.Core.Services;
 
@@ -363,26 +363,16 @@ public class FamilyUsageService
                 return (true, newAvg, newCount, "Avaliação registrada com sucesso!");
             }
 
-            // A non-success status reads and discards the body, then falls through to the local
-            // save below, just as an exception does.
+            // A non-success status reads and discards the body, then falls through to the failure
+            // below, just as an exception does.
             await response.Content.ReadAsStringAsync();
         }
         catch
         {
-            // Fallback de gravação em caso de falhas de rede ou timeout
+            // Falhas de rede ou timeout caem no retorno de erro abaixo
         }
 
-        // Caso a RPC falhe, salva ao menos o estado otimista do usuário para liberar interações visuais
-        lock (_lock)
-        {
-            // After a failure the result still reports success, with the user's own stars as the
-            // average and a count of 1; for example, a 4-star vote with no network returns (true,
-            // 4.0, 1, ...).
-            _userRatings[assetCode] = stars;
-            SaveCache();
-        }
-        RatingSubmitted?.Invoke(assetCode, stars);
-
-        return (true, (double)stars, 1, "Avaliação salva com sucesso!");
+        // Caso a RPC falhe, nada é salvo localmente, e o usuário pode avaliar de novo
+        return (false, 0, 0, "Não foi possível registrar a avaliação. Tente novamente.");
     }
 }

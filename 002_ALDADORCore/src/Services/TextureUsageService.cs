@@ -263,7 +263,7 @@ namespace ALDADOR.Core.Services
                 }
 
                 double newAvg = currentCount > 0
-                                ? Math.Round(((currentAvg * currentCount) + stars) / (currentCount + 1), 1)
+                                ? ((currentAvg * currentCount) + stars) / (currentCount + 1)
                                 : (double)stars;
                 int newCount = currentCount + 1;
 
@@ -277,6 +277,8 @@ namespace ALDADOR.Core.Services
                 var patchPayload = new { rating_avg = newAvg, rating_count = newCount };
                 reqPatch.Content = new StringContent(JsonConvert.SerializeObject(patchPayload), Encoding.UTF8, "application/json");
                 using var resPatch = await _httpClient.SendAsync(reqPatch);
+                if (!resPatch.IsSuccessStatusCode)
+                    return (false, 0, 0, "Não foi possível registrar a avaliação. Tente novamente.");
 
                 try
                 {
@@ -309,13 +311,7 @@ namespace ALDADOR.Core.Services
             }
             catch (Exception)
             {
-                lock (_lock)
-                {
-                    _userRatings[textureId] = stars;
-                    SaveCache();
-                }
-                RatingSubmitted?.Invoke(textureId, stars);
-                return (true, (double)stars, 1, "Avaliação salva com sucesso!");
+                return (false, 0, 0, "Não foi possível registrar a avaliação. Tente novamente.");
             }
         }
     }
