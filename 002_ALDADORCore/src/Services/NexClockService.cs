@@ -119,7 +119,7 @@ namespace ALDADOR.Core.Services
                         string json = System.IO.File.ReadAllText(filePath, System.Text.Encoding.UTF8);
                         // A missing file, unreadable JSON or a null result all fall through to a
                         // default config. A broken file is then replaced by the defaults on the
-                        // next save.
+                        // next save, but a file that is locked for a moment is left as it is.
                         var config = Newtonsoft.Json.JsonConvert.DeserializeObject<ALDADOR.Core.Models.NexClockConfig>(json);
                         if (config != null)
                         {
@@ -128,6 +128,12 @@ namespace ALDADOR.Core.Services
                             _isLoaded = true;
                             return;
                         }
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // Still not loaded: saves skip the file, and CurrentConfig reads it again.
+                        _config = ALDADOR.Core.Models.NexClockConfig.CreateDefault();
+                        return;
                     }
                     catch (Exception) { }
                 }
@@ -169,6 +175,8 @@ namespace ALDADOR.Core.Services
         {
             lock (_lock)
             {
+                // Until the current user's file is loaded, _config is not that user's record.
+                if (!_isLoaded) return;
                 try
                 {
                     string filePath = GetStoragePath(_currentUserId);
@@ -374,7 +382,7 @@ namespace ALDADOR.Core.Services
                 var session = ALDADOR.Core.Services.SessionStorageService.LoadSession();
                 if (session == null || string.IsNullOrEmpty(session.AccessToken)) return;
 
-                var response = await SendAuthenticatedRequestAsync(
+                using var response = await SendAuthenticatedRequestAsync(
                     System.Net.Http.HttpMethod.Get,
                     $"{SupabaseConfig.Url}/auth/v1/user");
 
@@ -471,7 +479,7 @@ namespace ALDADOR.Core.Services
                     "application/json");
 
                 // The response is not checked; a failed push leaves the cloud copy as it was.
-                await SendAuthenticatedRequestAsync(
+                using var pushResponse = await SendAuthenticatedRequestAsync(
                     System.Net.Http.HttpMethod.Put,
                     $"{SupabaseConfig.Url}/auth/v1/user",
                     content);
