@@ -465,8 +465,7 @@ namespace ALDADOR.Core.Services.PersonalLibrary
                     {
                         var folder = await GoogleDriveCloudClient.EnsureRootFolderAsync(token);
                         rootFolderId = folder.FolderId;
-                        _config.RootFolderId = folder.FolderId;
-                        _config.RootFolderWebUrl = folder.WebUrl;
+                        lock (_lock) { _config.RootFolderId = folder.FolderId; _config.RootFolderWebUrl = folder.WebUrl; }
                         SaveConfig();
                     }
 
@@ -488,8 +487,7 @@ namespace ALDADOR.Core.Services.PersonalLibrary
                     {
                         var folder = await GoogleDriveCloudClient.EnsureRootFolderAsync(token);
                         rootFolderId = folder.FolderId;
-                        _config.RootFolderId = folder.FolderId;
-                        _config.RootFolderWebUrl = folder.WebUrl;
+                        lock (_lock) { _config.RootFolderId = folder.FolderId; _config.RootFolderWebUrl = folder.WebUrl; }
                         SaveConfig();
                         rootContents = await GoogleDriveCloudClient.ListFolderContentsAsync(token, rootFolderId);
                     }
@@ -678,7 +676,8 @@ namespace ALDADOR.Core.Services.PersonalLibrary
         }
 
         /// <summary>
-        /// Downloads the file into the Files cache unless a non-empty copy is already there, then
+        /// Downloads the file into the Files cache unless a non-empty copy at least as new as the
+        /// cloud file is already there, then
         /// assigns an id and resolves a thumbnail. Any exception yields null, and the caller drops
         /// that file.
         /// </summary>
@@ -692,8 +691,8 @@ namespace ALDADOR.Core.Services.PersonalLibrary
                 string safeName = Path.GetFileName(cloudItem.Name);
                 string localCachedFile = Path.Combine(_filesCacheDirectory, category, safeName);
 
-                // Download if not cached locally
-                if (!File.Exists(localCachedFile) || new FileInfo(localCachedFile).Length == 0)
+                // Download if not cached locally, or if the cloud file changed after it was cached
+                if (!File.Exists(localCachedFile) || new FileInfo(localCachedFile).Length == 0 || File.GetLastWriteTimeUtc(localCachedFile) < cloudItem.ModifiedTime)
                 {
                     if (provider == CloudProviderType.GoogleDrive)
                     {
