@@ -126,16 +126,16 @@ namespace ALDADOR.Core.Services
             }
         }
 
-        public void SaveLocalConfig()
+        public void SaveLocalConfig(bool stamp = true)
         {
             lock (_lock)
             {
                 try
                 {
                     var path = GetStoragePath(_currentUserId);
-                    // Every save stamps UpdatedAt. This makes the saved copy win over an older
-                    // cloud copy on the next pull.
-                    _config.UpdatedAt = DateTime.UtcNow;
+                    // Every save of a local change stamps UpdatedAt. This makes the saved copy win
+                    // over an older cloud copy on the next pull; a pulled copy keeps its own stamp.
+                    if (stamp) _config.UpdatedAt = DateTime.UtcNow;
                     string json = JsonConvert.SerializeObject(_config, Formatting.Indented);
                     File.WriteAllText(path, json, Encoding.UTF8);
                 }
@@ -204,7 +204,7 @@ namespace ALDADOR.Core.Services
                                     if (cloudConfig.UpdatedAt >= _config.UpdatedAt)
                                     {
                                         _config = cloudConfig;
-                                        SaveLocalConfig();
+                                        SaveLocalConfig(stamp: false);
                                     }
                                 }
 

@@ -141,13 +141,13 @@ namespace ALDADOR.Core.Services
                 var dir = Path.GetDirectoryName(SettingsFilePath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 string json;
-                // Serializing under the lock means the JSON never reflects a half-applied
-                // UpdateCategory; the disk write itself happens after the lock is released.
+                // Serializing and writing under the lock means the JSON never reflects a
+                // half-applied UpdateCategory, and an older snapshot is never written last.
                 lock (_lock)
                 {
                     json = JsonConvert.SerializeObject(_settings, Formatting.Indented);
+                    File.WriteAllText(SettingsFilePath, json);
                 }
-                File.WriteAllText(SettingsFilePath, json);
             }
             catch (Exception)
             {
