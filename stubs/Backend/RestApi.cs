@@ -3,7 +3,8 @@
  * the filters the client sends (col=eq|neq|ilike.value, or=(col.op.value,...), order=col.asc|desc,
  * limit, offset, select=* / columns / child(*) embedding, Prefer: return=representation|minimal),
  * under each table's TablePolicy; and POST /rest/v1/rpc/<name>, which runs the function registered
- * in BackendState.Rpcs. Filter values arrive percent-encoded and are decoded after parsing.
+ * in BackendState.Rpcs. Filter values arrive percent-encoded and are decoded after parsing; a value
+ * in double quotes ("*a,b*") loses its quotes and backslash escapes, as in the database API.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -162,6 +163,7 @@ public static class RestApi
         string? cell = Text(row[column]);
         if (cell == null) return false;
         string value = Decode(rawValue);
+        if (value.Length > 1 && value[0] == '"' && value[^1] == '"') value = Regex.Replace(value[1..^1], @"\\(.)", "$1");
         return op switch
         {
             "eq" => cell == value,

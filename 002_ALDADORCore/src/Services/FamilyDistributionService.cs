@@ -89,8 +89,9 @@ namespace ALDADOR.Core.Services
 
                 if (!string.IsNullOrWhiteSpace(searchQuery))
                 {
-                    var encodedSearch = Uri.EscapeDataString(searchQuery);
-                    queryParams.Add($"or=(name.ilike.*{encodedSearch}*,category.ilike.*{encodedSearch}*,subcategory.ilike.*{encodedSearch}*)");
+                    // Quoted, so a comma or parenthesis in the text does not split the filter.
+                    var encodedSearch = Uri.EscapeDataString(searchQuery.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    queryParams.Add($"or=(name.ilike.\"*{encodedSearch}*\",category.ilike.\"*{encodedSearch}*\",subcategory.ilike.\"*{encodedSearch}*\")");
                 }
 
                 var url = $"{SupabaseConfig.Url}/rest/v1/assets?{string.Join("&", queryParams)}";
