@@ -87,6 +87,17 @@ public class NexClockAndChromaTabsTests
         lock (State.Sync) user.UserMetadata["nexclock_summary"] = "{\"is_enabled\":false,\"total_active_seconds\":10,\"total_idle_seconds\":0}";
         await clock.SyncWithCloudAsync();
         Assert.Equal((3720L, true), (clock.CurrentConfig.TotalActiveSeconds, clock.CurrentConfig.IsEnabled));
+
+        // A start that finds the file locked for a moment reads it again once it is free, and saves nothing over it meanwhile.
+        string filePath = Path.Combine(TestEnvironment.AldadorDir, $"nexclock_{user.Id}.json");
+        NexClockService reopened;
+        using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            reopened = new NexClockService();
+            reopened.SetPaused(true);
+        }
+        Assert.Equal((3720L, 630L), (reopened.CurrentConfig.TotalActiveSeconds, reopened.CurrentConfig.TotalIdleSeconds));
+        Assert.Equal(3720L, JObject.Parse(File.ReadAllText(filePath)).Value<long>("total_active_seconds"));
     }
 
     [Fact]
@@ -96,6 +107,8 @@ public class NexClockAndChromaTabsTests
         string? path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
         Environment.SetEnvironmentVariable("PATH", ""); // no program here to open the report with
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR"); // a decimal comma
         try
         {
             var day = new DateTime(2025, 3, 14);
@@ -112,7 +125,7 @@ public class NexClockAndChromaTabsTests
             string html = File.ReadAllText(report);
             foreach (var part in new[] { $"DATA: {day:dd/MM/yyyy}", ">Rita Alves<", ">rita@teste.example<", ">rita.adsk<", "Arquivos Trabalhados</div><div class=\"meta-val\">2<",
                          "<b>Casa.rvt</b>", "Planta Térreo", "<b>Loja.rvt</b>", "📄 Documentando", ">35m 00s<", ">30m 00s<",
-                         ">1h 05m 00s<", $"Produtivo: 50m 00s ({76.9:F1}%)", $"Standby: 15m 00s ({23.1:F1}%)" })
+                         ">1h 05m 00s<", $"Produtivo: 50m 00s ({76.9:F1}%)", $"Standby: 15m 00s ({23.1:F1}%)", "width: 76.9%;", "width: 23.1%;" })
                 Assert.Contains(part, html);
 
             // An empty day gives no report (the page then says there is not enough to report).
@@ -123,6 +136,7 @@ public class NexClockAndChromaTabsTests
         {
             Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null);
+            System.Globalization.CultureInfo.CurrentCulture = culture;
         }
     }
 

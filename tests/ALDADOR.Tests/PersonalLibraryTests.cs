@@ -100,6 +100,12 @@ public class PersonalLibraryTests
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(door.LocalCachedFilePath));
         Assert.Contains("Porta Giro.rfa", File.ReadAllText(Path.Combine(TestEnvironment.AldadorDir, "PersonalLibrary", "catalog.json")));
 
+        // The family is saved again in Drive later: the next sync fetches the new file.
+        var saved = Drive.Files.Values.Single(f => f.Name == "Porta Giro.rfa");
+        Drive.Files[saved.Id] = new GoogleDriveStandIn.DriveFile { Id = saved.Id, Name = saved.Name, MimeType = saved.MimeType, Parent = doors, Data = new byte[] { 1, 2, 3, 4 }, ModifiedTime = DateTime.UtcNow.AddMinutes(1) };
+        await Library.SyncAsync();
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(door.LocalCachedFilePath));
+
         // The user deletes the folder in Drive and makes a new one.
         Drive.Delete(root);
         string newRoot = Drive.AddFolder(PersonalLibraryService.DefaultFolderName);

@@ -141,6 +141,21 @@ public class TexturesAndHomeTests
         Assert.StartsWith("Falha ao baixar arquivos da textura: ", noAlbedo.ErrorMessage);
         Assert.Equal("Textura inválida ou URL de imagem ausente.", (await service.DownloadTextureBundleAsync(new BimTexture { Id = "x" })).ErrorMessage);
         Assert.Equal("Identificador de textura inválido.", (await service.DownloadTextureBundleAsync(new BimTexture { Id = "..", AlbedoUrl = Maps + "concreto-aparente/albedo.png" })).ErrorMessage);
+
+        // The connection drops part-way through the albedo: no cut file is left to pass as the cached map.
+        using var dropping = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        dropping.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await dropping.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n"u8.ToArray().Concat(new byte[10]).ToArray());
+        });
+        string cutId = Guid.NewGuid().ToString();
+        var cut = await service.DownloadTextureBundleAsync(new BimTexture { Id = cutId, AlbedoUrl = $"http://127.0.0.1:{((System.Net.IPEndPoint)dropping.LocalEndpoint).Port}/albedo.png" });
+        Assert.False(cut.Success);
+        Assert.False(File.Exists(Path.Combine(TestEnvironment.AldadorDir, "Textures", cutId, $"velletro_{cutId}_img.png")));
     }
 
     [Fact]
@@ -184,10 +199,22 @@ public class TexturesAndHomeTests
         Assert.Equal("Você precisa aplicar esta textura no projeto antes de avaliá-la.", (await usage.SubmitTextureRatingAsync(id, 5)).Message);
 
         usage.MarkTextureAsUsed(id);
+        // A vote the server refuses (its token expired there) or answers with an unreadable average fails and may be sent again.
+        State.ExpireAccessToken(SessionStorageService.LoadSession()!.AccessToken);
+        Assert.False((await usage.SubmitTextureRatingAsync(id, 5)).Success);
+        TestEnvironment.ExpireStoredSession();
+        string unreadable = NewTexture();
+        lock (State.Sync) State.Table("textures").Single(r => (string?)r["id"] == unreadable)["rating_avg"] = "n/d";
+        usage.MarkTextureAsUsed(unreadable);
+        Assert.False((await usage.SubmitTextureRatingAsync(unreadable, 5)).Success);
+        Assert.Equal((0, 0), (usage.GetUserRating(id), usage.GetUserRating(unreadable)));
+        Assert.Equal((4.2, 2), ((double)Row(id)["rating_avg"]!, (int)Row(id)["rating_count"]!));
+
         var vote = await usage.SubmitTextureRatingAsync(id, 5);
-        Assert.Equal((true, 4.5, 3), (vote.Success, vote.NewAverage, vote.NewCount));
+        double avg = (4.2 * 2 + 5) / 3; // kept unrounded, so later votes still move it
+        Assert.Equal((true, avg, 3), (vote.Success, vote.NewAverage, vote.NewCount));
         var row = Row(id);
-        Assert.Equal((4.5, 3), ((double)row["rating_avg"]!, (int)row["rating_count"]!));
+        Assert.Equal((avg, 3), ((double)row["rating_avg"]!, (int)row["rating_count"]!));
         JObject rating;
         lock (State.Sync) rating = State.Table("asset_ratings").Single(r => (string?)r["asset_code"] == id);
         Assert.Equal((5, userId), ((int)rating["stars"]!, (string?)rating["user_id"]));
@@ -196,7 +223,7 @@ public class TexturesAndHomeTests
         Assert.False(again.Success);
         Assert.Equal("Você já avaliou este material anteriormente (limite de 1 avaliação por usuário).", again.Message);
         Assert.Equal(5, new TextureUsageService().GetUserRating(id));
-        Assert.Equal(4.5, (double)Row(id)["rating_avg"]!);
+        Assert.Equal(avg, (double)Row(id)["rating_avg"]!);
     }
 
     [Fact]
