@@ -71,6 +71,11 @@ namespace ALDADOR.UI.Views
         /// cancelled independently.
         /// </summary>
         private CancellationTokenSource? _cardPollingCts;
+        /// <summary>
+        /// Set in Window_Closing, so a payment or link created after the window closed starts no
+        /// loop.
+        /// </summary>
+        private bool _isClosed;
 
         /// <summary>
         /// Plan-only overload that forwards a null family, so the subscription wording is used;
@@ -157,6 +162,7 @@ namespace ALDADOR.UI.Views
         {
             // Cancelling wakes the waiting Task.Delay in each loop with a TaskCanceledException,
             // which ends the loop. Nulling the fields makes any later ?.Cancel call a no-op.
+            _isClosed = true;
             _pollingCts?.Cancel();
             _pollingCts?.Dispose();
             _pollingCts = null;
@@ -218,10 +224,10 @@ namespace ALDADOR.UI.Views
             TabPixBorder.BorderBrush = (System.Windows.Media.Brush)FindResource("BorderBrush");
             TabPixBorder.BorderThickness = new Thickness(1.5);
 
-            // Fire-and-forget: each click on the card tab creates a new preference and restarts
-            // the card loop through StartCardPolling. Failures are shown by InitCardCheckoutAsync
-            // itself.
-            _ = InitCardCheckoutAsync();
+            // Fire-and-forget: a click on the card tab creates a preference and starts the card
+            // loop through StartCardPolling only while no link has been created, so a link already
+            // shown keeps being polled. Failures are shown by InitCardCheckoutAsync itself.
+            if (_cardPreference == null || !_cardPreference.Success) _ = InitCardCheckoutAsync();
         }
 
         // --- Pagamento Pix (Mercado Pago API) ---
@@ -266,6 +272,8 @@ namespace ALDADOR.UI.Views
                     var statusCached = await MercadoPagoService.GetPaymentStatusAsync(_cachedPixResult.PaymentId);
                     if (statusCached.IsApproved)
                     {
+                        // Needed for the payment history record written by the success flow.
+                        _currentPaymentId = _cachedPixResult.PaymentId;
                         await HandlePaymentSuccessAsync("PIX");
                         return;
                     }
@@ -415,9 +423,9 @@ namespace ALDADOR.UI.Views
 
         private void StartPolling()
         {
-            // Polling starts only when a payment id is known. Cancelling the previous source first
-            // leaves at most one active Pix loop per window.
-            if (_currentPaymentId > 0)
+            // Polling starts only when a payment id is known and the window is still open.
+            // Cancelling the previous source first leaves at most one active Pix loop per window.
+            if (_currentPaymentId > 0 && !_isClosed)
             {
                 _pollingCts?.Cancel();
                 _pollingCts = new CancellationTokenSource();
@@ -444,7 +452,18 @@ namespace ALDADOR.UI.Views
                     {
                         // The loop breaks right after dispatching the success flow, so approval
                         // triggers that flow once per loop.
-                        await Dispatcher.InvokeAsync(async () => await HandlePaymentSuccessAsync("PIX"));
+                        await Dispatcher.InvokeAsync(async () =>
+                        {
+                            // The task of this call is not awaited by the loop, so a failure
+                            // of the success flow is caught here and shown instead of the
+                            // confirming text.
+                            try { await HandlePaymentSuccessAsync("PIX"); }
+                            catch (Exception ex)
+                            {
+                                TxtPixStatus.Text = TxtCardStatus.Text = "Erro ao finalizar o pagamento: " + ex.Message;
+                                TxtPixStatusIcon.Text = TxtCardStatusIcon.Text = "❌";
+                            }
+                        });
                         break;
                     }
                     else if (status.Status == "cancelled" || status.Status == "rejected")
@@ -550,7 +569,7 @@ namespace ALDADOR.UI.Views
 
         private void StartCardPolling(string externalReference)
         {
-            if (string.IsNullOrWhiteSpace(externalReference)) return;
+            if (string.IsNullOrWhiteSpace(externalReference) || _isClosed) return;
 
             _cardPollingCts?.Cancel();
             _cardPollingCts = new CancellationTokenSource();
@@ -580,7 +599,18 @@ namespace ALDADOR.UI.Views
                         {
                             _currentPaymentId = status.PaymentId;
                         }
-                        await Dispatcher.InvokeAsync(async () => await HandlePaymentSuccessAsync("Cartão de Crédito (Mercado Pago)"));
+                        await Dispatcher.InvokeAsync(async () =>
+                        {
+                            // The task of this call is not awaited by the loop, so a failure
+                            // of the success flow is caught here and shown instead of the
+                            // confirming text.
+                            try { await HandlePaymentSuccessAsync("Cartão de Crédito (Mercado Pago)"); }
+                            catch (Exception ex)
+                            {
+                                TxtPixStatus.Text = TxtCardStatus.Text = "Erro ao finalizar o pagamento: " + ex.Message;
+                                TxtPixStatusIcon.Text = TxtCardStatusIcon.Text = "❌";
+                            }
+                        });
                         break;
                     }
                     else if (status.Status == "cancelled" || status.Status == "rejected")

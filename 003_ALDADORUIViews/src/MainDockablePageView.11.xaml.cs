@@ -307,7 +307,9 @@ namespace ALDADOR.UI.Views
                 }
                 else
                 {
-                    // On failure the service's message is shown in the status line.
+                    // On failure the service's message is shown in the status line, and the flag
+                    // is set back to true, so hover works again and the user can retry.
+                    rating.canVote = true;
                     rating.ratingStatusText.Text = errorMessage;
                     rating.ratingStatusText.Foreground = new SolidColorBrush(Color.FromRgb(244, 63, 94));
                 }

@@ -174,10 +174,10 @@ public partial class MainDockablePageView : Page
 
     private void TxtForgotCode_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnVerifyForgotCode.IsEnabled)
         {
             // Pressing Enter runs the same handler as the verify button, so both paths share the
-            // validation below.
+            // validation below; while a request runs the button is disabled and Enter is ignored.
             OnVerifyForgotCodeClicked(sender, e);
         }
     }
@@ -303,7 +303,7 @@ public partial class MainDockablePageView : Page
 
     private void TxtForgotConfirmPassword_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnSubmitNewPassword.IsEnabled)
         {
             OnSubmitNewPasswordClicked(sender, e);
         }
@@ -394,7 +394,7 @@ public partial class MainDockablePageView : Page
     /// </summary>
     private void TxtLoginPassword_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnSubmitLogin.IsEnabled)
         {
             OnLoginSubmitClicked(sender, e);
         }
@@ -402,7 +402,7 @@ public partial class MainDockablePageView : Page
 
     private void TxtRegisterPassword_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnSubmitRegister.IsEnabled)
         {
             OnRegisterSubmitClicked(sender, e);
         }
@@ -704,9 +704,13 @@ public partial class MainDockablePageView : Page
             
             bool isPro = UserService.Instance.CurrentUser.IsEligibleForPro;
             // The new cards are appended straight to the panel instead of re-rendering the whole
-            // filtered list, so cards already shown stay in place.
+            // filtered list, so cards already shown stay in place. Families outside the
+            // categories selected in the submenu are cached but get no card.
             foreach (var family in distinctNewFamilies)
             {
+                if (_selectedCategories.Count > 0 &&
+                    !((!string.IsNullOrEmpty(family.Category) && _selectedCategories.Contains(family.Category)) ||
+                      (!string.IsNullOrEmpty(family.Subcategory) && _selectedCategories.Contains(family.Subcategory)))) continue;
                 var card = CreateDynamicFamilyCard(family, isPro);
                 FamiliesGridContainer.Children.Add(card);
             }

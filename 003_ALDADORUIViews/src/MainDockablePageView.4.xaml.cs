@@ -179,6 +179,7 @@ namespace ALDADOR.UI.Views
                     // fills indexes 0–3 and grays index 4.
                     star.MouseEnter += (s, e) =>
                     {
+                        if (!canVote) return;
                         for (int j = 0; j < starBlocks.Count; j++)
                         {
                             if (j < starValue)
@@ -192,12 +193,14 @@ namespace ALDADOR.UI.Views
                         }
                     };
 
-                    // Repaints from the stored vote, not from displayRating. With a stored value
-                    // of 0, every star is painted gray when the pointer leaves.
+                    // Repaints from the stored vote, or from displayRating when none is stored,
+                    // so leaving the row brings back the rounded average.
                     star.MouseLeave += (s, e) =>
                     {
+                        if (!canVote) return;
                         // Restore user rating colors if they already voted
                         int restoreRating = FamilyUsageService.Instance.GetUserRating(family.AssetCode);
+                        if (restoreRating == 0) restoreRating = displayRating;
                         for (int j = 0; j < starBlocks.Count; j++)
                         {
                             if (j < restoreRating)
@@ -218,6 +221,9 @@ namespace ALDADOR.UI.Views
                         // Marks the event handled so elements above the star in the visual tree do
                         // not react to the same click.
                         e.Handled = true;
+                        // One vote only: a click while a vote is pending or after it succeeded
+                        // sends nothing.
+                        if (!canVote) return;
                         
                         // Visual immediate update
                         for (int j = 0; j < starBlocks.Count; j++)
@@ -270,7 +276,8 @@ namespace ALDADOR.UI.Views
                             // Revert visual feedback
                             int resetRating = FamilyUsageService.Instance.GetUserRating(family.AssetCode);
                             // Repaints from whatever vote is stored after the failure; with 0
-                            // stored, all five stars go gray.
+                            // stored, from displayRating, as on hover-out.
+                            if (resetRating == 0) resetRating = displayRating;
                             for (int j = 0; j < starBlocks.Count; j++)
                             {
                                 starBlocks[j].Foreground = j < resetRating
@@ -317,8 +324,7 @@ namespace ALDADOR.UI.Views
 
         /// <summary>
         /// Same card as the family version, keyed by texture.Id and TextureUsageService. It differs
-        /// in its bottom margin and in how hover-out and a failed vote repaint the stars when no
-        /// vote is stored.
+        /// in its bottom margin.
         /// </summary>
         private UIElement CreateExpandedTextureRatingAndUsageBox(BimTexture texture)
         {
@@ -438,6 +444,7 @@ namespace ALDADOR.UI.Views
                     // Hover preview fills every star up to the hovered one.
                     star.MouseEnter += (s, e) =>
                     {
+                        if (!canVote) return;
                         for (int j = 0; j < starBlocks.Count; j++)
                         {
                             if (j < starValue)
@@ -456,6 +463,7 @@ namespace ALDADOR.UI.Views
                     // average of 3.7 with no vote repaints 4 filled stars.
                     star.MouseLeave += (s, e) =>
                     {
+                        if (!canVote) return;
                         int restoreRating = TextureUsageService.Instance.GetUserRating(texture.Id);
                         for (int j = 0; j < starBlocks.Count; j++)
                         {
@@ -489,6 +497,8 @@ namespace ALDADOR.UI.Views
                     {
                         // Stops the click from reaching parent elements.
                         e.Handled = true;
+                        // One vote only, as in the family card.
+                        if (!canVote) return;
                         
                         for (int j = 0; j < starBlocks.Count; j++)
                         {

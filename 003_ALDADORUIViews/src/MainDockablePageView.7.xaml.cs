@@ -432,8 +432,9 @@ public partial class MainDockablePageView : Page
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MessageBox.Show("Erro ao aplicar a textura: " + ex.Message, "ALDADOR Texturas", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {

@@ -174,10 +174,10 @@ namespace ALDADOR.UI.Views
                     BorderBrush = FindResource("AccentBrush") as Brush ?? Brushes.DodgerBlue,
                     BorderThickness = new Thickness(1)
                 };
-                // Marking the press handled in the preview phase also marks the bubbling MouseDown
-                // as handled, so pressing this button does not reach the header's expand/collapse
-                // handler.
-                btnPdfDay.PreviewMouseDown += (s, e) => e.Handled = true;
+                // Marking the press handled on the button, after the button itself has taken it,
+                // keeps it from reaching the header's expand/collapse handler while Click still
+                // fires.
+                btnPdfDay.MouseDown += (s, e) => e.Handled = true;
                 btnPdfDay.Click += (s, e) =>
                 {
                     // Handling Click keeps it from bubbling further up the visual tree.
@@ -214,9 +214,9 @@ namespace ALDADOR.UI.Views
                     BorderBrush = FindResource("BorderBrush") as Brush ?? Brushes.LightGray,
                     BorderThickness = new Thickness(1)
                 };
-                // Same preview-phase handling as the PDF button, so deleting a day does not also
-                // toggle the card.
-                btnClearDay.PreviewMouseDown += (s, e) => e.Handled = true;
+                // Same handling as the PDF button, so deleting a day does not also toggle the
+                // card.
+                btnClearDay.MouseDown += (s, e) => e.Handled = true;
                 btnClearDay.Click += (s, e) =>
                 {
                     e.Handled = true;

@@ -222,11 +222,13 @@ namespace ALDADOR.UI.Views
             TxtEditFullName.Text = user.FullName;
             TxtEditEmailDisplay.Text = string.IsNullOrWhiteSpace(user.Email) ? "Não informado" : user.Email;
             // Seleção da profissão em edição
+            // Cleared first, so a blank or unlisted profession leaves no earlier selection behind
+            // to be saved.
+            CmbEditProfession.SelectedItem = null;
             if (!string.IsNullOrWhiteSpace(user.Profession))
             {
                 // Selects the combo item whose text equals the stored profession, ignoring case. A
-                // profession that is not in the list selects nothing here, so the combo keeps
-                // whatever selection it already had.
+                // profession that is not in the list selects nothing, so the combo stays empty.
                 foreach (var item in CmbEditProfession.Items)
                 {
                     if (item is System.Windows.Controls.ComboBoxItem comboItem && 

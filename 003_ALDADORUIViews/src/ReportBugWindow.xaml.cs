@@ -369,11 +369,14 @@ namespace ALDADOR.UI.Views
                 var uploadedUrls = new List<string>();
 
                 // Uploads run one at a time in list order, named print_1.jpg, print_2.jpg and so
-                // on. If one throws, the catch below runs and no ticket is filed.
-                for (int i = 0; i < _attachmentBytesList.Count; i++)
+                // on. If one throws, the catch below runs and no ticket is filed. The loop reads a
+                // copy taken now, so a thumbnail deleted or an image pasted meanwhile cannot shift
+                // it.
+                var attachments = new List<byte[]>(_attachmentBytesList);
+                for (int i = 0; i < attachments.Count; i++)
                 {
-                    ShowStatus($"Enviando print {i + 1} de {_attachmentBytesList.Count}...", false);
-                    string url = await SupportService.UploadAttachmentAsync(_attachmentBytesList[i], $"print_{i + 1}.jpg");
+                    ShowStatus($"Enviando print {i + 1} de {attachments.Count}...", false);
+                    string url = await SupportService.UploadAttachmentAsync(attachments[i], $"print_{i + 1}.jpg");
                     uploadedUrls.Add(url);
                 }
 

@@ -87,7 +87,8 @@ namespace ALDADOR.UI.Utils
                         // null.
                         bmp.UriSource = new Uri(uri, UriKind.Absolute);
                         bmp.EndInit();
-                        bmp.Freeze();
+                        // A web address is still downloading here and cannot be frozen yet.
+                        if (!bmp.IsDownloading) bmp.Freeze();
                         return bmp;
                     }
                 }
