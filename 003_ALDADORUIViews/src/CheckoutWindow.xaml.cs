@@ -452,18 +452,7 @@ namespace ALDADOR.UI.Views
                     {
                         // The loop breaks right after dispatching the success flow, so approval
                         // triggers that flow once per loop.
-                        await Dispatcher.InvokeAsync(async () =>
-                        {
-                            // The task of this call is not awaited by the loop, so a failure
-                            // of the success flow is caught here and shown instead of the
-                            // confirming text.
-                            try { await HandlePaymentSuccessAsync("PIX"); }
-                            catch (Exception ex)
-                            {
-                                TxtPixStatus.Text = TxtCardStatus.Text = "Erro ao finalizar o pagamento: " + ex.Message;
-                                TxtPixStatusIcon.Text = TxtCardStatusIcon.Text = "❌";
-                            }
-                        });
+                        await Dispatcher.InvokeAsync(() => HandlePolledPaymentSuccessAsync("PIX"));
                         break;
                     }
                     else if (status.Status == "cancelled" || status.Status == "rejected")
@@ -599,18 +588,7 @@ namespace ALDADOR.UI.Views
                         {
                             _currentPaymentId = status.PaymentId;
                         }
-                        await Dispatcher.InvokeAsync(async () =>
-                        {
-                            // The task of this call is not awaited by the loop, so a failure
-                            // of the success flow is caught here and shown instead of the
-                            // confirming text.
-                            try { await HandlePaymentSuccessAsync("Cartão de Crédito (Mercado Pago)"); }
-                            catch (Exception ex)
-                            {
-                                TxtPixStatus.Text = TxtCardStatus.Text = "Erro ao finalizar o pagamento: " + ex.Message;
-                                TxtPixStatusIcon.Text = TxtCardStatusIcon.Text = "❌";
-                            }
-                        });
+                        await Dispatcher.InvokeAsync(() => HandlePolledPaymentSuccessAsync("Cartão de Crédito (Mercado Pago)"));
                         break;
                     }
                     else if (status.Status == "cancelled" || status.Status == "rejected")
@@ -681,6 +659,20 @@ namespace ALDADOR.UI.Views
         }
 
         // --- Finalização Bem-Sucedida ---
+
+        /// <summary>
+        /// The success flow as the polling loops start it. They do not await its task, so a
+        /// failure is caught here and shown instead of the confirming text.
+        /// </summary>
+        private async Task HandlePolledPaymentSuccessAsync(string method)
+        {
+            try { await HandlePaymentSuccessAsync(method); }
+            catch (Exception ex)
+            {
+                TxtPixStatus.Text = TxtCardStatus.Text = "Erro ao finalizar o pagamento: " + ex.Message;
+                TxtPixStatusIcon.Text = TxtCardStatusIcon.Text = "❌";
+            }
+        }
 
         private async Task HandlePaymentSuccessAsync(string method)
         {
