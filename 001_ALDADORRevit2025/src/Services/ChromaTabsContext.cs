@@ -29,11 +29,11 @@ internal static class ChromaTabsContext
     private static IReadOnlyList<RevitViewInfo> _views = new List<RevitViewInfo>();
     private static string? _activeDocKey;
     private static DateTime _nextRefresh = DateTime.MinValue;
-    private static bool _refresh = true;
+    private static bool _refreshPending = true;
     private static bool _pointerWarning;
 
     public static IReadOnlyList<RevitViewInfo> Views => _views;
-    public static List<RevitViewInfo> GetActiveViews() =>
+    public static List<RevitViewInfo> GetOpenViews() =>
         new(_views);
 
     private static string GetDocKey(Document? doc)
@@ -57,7 +57,7 @@ internal static class ChromaTabsContext
             string key = GetDocKey(document);
             if (!string.IsNullOrEmpty(key)) Dirty.Add(key);
         }
-        _refresh = true;
+        _refreshPending = true;
         // Resetting the throttle makes the next Refresh run immediately instead of waiting out the
         // 1.5-second window.
         _nextRefresh = DateTime.MinValue;
@@ -82,8 +82,8 @@ internal static class ChromaTabsContext
             Dirty.RemoveWhere(k => !openKeys.Contains(k));
             // A pending Invalidate call alone forces colours to be reapplied, even if no document
             // changed.
-            bool changed = _refresh;
-            _refresh = false;
+            bool changed = _refreshPending;
+            _refreshPending = false;
             foreach (var closed in Documents.Where(c => !openKeys.Contains(c.DocKey)).ToList())
             {
                 Documents.Remove(closed);
@@ -138,7 +138,7 @@ internal static class ChromaTabsContext
         {
             // After an API failure the refresh flag is set again so the next allowed cycle retries
             // and republishes colours.
-            _refresh = true;
+            _refreshPending = true;
             ChromaTabsDiagnostics.Write("API snapshot: " + ex.Message);
         }
     }
@@ -232,6 +232,6 @@ internal static class ChromaTabsContext
         Dirty.Clear();
         _views = new List<RevitViewInfo>();
         _activeDocKey = null;
-        _refresh = true;
+        _refreshPending = true;
     }
 }

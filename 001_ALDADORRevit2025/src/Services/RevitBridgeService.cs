@@ -143,7 +143,7 @@ namespace ALDADOR.Revit2025.Services
         public System.Collections.Generic.IReadOnlyList<ALDADOR.Core.Models.RevitViewInfo> ChromaTabsViews => ChromaTabsContext.Views;
 
         public System.Collections.Generic.List<ALDADOR.Core.Models.RevitViewInfo> GetOpenViewsInfo()
-            => ChromaTabsContext.GetActiveViews();
+            => ChromaTabsContext.GetOpenViews();
 
         public string? ShowColorDialog(string? currentHex)
         {

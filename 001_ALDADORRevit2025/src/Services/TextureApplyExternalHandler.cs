@@ -185,7 +185,7 @@ namespace ALDADOR.Revit2025.Services
             double realWidthInches = exactWidthM / 0.0254;
             double realHeightInches = exactHeightM / 0.0254;
 
-            string mMaterialClassFinal = !string.IsNullOrWhiteSpace(config?.ClasseMaterial) ? config.ClasseMaterial 
+            string materialClass = !string.IsNullOrWhiteSpace(config?.ClasseMaterial) ? config.ClasseMaterial 
                 : (!string.IsNullOrWhiteSpace(texture.Category) ? texture.Category 
                 : (isPaint ? "Pintura" : "Pedras e Mármores"));
 
@@ -206,7 +206,7 @@ namespace ALDADOR.Revit2025.Services
                     // null is returned further down.
                     if (material != null)
                     {
-                        ApplyMaterialIdentityAndGraphics(material, config, texture, displayName, mMaterialClassFinal, exactWidthM, exactHeightM, rFinal, gFinal, bFinal, transpFinal, gloss);
+                        ApplyMaterialIdentityAndGraphics(material, config, texture, displayName, materialClass, exactWidthM, exactHeightM, rFinal, gFinal, bFinal, transpFinal, gloss);
                     }
                     t.Commit();
                 }
@@ -216,7 +216,7 @@ namespace ALDADOR.Revit2025.Services
                 using (Transaction t = new Transaction(doc, "ALDADOR - Atualizar Material"))
                 {
                     t.Start();
-                    ApplyMaterialIdentityAndGraphics(material, config, texture, displayName, mMaterialClassFinal, exactWidthM, exactHeightM, rFinal, gFinal, bFinal, transpFinal, gloss);
+                    ApplyMaterialIdentityAndGraphics(material, config, texture, displayName, materialClass, exactWidthM, exactHeightM, rFinal, gFinal, bFinal, transpFinal, gloss);
                     t.Commit();
                 }
             }

@@ -21,7 +21,7 @@ namespace ALDADOR.Revit2025.Services
         // Legacy
         public string?    LocalBumpPath   { get; set; }
 
-        // PBR puro (v0.2.5+)
+        // PBR puro
         public string?    LocalRoughnessPath    { get; set; }
         public string?    LocalNormalPath       { get; set; }
         public string?    LocalDisplacementPath { get; set; }
