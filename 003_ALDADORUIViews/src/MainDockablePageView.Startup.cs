@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using ALDADOR.Core;
 using ALDADOR.Core.Enums;
 using ALDADOR.Core.Models;
 using ALDADOR.Core.Services;
@@ -209,16 +210,16 @@ namespace ALDADOR.UI.Views
 
         private async void MainDockablePageView_Loaded(object sender, RoutedEventArgs e)
         {
-            TxtVersionAuth.Text = "V 1.36";
-            TxtVersionMain.Text = "V 1.36";
+            TxtVersionAuth.Text = AldadorInfo.DisplayVersion;
+            TxtVersionMain.Text = AldadorInfo.DisplayVersion;
 
             // A pending update is applied before the rest of the page starts, and the version
             // labels are written again after it.
             if (UpdateService.Instance.HasPendingUpdate())
             {
                 UpdateService.Instance.ApplyPendingUpdate();
-                TxtVersionAuth.Text = "V 1.36";
-                TxtVersionMain.Text = "V 1.36";
+                TxtVersionAuth.Text = AldadorInfo.DisplayVersion;
+                TxtVersionMain.Text = AldadorInfo.DisplayVersion;
             }
 
             InitializeHomeBannerCarousel();
