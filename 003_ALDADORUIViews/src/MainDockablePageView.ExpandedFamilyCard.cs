@@ -150,22 +150,22 @@ namespace ALDADOR.UI.Views
             expandRight.Children.Add(heartBtnExp);
 
             // Botão fechar
-            var closeSpan = new Border { CornerRadius = new CornerRadius(14), Padding = new Thickness(8, 4, 8, 4), Cursor = System.Windows.Input.Cursors.Hand, BorderThickness = new Thickness(1), VerticalAlignment = VerticalAlignment.Center };
-            closeSpan.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
-            closeSpan.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-            var closeSpanTxt = new TextBlock { Text = "✕ Fechar", FontSize = 11, FontWeight = FontWeights.SemiBold };
-            closeSpanTxt.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
-            closeSpan.Child = closeSpanTxt;
+            var closeButton = new Border { CornerRadius = new CornerRadius(14), Padding = new Thickness(8, 4, 8, 4), Cursor = System.Windows.Input.Cursors.Hand, BorderThickness = new Thickness(1), VerticalAlignment = VerticalAlignment.Center };
+            closeButton.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
+            closeButton.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+            var closeButtonText = new TextBlock { Text = "✕ Fechar", FontSize = 11, FontWeight = FontWeights.SemiBold };
+            closeButtonText.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
+            closeButton.Child = closeButtonText;
             // A Border has no Click event, so MouseDown is used; any mouse button, not just the
             // left one, closes the card.
-            closeSpan.MouseDown += (s, e) =>
+            closeButton.MouseDown += (s, e) =>
             {
                 // Must be cleared before the re-render, because RenderFilteredCatalog runs
                 // immediately after it on this same handler.
                 _expandedAssetCode = null;
                 RenderFilteredCatalog();
             };
-            expandRight.Children.Add(closeSpan);
+            expandRight.Children.Add(closeButton);
             Grid.SetColumn(expandRight, 1);
             headerGrid.Children.Add(expandRight);
 
@@ -261,27 +261,27 @@ namespace ALDADOR.UI.Views
             expandPanel.Children.Add(expDesc);
 
             // 6. Grid de Especificações Técnicas
-            var specsGrid = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 14) };
-            specsGrid.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
-            specsGrid.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+            var specsBox = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 14) };
+            specsBox.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
+            specsBox.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
 
-            var gridRows = new StackPanel();
-            gridRows.Children.Add(CreateSpecRow("Código do Ativo", family.AssetCode));
+            var specsStack = new StackPanel();
+            specsStack.Children.Add(CreateSpecRow("Código do Ativo", family.AssetCode));
             // The maker row uses IsNullOrWhiteSpace, while the subcategory row uses IsNullOrEmpty,
             // so a subcategory of only spaces still gets a row.
-            if (!string.IsNullOrWhiteSpace(family.Manufacturer)) gridRows.Children.Add(CreateSpecRow("Fabricante", family.Manufacturer));
-            gridRows.Children.Add(CreateSpecRow("Categoria BIM", family.Category));
-            if (!string.IsNullOrEmpty(family.Subcategory)) gridRows.Children.Add(CreateSpecRow("Subcategoria", family.Subcategory));
-            gridRows.Children.Add(CreateSpecRow("Compatibilidade", $"Autodesk Revit {family.RevitVersionMin} ou superior"));
-            gridRows.Children.Add(CreateSpecRow("Tamanho do Arquivo", family.FormattedSize));
-            gridRows.Children.Add(CreateSpecRow("Inserções no Revit", $"{family.DownloadsCount} inserções"));
+            if (!string.IsNullOrWhiteSpace(family.Manufacturer)) specsStack.Children.Add(CreateSpecRow("Fabricante", family.Manufacturer));
+            specsStack.Children.Add(CreateSpecRow("Categoria BIM", family.Category));
+            if (!string.IsNullOrEmpty(family.Subcategory)) specsStack.Children.Add(CreateSpecRow("Subcategoria", family.Subcategory));
+            specsStack.Children.Add(CreateSpecRow("Compatibilidade", $"Autodesk Revit {family.RevitVersionMin} ou superior"));
+            specsStack.Children.Add(CreateSpecRow("Tamanho do Arquivo", family.FormattedSize));
+            specsStack.Children.Add(CreateSpecRow("Inserções no Revit", $"{family.DownloadsCount} inserções"));
             // The count picks the wording. At 0 the row reads "Sem avaliações ainda"; at 1 the
             // noun is singular. For example, an average of 4.26 with 3 ratings shows "★ 4.3 (3
             // avaliações)", with a culture-dependent decimal separator.
-            gridRows.Children.Add(CreateSpecRow("Avaliação", family.RatingCount > 0 ? $"★ {family.RatingAvg:0.0} ({family.RatingCount} {(family.RatingCount == 1 ? "avaliação" : "avaliações")})" : "Sem avaliações ainda"));
+            specsStack.Children.Add(CreateSpecRow("Avaliação", family.RatingCount > 0 ? $"★ {family.RatingAvg:0.0} ({family.RatingCount} {(family.RatingCount == 1 ? "avaliação" : "avaliações")})" : "Sem avaliações ainda"));
 
-            specsGrid.Child = gridRows;
-            expandPanel.Children.Add(specsGrid);
+            specsBox.Child = specsStack;
+            expandPanel.Children.Add(specsBox);
 
             // 7. Botões de ação final
             if (family.IsProOnly && !isEligibleForPro && !alreadyPurchasedExpanded)
@@ -328,39 +328,39 @@ namespace ALDADOR.UI.Views
                     upsellPanel.Children.Add(btnSinglePurchase);
                 }
 
-                var btnSinglePro = new Button
+                var btnSubscribePro = new Button
                 {
                     Height = 36,
                     Cursor = System.Windows.Input.Cursors.Hand,
                     Margin = new Thickness(0, 0, 0, 6)
                 };
 
-                var templateSingle = new ControlTemplate(typeof(Button));
-                var borderFactorySingle = new FrameworkElementFactory(typeof(Border));
+                var templateSubscribePro = new ControlTemplate(typeof(Button));
+                var borderFactorySubscribePro = new FrameworkElementFactory(typeof(Border));
                 // This button uses the light accent fill with an accent outline and accent text,
                 // which sets it apart from the filled purchase button above it.
-                borderFactorySingle.SetResourceReference(Border.BackgroundProperty, "AccentLightBrush");
-                borderFactorySingle.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
-                borderFactorySingle.SetValue(Border.BorderThicknessProperty, new Thickness(1.2));
-                borderFactorySingle.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
-                var txtFactorySingle = new FrameworkElementFactory(typeof(TextBlock));
-                txtFactorySingle.SetValue(TextBlock.TextProperty, "⭐ Assinar Plano Pro (Acesso Ilimitado a Todo o Catálogo)");
-                txtFactorySingle.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
-                txtFactorySingle.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
-                txtFactorySingle.SetValue(TextBlock.FontSizeProperty, 11.5);
-                txtFactorySingle.SetValue(TextBlock.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-                txtFactorySingle.SetValue(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center);
-                borderFactorySingle.AppendChild(txtFactorySingle);
-                templateSingle.VisualTree = borderFactorySingle;
+                borderFactorySubscribePro.SetResourceReference(Border.BackgroundProperty, "AccentLightBrush");
+                borderFactorySubscribePro.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
+                borderFactorySubscribePro.SetValue(Border.BorderThicknessProperty, new Thickness(1.2));
+                borderFactorySubscribePro.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
+                var txtFactorySubscribePro = new FrameworkElementFactory(typeof(TextBlock));
+                txtFactorySubscribePro.SetValue(TextBlock.TextProperty, "⭐ Assinar Plano Pro (Acesso Ilimitado a Todo o Catálogo)");
+                txtFactorySubscribePro.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
+                txtFactorySubscribePro.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
+                txtFactorySubscribePro.SetValue(TextBlock.FontSizeProperty, 11.5);
+                txtFactorySubscribePro.SetValue(TextBlock.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+                txtFactorySubscribePro.SetValue(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center);
+                borderFactorySubscribePro.AppendChild(txtFactorySubscribePro);
+                templateSubscribePro.VisualTree = borderFactorySubscribePro;
 
-                btnSinglePro.Template = templateSingle;
-                btnSinglePro.Click += (s, e) => 
+                btnSubscribePro.Template = templateSubscribePro;
+                btnSubscribePro.Click += (s, e) => 
                 {
                     // ShowOrActivate is called on every click, so repeated clicks go through that
                     // method each time and do not construct a window here.
                     SubscriptionPlansWindow.ShowOrActivate();
                 };
-                upsellPanel.Children.Add(btnSinglePro);
+                upsellPanel.Children.Add(btnSubscribePro);
                 expandPanel.Children.Add(upsellPanel);
             }
             else
