@@ -89,7 +89,7 @@ namespace ALDADOR.UI.Views
             stackPanel.Children.Add(rowGrid);
 
             // Row: Stars (5-star selection, only active if used)
-            var starsGrid = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var starsRow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             
             // Verifica pelo serviço de uso se a família já foi inserida no projeto
             bool isUsed = FamilyUsageService.Instance.IsFamilyUsed(family.AssetCode);
@@ -310,13 +310,13 @@ namespace ALDADOR.UI.Views
                 // The list and the panel get the same star objects in the same order, so index j
                 // in the handlers is the j-th star on screen.
                 starBlocks.Add(star);
-                starsGrid.Children.Add(star);
+                starsRow.Children.Add(star);
             }
 
             // The status label is added after the stars, so it sits to their right in the
             // horizontal panel.
-            starsGrid.Children.Add(ratingStatusText);
-            stackPanel.Children.Add(starsGrid);
+            starsRow.Children.Add(ratingStatusText);
+            stackPanel.Children.Add(starsRow);
 
             containerBorder.Child = stackPanel;
             return containerBorder;
@@ -372,7 +372,7 @@ namespace ALDADOR.UI.Views
             stackPanel.Children.Add(rowGrid);
 
             // Row: Stars (5-star selection, only active if used)
-            var starsGrid = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var starsRow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             
             // Verifica pelo serviço de uso se a textura já foi aplicada no modelo
             bool isUsed = TextureUsageService.Instance.IsTextureUsed(texture.Id);
@@ -582,11 +582,11 @@ namespace ALDADOR.UI.Views
 
                 // List order matches on-screen order, which the index-based handlers rely on.
                 starBlocks.Add(star);
-                starsGrid.Children.Add(star);
+                starsRow.Children.Add(star);
             }
 
-            starsGrid.Children.Add(ratingStatusText);
-            stackPanel.Children.Add(starsGrid);
+            starsRow.Children.Add(ratingStatusText);
+            stackPanel.Children.Add(starsRow);
 
             containerBorder.Child = stackPanel;
             return containerBorder;

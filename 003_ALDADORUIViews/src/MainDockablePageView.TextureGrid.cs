@@ -193,34 +193,34 @@ namespace ALDADOR.UI.Views
 
                     foreach (var child in TextureCategoriesContainer.Children)
                     {
-                        if (child is Border b)
+                        if (child is Border chipBorder)
                         {
                             // Each chip's state depends only on whether its Tag equals the new
                             // selection, ignoring case, so every chip whose Tag matches becomes
                             // active.
-                            bool isSel = string.Equals(b.Tag?.ToString(), _selectedTextureCategory, StringComparison.OrdinalIgnoreCase);
-                            b.Style = isSel ? activeStyle : inactiveStyle;
+                            bool isSel = string.Equals(chipBorder.Tag?.ToString(), _selectedTextureCategory, StringComparison.OrdinalIgnoreCase);
+                            chipBorder.Style = isSel ? activeStyle : inactiveStyle;
 
-                            if (b.Child is TextBlock tb)
+                            if (chipBorder.Child is TextBlock tb)
                             {
                                 tb.Foreground = isSel ? accent : secondary;
                                 tb.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
                             }
-                            else if (b.Child is StackPanel sp)
+                            else if (chipBorder.Child is StackPanel sp)
                             {
                                 // This branch covers the Favoritos chip: the Path gets the fixed
                                 // active fill and the TextBlock gets the accent brush and bold
                                 // weight.
                                 foreach (var item in sp.Children)
                                 {
-                                    if (item is System.Windows.Shapes.Path p)
+                                    if (item is System.Windows.Shapes.Path heartPath)
                                     {
-                                        p.Fill = isSel ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68)) : secondary;
+                                        heartPath.Fill = isSel ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68)) : secondary;
                                     }
-                                    else if (item is TextBlock itb)
+                                    else if (item is TextBlock chipLabel)
                                     {
-                                        itb.Foreground = isSel ? accent : secondary;
-                                        itb.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
+                                        chipLabel.Foreground = isSel ? accent : secondary;
+                                        chipLabel.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
                                     }
                                 }
                             }
