@@ -631,7 +631,7 @@ public partial class MainDockablePageView : Page
         // Brushes are looked up once per call and assigned directly, so these labels follow a
         // theme change only at the next sub-tab switch.
         var accentBrush = (Brush)FindResource("AccentBrush");
-        var mutedBrush = (Brush)FindResource("TextSecondaryBrush");
+        var secondaryBrush = (Brush)FindResource("TextSecondaryBrush");
 
         // The comparison is ordinal and case-sensitive, so "standard" would open the Advanced
         // panel.
@@ -649,7 +649,7 @@ public partial class MainDockablePageView : Page
 
             if (TextChromaAdvanced != null)
             {
-                TextChromaAdvanced.Foreground = mutedBrush;
+                TextChromaAdvanced.Foreground = secondaryBrush;
                 TextChromaAdvanced.FontWeight = FontWeights.SemiBold;
             }
             if (LineChromaAdvanced != null)
@@ -674,7 +674,7 @@ public partial class MainDockablePageView : Page
 
             if (TextChromaStandard != null)
             {
-                TextChromaStandard.Foreground = mutedBrush;
+                TextChromaStandard.Foreground = secondaryBrush;
                 TextChromaStandard.FontWeight = FontWeights.SemiBold;
             }
             if (LineChromaStandard != null)

@@ -46,7 +46,7 @@ namespace ALDADOR.UI.Views
                 // FormatSeconds(0) and uses the secondary color.
                 long totalSecs = summary?.TotalSeconds ?? 0;
                 string hoursStr = NexClockSession.FormatSeconds(totalSecs);
-                int countMatches = summary?.TotalSessionsCount ?? 0;
+                int sessionsCount = summary?.TotalSessionsCount ?? 0;
 
                 // Container do card de versão
                 var card = new Border
@@ -170,7 +170,7 @@ namespace ALDADOR.UI.Views
                 };
                 var txtSessions = new TextBlock
                 {
-                    Text = $"• Sessões Concluídas: {countMatches}",
+                    Text = $"• Sessões Concluídas: {sessionsCount}",
                     FontSize = 11,
                     Foreground = (FindResource("TextSecondaryBrush") as Brush) ?? Brushes.Gray
                 };

@@ -26,11 +26,11 @@ public partial class MainDockablePageView : Page
     {
         // The address typed on the confirmation card is read first, and the login form is
         // prefilled with it, so the user only has to type the password.
-        string valueOrDefault = TxtConfirmationTargetEmail.Text;
+        string confirmedEmail = TxtConfirmationTargetEmail.Text;
         ShowLoginForm();
-        if (!string.IsNullOrWhiteSpace(valueOrDefault))
+        if (!string.IsNullOrWhiteSpace(confirmedEmail))
         {
-            TxtLoginEmail.Text = valueOrDefault;
+            TxtLoginEmail.Text = confirmedEmail;
             TxtLoginPassword.Focus();
         }
     }
