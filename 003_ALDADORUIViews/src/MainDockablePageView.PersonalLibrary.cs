@@ -256,11 +256,11 @@ namespace ALDADOR.UI.Views
                 // The process main window handle is a Win32 handle, so ownership is set through
                 // WindowInteropHelper rather than the WPF Owner property; a zero handle means no
                 // owner is set.
-                var mainWindow = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
-                if (mainWindow != IntPtr.Zero)
+                var mainWindowHandle = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+                if (mainWindowHandle != IntPtr.Zero)
                 {
                     var helper = new System.Windows.Interop.WindowInteropHelper(helpWindow);
-                    helper.Owner = mainWindow;
+                    helper.Owner = mainWindowHandle;
                 }
                 
                 // ShowDialog blocks this handler until the help window closes.
@@ -306,12 +306,12 @@ namespace ALDADOR.UI.Views
                 // The service receives a callback that opens the sign-in address in the default
                 // browser through the shell; its result is a flag telling whether authorisation
                 // completed.
-                var authUrl = await PersonalLibraryService.Instance.StartBrowserOAuthAsync(CloudProviderType.GoogleDrive, (url) =>
+                var authorized = await PersonalLibraryService.Instance.StartBrowserOAuthAsync(CloudProviderType.GoogleDrive, (url) =>
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                 });
 
-                if (authUrl)
+                if (authorized)
                 {
                     // Executa automaticamente o download/sincronização ao concluir a conexão
                     await PersonalLibraryService.Instance.SyncAsync((remotePath) =>
@@ -353,14 +353,14 @@ namespace ALDADOR.UI.Views
                         return;
                 }
 
-                var authUrl = await PersonalLibraryService.Instance.StartBrowserOAuthAsync(CloudProviderType.Dropbox, (url) =>
+                var authorized = await PersonalLibraryService.Instance.StartBrowserOAuthAsync(CloudProviderType.Dropbox, (url) =>
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                 });
 
                 // As with Google Drive, sync and the help window only follow a successful
                 // authorisation.
-                if (authUrl)
+                if (authorized)
                 {
                     // Executa automaticamente o download/sincronização ao concluir a conexão
                     await PersonalLibraryService.Instance.SyncAsync((remotePath) =>
