@@ -640,10 +640,10 @@ namespace ALDADOR.UI.Views
             TxtGlobalSearch.Margin = new Thickness(0, 0, 22, 0);
             BtnClearSearch.HorizontalAlignment = HorizontalAlignment.Right;
             Box(SearchBoxContainer, Add(new Grid(),
-                F(TxtSearchPlaceholder, "🔍 Buscar famílias, texturas...", 12, "TextMutedBrush"),
+                FieldText(TxtSearchPlaceholder, "🔍 Buscar famílias, texturas...", 12, "TextMutedBrush"),
                 TxtGlobalSearch,
                 Hide(Clickable(BtnClearSearch, Txt("✕", 11), "Limpar busca"))), "SurfaceBrush", 4);
-            Box(HeaderNotificationBadge, F(TxtHeaderNotificationCount, "", 9, "AccentBrush", true), "AccentLightBrush", 1, 7);
+            Box(HeaderNotificationBadge, FieldText(TxtHeaderNotificationCount, "", 9, "AccentBrush", true), "AccentLightBrush", 1, 7);
             HeaderNotificationBadge.HorizontalAlignment = HorizontalAlignment.Right;
             HeaderNotificationBadge.VerticalAlignment = VerticalAlignment.Top;
             HeaderNotificationBadge.Margin = new Thickness(0, -6, -8, 0);
@@ -654,8 +654,8 @@ namespace ALDADOR.UI.Views
                     Clickable(notificationIcon, Add(new Grid(), Txt("🔔", 16), HeaderNotificationBadge), "Notificações"),
                     HeaderUserAvatar), Dock.Right,
                 Add(new Grid { Margin = new Thickness(0, 0, 8, 0) }, SearchBoxContainer,
-                    Hide(F(HeaderChromaTabsTitle, "🎨 ChromaTabs", 15, "TextPrimaryBrush", true)),
-                    Hide(F(HeaderNexClockTitle, "⏱ NexClock", 15, "TextPrimaryBrush", true))));
+                    Hide(FieldText(HeaderChromaTabsTitle, "🎨 ChromaTabs", 15, "TextPrimaryBrush", true)),
+                    Hide(FieldText(HeaderNexClockTitle, "⏱ NexClock", 15, "TextPrimaryBrush", true))));
             header.Margin = new Thickness(10, 8, 10, 6);
 
             // Main tab bar; each tab's Tag is the name OnTabClicked passes to SwitchTab
@@ -677,13 +677,13 @@ namespace ALDADOR.UI.Views
             ChkNexClockActive.Content = "Ativar NexClock";
             ChkNexClockActive.VerticalAlignment = VerticalAlignment.Center;
             Hide(Bar(NexClockNavBar, Docked(ChkNexClockActive, Dock.Right,
-                Row(Btn(btnNexClockBack, "← Voltar"), DotNexClockStatus, F(TextNexClockStatus, "Desativado", 11.5, "TextSecondaryBrush")))));
+                Row(Btn(btnNexClockBack, "← Voltar"), DotNexClockStatus, FieldText(TextNexClockStatus, "Desativado", 11.5, "TextSecondaryBrush")))));
             Hide(Bar(PersonalLibraryNavBar, Docked(Btn(btnPersonalLibraryNavHelp, "❓ Ajuda"), Dock.Right,
-                Row(Btn(btnPersonalLibraryBack, "← Voltar"), F(TxtPersonalLibraryNavTitle, "Biblioteca Pessoal", 13, "TextPrimaryBrush", true)))));
+                Row(Btn(btnPersonalLibraryBack, "← Voltar"), FieldText(TxtPersonalLibraryNavTitle, "Biblioteca Pessoal", 13, "TextPrimaryBrush", true)))));
 
             // Authentication: title, tabs, banners, then the five panels the Show* methods toggle
-            BtnTabLogin.Child = F(TxtTabLogin, "Entrar", 12, "AccentBrush", true);
-            BtnTabRegister.Child = F(TxtTabRegister, "Criar Conta", 12, "TextSecondaryBrush", true);
+            BtnTabLogin.Child = FieldText(TxtTabLogin, "Entrar", 12, "AccentBrush", true);
+            BtnTabRegister.Child = FieldText(TxtTabRegister, "Criar Conta", 12, "TextSecondaryBrush", true);
             foreach (var authTab in new[] { BtnTabLogin, BtnTabRegister })
             {
                 authTab.Padding = new Thickness(6);
@@ -702,22 +702,22 @@ namespace ALDADOR.UI.Views
                     new Run(" e a "), Link(linkPrivacyPolicy, "Política de Privacidade"), new Run("."))),
                 Btn(BtnSubmitRegister, "Criar Conta", true));
             Add(PanelConfirmationCard, Txt("📧 Enviamos um link de confirmação para:"),
-                F(TxtConfirmationTargetEmail, "", 13, "TextPrimaryBrush", true),
+                FieldText(TxtConfirmationTargetEmail, "", 13, "TextPrimaryBrush", true),
                 Txt("Abra o e-mail e clique no link para ativar sua conta. Depois, volte aqui e entre."),
                 Btn(btnConfirmationDone, "Já confirmei, entrar", true), Btn(btnConfirmationBackToLogin, "Voltar ao login", true));
-            Add(PanelForgotCodeForm, Txt("Código enviado para:"), F(TxtForgotCodeEmail, "", 13, "TextPrimaryBrush", true),
-                Field("Código de confirmação", TxtForgotCode), F(TxtForgotTimer, "", 11.5, "AccentBrush"),
+            Add(PanelForgotCodeForm, Txt("Código enviado para:"), FieldText(TxtForgotCodeEmail, "", 13, "TextPrimaryBrush", true),
+                Field("Código de confirmação", TxtForgotCode), FieldText(TxtForgotTimer, "", 11.5, "AccentBrush"),
                 LinkText(BtnResendForgotCode, "Reenviar código"), Btn(BtnVerifyForgotCode, "Verificar código", true),
                 Btn(btnCancelRecoveryCode, "Cancelar", true));
             Add(PanelForgotNewPasswordForm, Field("Nova senha", TxtForgotNewPassword), Field("Confirmar nova senha", TxtForgotConfirmPassword),
                 Btn(BtnSubmitNewPassword, "Salvar nova senha", true), Btn(btnCancelRecoveryPassword, "Cancelar", true));
             var authStack = Stack(
-                F(TxtAuthTitle, "Acesse sua Conta ALDADOR", 18, "TextPrimaryBrush", true), F(TxtAuthSubtitle, "", 12, "TextSecondaryBrush"),
+                FieldText(TxtAuthTitle, "Acesse sua Conta ALDADOR", 18, "TextPrimaryBrush", true), FieldText(TxtAuthSubtitle, "", 12, "TextSecondaryBrush"),
                 Box(PanelAuthTabs, Add(new UniformGrid { Rows = 1 }, BtnTabLogin, BtnTabRegister), "SurfaceBrush", 3),
-                Hide(Box(AuthErrorBanner, F(TxtAuthError, "", 12, "TextPrimaryBrush"), "AccentLightBrush", 8)),
-                Hide(Box(AuthSuccessBanner, F(TxtAuthSuccess, "", 12, "TextPrimaryBrush"), "SurfaceBrush", 8)),
+                Hide(Box(AuthErrorBanner, FieldText(TxtAuthError, "", 12, "TextPrimaryBrush"), "AccentLightBrush", 8)),
+                Hide(Box(AuthSuccessBanner, FieldText(TxtAuthSuccess, "", 12, "TextPrimaryBrush"), "SurfaceBrush", 8)),
                 PanelLoginForm, Hide(PanelRegisterForm), Hide(PanelConfirmationCard), Hide(PanelForgotCodeForm), Hide(PanelForgotNewPasswordForm),
-                Busy(AuthProgressBar), F(TxtVersionAuth, "", 10, "TextMutedBrush"));
+                Busy(AuthProgressBar), FieldText(TxtVersionAuth, "", 10, "TextMutedBrush"));
             authStack.MaxWidth = 380;
             View(ViewAuth, authStack);
 
@@ -733,9 +733,9 @@ namespace ALDADOR.UI.Views
             ((Panel)DotSlide0.Parent).HorizontalAlignment = HorizontalAlignment.Center;
             ImgProductivityTip.MaxHeight = 140;
             View(ViewHome,
-                Row(HomeUserAvatar, Stack(F(TxtGreeting, "Olá, Projetista!", 18, "TextPrimaryBrush", true),
-                    Box(BadgeHomePlan, F(TxtHomePlan, "Free", 10.5, "AccentBrush", true), "AccentLightBrush", 3, 8),
-                    F(TxtHomeProfession, "", 11.5, "TextSecondaryBrush"))),
+                Row(HomeUserAvatar, Stack(FieldText(TxtGreeting, "Olá, Projetista!", 18, "TextPrimaryBrush", true),
+                    Box(BadgeHomePlan, FieldText(TxtHomePlan, "Free", 10.5, "AccentBrush", true), "AccentLightBrush", 3, 8),
+                    FieldText(TxtHomeProfession, "", 11.5, "TextSecondaryBrush"))),
                 HomeBannerRoot,
                 Txt("Acesso rápido", 13, "TextPrimaryBrush", true),
                 Add(new UniformGrid { Columns = 2 },
@@ -744,16 +744,16 @@ namespace ALDADOR.UI.Views
                     QuickCard(quickAccessTools, "🛠 Ferramentas", "ChromaTabs, NexClock e mais"),
                     QuickCard(quickAccessTutorials, "🎓 Tutoriais", "Aprenda a usar o ALDADOR")),
                 Box(ProductivityTipContainer, Stack(Txt("💡 Dica de produtividade", 12, "AccentBrush", true), Hide(Wrap(TipImageContainer, ImgProductivityTip)),
-                    F(TxtTipTitle, "", 13, "TextPrimaryBrush", true), F(TxtTipContent, "", 12, "TextSecondaryBrush"),
+                    FieldText(TxtTipTitle, "", 13, "TextPrimaryBrush", true), FieldText(TxtTipContent, "", 12, "TextSecondaryBrush"),
                     Hide(Btn(BtnTipAction, "")))));
 
             // Families: filter chips, filter popup, personal categories, card grid
-            Box(BadgeActiveFiltersCount, F(TxtActiveFiltersCount, "0", 10, "AccentBrush", true), "AccentLightBrush", 1, 8);
+            Box(BadgeActiveFiltersCount, FieldText(TxtActiveFiltersCount, "0", 10, "AccentBrush", true), "AccentLightBrush", 1, 8);
             PopupAdvancedFilters.PlacementTarget = BtnFilterPopup;
             PopupAdvancedFilters.Placement = PlacementMode.Custom;
             PopupAdvancedFilters.Child = Box(new Border { Width = 280 }, Stack(
                 Docked(Clickable(btnCloseFilterPopup, Txt("✕", 12), "Fechar"), Dock.Right, Txt("Filtrar por categoria", 13, "TextPrimaryBrush", true)),
-                F(TxtFiltersSummaryNotice, "", 11, "TextMutedBrush"),
+                FieldText(TxtFiltersSummaryNotice, "", 11, "TextMutedBrush"),
                 new ScrollViewer { MaxHeight = 300, Content = PanelPopupCategoryList },
                 Btn(btnClearCategoryFilters, "Limpar filtros")), "CardBrush", 10);
             PersonalCategoriesStack.Orientation = Orientation.Horizontal;
@@ -762,7 +762,7 @@ namespace ALDADOR.UI.Views
                     Chip(ChipRecent, TxtChipRecent, "Recentes", "Recentes"), Chip(ChipFavorites, TxtChipFavorites, "Favoritas", "Favoritas"),
                     Chip(ChipPremium, TxtChipPremium, "Premium", "Premium"), Chip(ChipNew, TxtChipNew, "Novas", "Novas"),
                     Hide(Chip(ChipPersonalLibrary, TxtChipPersonalLibrary, "PersonalLibrary", "☁ Biblioteca Pessoal")),
-                    Clickable(Box(BtnFilterPopup, Row(F(TxtFilterPopup, "☰ Categorias", 11.5, "TextSecondaryBrush"), Hide(BadgeActiveFiltersCount)), "SurfaceBrush", 5, 12), null, "Filtrar por categoria")), true),
+                    Clickable(Box(BtnFilterPopup, Row(FieldText(TxtFilterPopup, "☰ Categorias", 11.5, "TextSecondaryBrush"), Hide(BadgeActiveFiltersCount)), "SurfaceBrush", 5, 12), null, "Filtrar por categoria")), true),
                 PopupAdvancedFilters,
                 Hide(Wrap(PersonalCategoriesContainer, Scroll(personalCategoriesScroll, PersonalCategoriesStack, true))),
                 FamiliesGridContainer,
@@ -782,10 +782,10 @@ namespace ALDADOR.UI.Views
             View(ViewTools,
                 Txt("Ferramentas", 16, "TextPrimaryBrush", true),
                 Box(FeaturedToolCardBorder, Stack(
-                    Row(Box(new Border(), F(TxtFeaturedToolBadge, "DESTAQUE", 10, "AccentBrush", true), "AccentLightBrush", 2, 6),
-                        F(TxtFeaturedToolSubtitle, "Leitor de Template", 11, "TextSecondaryBrush")),
-                    F(TxtFeaturedToolTitle, "Personalização de Abas por Nome", 15, "TextPrimaryBrush", true),
-                    F(TxtFeaturedToolDesc, "", 11.5, "TextSecondaryBrush"),
+                    Row(Box(new Border(), FieldText(TxtFeaturedToolBadge, "DESTAQUE", 10, "AccentBrush", true), "AccentLightBrush", 2, 6),
+                        FieldText(TxtFeaturedToolSubtitle, "Leitor de Template", 11, "TextSecondaryBrush")),
+                    FieldText(TxtFeaturedToolTitle, "Personalização de Abas por Nome", 15, "TextPrimaryBrush", true),
+                    FieldText(TxtFeaturedToolDesc, "", 11.5, "TextSecondaryBrush"),
                     Btn(BtnFeaturedToolAction, "Configurar Cores do Template →")), "SurfaceBrush", 12),
                 Card("🎨 ChromaTabs", "Colore as abas das vistas do Revit automaticamente ou por regras de nome.", btnOpenChromaTabs, "Abrir ChromaTabs →"),
                 Card("⏱ NexClock", "Registra o tempo de uso do Revit por projeto, com sessões, metas e relatórios.", btnOpenNexClock, "Abrir NexClock →"),
@@ -815,55 +815,55 @@ namespace ALDADOR.UI.Views
                 Add(ChromaStandardPanel, ChkStandardActive,
                     Txt("Cada vista aberta recebe uma cor própria, gerada a partir do seu nome."),
                     Add(StandardControlsContainer, Row(RdoStandardFullFill, RdoStandardBottomStrip),
-                        Hide(Add(PanelStandardStripThickness, Row(Txt("Espessura da fita:"), F(TxtStandardStripThicknessVal, "4 px")), SliderStandardStripThickness)),
+                        Hide(Add(PanelStandardStripThickness, Row(Txt("Espessura da fita:"), FieldText(TxtStandardStripThicknessVal, "4 px")), SliderStandardStripThickness)),
                         Btn(BtnShuffleStandardColors, "🔀 Embaralhar cores"),
                         Txt("Vistas abertas", 12, "TextPrimaryBrush", true), StandardCategoriesContainer),
                     Btn(btnStandardTutorial, "🎓 Ver tutorial")),
                 Hide(Add(ChromaAdvancedPanel, ChkAdvancedActive,
                     Txt("As abas cujo nome contém o texto de uma regra recebem a cor dessa regra."),
                     Add(AdvancedRulesContainer, RulesListPanel, Btn(BtnAddRule, "+ Adicionar regra"),
-                        Row(Txt("Espessura da fita:"), F(TxtAdvancedStripThicknessVal, "4 px")), SliderAdvancedStripThickness, ColorPickerPopup),
+                        Row(Txt("Espessura da fita:"), FieldText(TxtAdvancedStripThicknessVal, "4 px")), SliderAdvancedStripThickness, ColorPickerPopup),
                     Btn(btnAdvancedTutorial, "🎓 Ver tutorial"))));
 
             // NexClock: overview (hero card, live session, versions, recent sessions) and profile
-            BtnToggleHeroMode.Content = Row(F(TextToggleHeroModeIcon, "🎯"), F(TextToggleHeroModeLabel, "Metas"));
-            BtnHeroNexClockPlayPause.Content = Row(F(IconHeroNexClockPlayPause, "⏸"), F(TextHeroNexClockPlayPause, "Pausar"));
+            BtnToggleHeroMode.Content = Row(FieldText(TextToggleHeroModeIcon, "🎯"), FieldText(TextToggleHeroModeLabel, "Metas"));
+            BtnHeroNexClockPlayPause.Content = Row(FieldText(IconHeroNexClockPlayPause, "⏸"), FieldText(TextHeroNexClockPlayPause, "Pausar"));
             var milestones = Row();
             foreach (var (badge, label) in new[] { (BadgeMilestone10h, "10 h"), (BadgeMilestone24h, "24 h"), (BadgeMilestone100h, "100 h"), (BadgeMilestone500h, "500 h"), (BadgeMilestone1000h, "1000 h") })
                 Add(milestones, Box(badge, Txt(label, 10.5, "TextPrimaryBrush", true), "SurfaceBrush", 4, 6));
             Add(PanelNexClockOverview,
                 Box(new Border(), Stack(
-                    Row(Txt("👤"), F(TextNexClockAutodeskUser, "", 12, "TextSecondaryBrush")),
-                    Txt("Tempo total no Revit"), F(TextNexClockTotalHours, "", 24, "TextPrimaryBrush", true),
-                    F(TextNexClockTotalSessions, "", 11, "TextMutedBrush"),
+                    Row(Txt("👤"), FieldText(TextNexClockAutodeskUser, "", 12, "TextSecondaryBrush")),
+                    Txt("Tempo total no Revit"), FieldText(TextNexClockTotalHours, "", 24, "TextPrimaryBrush", true),
+                    FieldText(TextNexClockTotalSessions, "", 11, "TextMutedBrush"),
                     Row(Btn(BtnHeroNexClockPlayPause, null), Btn(BtnToggleHeroMode, null)),
                     Add(PanelHeroProductivityView,
                         Meter(ColNexClockActiveBar, ColNexClockIdleBar, new Border { Background = new SolidColorBrush(Color.FromRgb(16, 185, 129)) }, new Border { Background = new SolidColorBrush(Color.FromRgb(245, 158, 11)) }),
-                        Row(Txt("Ativo:"), F(TextNexClockActiveDuration)), Row(Txt("Ocioso:"), F(TextNexClockIdleDuration))),
-                    Hide(Add(PanelHeroGoalsView, Row(Txt("Próxima meta:"), F(TextNexClockNextGoalLabel, "", 12, "TextPrimaryBrush", true)),
+                        Row(Txt("Ativo:"), FieldText(TextNexClockActiveDuration)), Row(Txt("Ocioso:"), FieldText(TextNexClockIdleDuration))),
+                    Hide(Add(PanelHeroGoalsView, Row(Txt("Próxima meta:"), FieldText(TextNexClockNextGoalLabel, "", 12, "TextPrimaryBrush", true)),
                         Meter(ColNexClockGoalProgressBar, ColNexClockGoalRemainingBar, Fill(new Border(), "AccentBrush"), Fill(new Border(), "BorderBrush")),
-                        F(TextNexClockGoalProgressPct, "", 11, "TextSecondaryBrush"), Txt("Conquistas", 12, "TextPrimaryBrush", true), milestones))), "SurfaceBrush", 12),
+                        FieldText(TextNexClockGoalProgressPct, "", 11, "TextSecondaryBrush"), Txt("Conquistas", 12, "TextPrimaryBrush", true), milestones))), "SurfaceBrush", 12),
                 Box(new Border(), Stack(
-                    Row(DotLiveStatus, F(TextLiveSessionState, "", 11, "TextPrimaryBrush", true)),
-                    Row(F(BadgeCurrentDocType, "", 10, "AccentBrush", true), F(TextCurrentDocTitle, "Sem Documento Ativo", 13, "TextPrimaryBrush", true)),
-                    Box(BadgeCurrentActivity, F(TextCurrentActivity, "", 11, "TextPrimaryBrush", true), "SurfaceBrush", 3, 6),
-                    F(TextCurrentViewName, "", 11.5, "TextSecondaryBrush"), F(TextCurrentDocPath, "", 10, "TextMutedBrush"),
-                    Row(Txt("Ativo:"), F(TextCurrentSessionActive), Txt("Ocioso:"), F(TextCurrentSessionIdle))), "CardBrush"),
+                    Row(DotLiveStatus, FieldText(TextLiveSessionState, "", 11, "TextPrimaryBrush", true)),
+                    Row(FieldText(BadgeCurrentDocType, "", 10, "AccentBrush", true), FieldText(TextCurrentDocTitle, "Sem Documento Ativo", 13, "TextPrimaryBrush", true)),
+                    Box(BadgeCurrentActivity, FieldText(TextCurrentActivity, "", 11, "TextPrimaryBrush", true), "SurfaceBrush", 3, 6),
+                    FieldText(TextCurrentViewName, "", 11.5, "TextSecondaryBrush"), FieldText(TextCurrentDocPath, "", 10, "TextMutedBrush"),
+                    Row(Txt("Ativo:"), FieldText(TextCurrentSessionActive), Txt("Ocioso:"), FieldText(TextCurrentSessionIdle))), "CardBrush"),
                 Txt("Por versão do Revit", 13, "TextPrimaryBrush", true), PanelNexClockVersions,
                 Txt("Sessões recentes", 13, "TextPrimaryBrush", true), PanelNexClockRecentSessions);
             Add(PanelNexClockProfile,
-                Row(Box(new Border { Width = 48, Height = 48 }, F(TextProfileAvatarInitial, "?", 20, "AccentBrush", true), "AccentLightBrush", 0, 24),
-                    Stack(F(TextProfileUserName, "", 14, "TextPrimaryBrush", true), F(TextProfileProfession, "", 11.5, "TextSecondaryBrush"),
-                        F(TextProfileEmail, "", 11.5, "TextSecondaryBrush"), Row(Txt("Autodesk:"), F(TextProfileAutodeskUser, "", 11.5, "TextSecondaryBrush")))),
+                Row(Box(new Border { Width = 48, Height = 48 }, FieldText(TextProfileAvatarInitial, "?", 20, "AccentBrush", true), "AccentLightBrush", 0, 24),
+                    Stack(FieldText(TextProfileUserName, "", 14, "TextPrimaryBrush", true), FieldText(TextProfileProfession, "", 11.5, "TextSecondaryBrush"),
+                        FieldText(TextProfileEmail, "", 11.5, "TextSecondaryBrush"), Row(Txt("Autodesk:"), FieldText(TextProfileAutodeskUser, "", 11.5, "TextSecondaryBrush")))),
                 Add(new UniformGrid { Rows = 1 },
-                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Horas totais", 10.5), F(TextProfileTotalHours, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
-                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Sessões", 10.5), F(TextProfileTotalSessions, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
-                    Box(new Border(), Stack(Txt("Produtividade", 10.5), F(TextProfileProductivityPct, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8)),
+                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Horas totais", 10.5), FieldText(TextProfileTotalHours, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
+                    Box(new Border { Margin = new Thickness(0, 0, 6, 0) }, Stack(Txt("Sessões", 10.5), FieldText(TextProfileTotalSessions, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8),
+                    Box(new Border(), Stack(Txt("Produtividade", 10.5), FieldText(TextProfileProductivityPct, "", 14, "TextPrimaryBrush", true)), "SurfaceBrush", 8)),
                 Txt("Histórico de trabalho", 13, "TextPrimaryBrush", true), PanelNexClockWorkSessionsList);
             TextProfileAvatarInitial.HorizontalAlignment = HorizontalAlignment.Center;
             View(ViewNexClock,
-                Row(Clickable(Box(BtnNexClockTabOverview, F(TextNexClockTabOverview, "Visão Geral"), "CardBrush", 6, 6), null, null),
-                    Clickable(Box(BtnNexClockTabProfile, F(TextNexClockTabProfile, "Meu Perfil"), "SurfaceBrush", 6, 6), null, null)),
+                Row(Clickable(Box(BtnNexClockTabOverview, FieldText(TextNexClockTabOverview, "Visão Geral"), "CardBrush", 6, 6), null, null),
+                    Clickable(Box(BtnNexClockTabProfile, FieldText(TextNexClockTabProfile, "Meu Perfil"), "SurfaceBrush", 6, 6), null, null)),
                 PanelNexClockOverview, Hide(PanelNexClockProfile));
 
             // Personal library: disconnected and connected states
@@ -874,10 +874,10 @@ namespace ALDADOR.UI.Views
                     Btn(btnConnectGoogleDrive, "Conectar Google Drive"), Btn(btnConnectDropbox, "Conectar Dropbox"),
                     Links(new Run("Dúvidas? "), Link(linkPersonalLibraryHelp, "Veja como funciona"))),
                 Hide(Add(PanelCloudConnected,
-                    Row(ImgConnectedCloudIcon, Stack(F(TxtConnectedCloudProvider, "", 14, "TextPrimaryBrush", true), F(TxtConnectedCloudEmail, "", 11.5, "TextSecondaryBrush"))),
-                    Row(Txt("Última sincronização:"), F(TxtConnectedLastSync, "", 12)), F(TxtConnectedItemsCount, "", 12, "TextSecondaryBrush"),
+                    Row(ImgConnectedCloudIcon, Stack(FieldText(TxtConnectedCloudProvider, "", 14, "TextPrimaryBrush", true), FieldText(TxtConnectedCloudEmail, "", 11.5, "TextSecondaryBrush"))),
+                    Row(Txt("Última sincronização:"), FieldText(TxtConnectedLastSync, "", 12)), FieldText(TxtConnectedItemsCount, "", 12, "TextSecondaryBrush"),
                     Row(Btn(BtnSyncPersonalDrive, "🔄 Sincronizar"), Btn(btnOpenCloudFolder, "Abrir pasta na nuvem")),
-                    Hide(F(TxtSyncStatusFeedback, "", 11, "AccentBrush")),
+                    Hide(FieldText(TxtSyncStatusFeedback, "", 11, "AccentBrush")),
                     Row(Btn(btnGoToPersonalLibraryFamilies, "Ver minhas famílias →"), Btn(btnDisconnectCloud, "Desconectar")))),
                 Btn(btnPersonalLibraryHelp, "❓ Como funciona a Biblioteca Pessoal"));
 
@@ -897,14 +897,14 @@ namespace ALDADOR.UI.Views
             FooterNexClockContainer.Orientation = Orientation.Horizontal;
             FooterNexClockContainer.Margin = new Thickness(8, 4, 8, 4);
             Add(FooterNexClockContainer,
-                Clickable(Box(FooterNexClockWidget, Stack(F(TextFooterNexClockTitle, "NexClock Ativo", 11, "TextPrimaryBrush", true),
-                    Row(Txt("Sessão:", 10.5), F(TextFooterSessionActive, "", 10.5), Txt("ativo ·", 10.5), F(TextFooterSessionIdle, "", 10.5), Txt("ocioso", 10.5)),
-                    Row(Txt("Total:", 10.5), F(TextFooterTotalDuration, "", 10.5), Txt("(", 10.5), F(TextFooterTotalActive, "", 10.5), Txt("ativo /", 10.5),
-                        F(TextFooterTotalIdle, "", 10.5), Txt("ocioso)", 10.5))), "CardBrush", 4, 6), null, "Abrir NexClock"),
+                Clickable(Box(FooterNexClockWidget, Stack(FieldText(TextFooterNexClockTitle, "NexClock Ativo", 11, "TextPrimaryBrush", true),
+                    Row(Txt("Sessão:", 10.5), FieldText(TextFooterSessionActive, "", 10.5), Txt("ativo ·", 10.5), FieldText(TextFooterSessionIdle, "", 10.5), Txt("ocioso", 10.5)),
+                    Row(Txt("Total:", 10.5), FieldText(TextFooterTotalDuration, "", 10.5), Txt("(", 10.5), FieldText(TextFooterTotalActive, "", 10.5), Txt("ativo /", 10.5),
+                        FieldText(TextFooterTotalIdle, "", 10.5), Txt("ocioso)", 10.5))), "CardBrush", 4, 6), null, "Abrir NexClock"),
                 Btn(BtnFooterPauseResume, "⏸ Pausar"));
             BtnFooterPauseResume.VerticalAlignment = VerticalAlignment.Center;
             var footerLinks = Stack(Links(Link(linkFooterExplore, "Explorar famílias")), LinkText(TxtReportBugLink, "🐞 Reportar bug"),
-                F(TxtVersionMain, "", 10, "TextMutedBrush"));
+                FieldText(TxtVersionMain, "", 10, "TextMutedBrush"));
             footerLinks.Margin = new Thickness(8, 4, 8, 0);
             Grid.SetColumn(footerLinks, 1);
             Add(FooterBar, FooterNexClockContainer, footerLinks);
@@ -943,7 +943,7 @@ namespace ALDADOR.UI.Views
                 return element;
             }
             // Gives a field TextBlock its starting text and look; Txt does the same for a new label.
-            TextBlock F(TextBlock tb, string text = "", double size = 12, string brush = "TextPrimaryBrush", bool bold = false)
+            TextBlock FieldText(TextBlock tb, string text = "", double size = 12, string brush = "TextPrimaryBrush", bool bold = false)
             {
                 tb.Text = text;
                 tb.FontSize = size;
@@ -953,10 +953,10 @@ namespace ALDADOR.UI.Views
                 tb.SetResourceReference(TextBlock.ForegroundProperty, brush);
                 return tb;
             }
-            TextBlock Txt(string text, double size = 12, string brush = "TextSecondaryBrush", bool bold = false) => F(new TextBlock(), text, size, brush, bold);
+            TextBlock Txt(string text, double size = 12, string brush = "TextSecondaryBrush", bool bold = false) => FieldText(new TextBlock(), text, size, brush, bold);
             TextBlock LinkText(TextBlock tb, string text)
             {
-                F(tb, text, 11.5, "AccentBrush");
+                FieldText(tb, text, 11.5, "AccentBrush");
                 tb.TextDecorations = TextDecorations.Underline;
                 tb.Cursor = System.Windows.Input.Cursors.Hand;
                 return tb;
@@ -1057,7 +1057,7 @@ namespace ALDADOR.UI.Views
                     icon.SetResourceReference(Shape.FillProperty, "TextSecondaryBrush");
                     content.Children.Add(icon);
                 }
-                F(text, label, 11.5, "TextSecondaryBrush").HorizontalAlignment = HorizontalAlignment.Center;
+                FieldText(text, label, 11.5, "TextSecondaryBrush").HorizontalAlignment = HorizontalAlignment.Center;
                 text.Margin = new Thickness(0, 0, 0, 4);
                 line.Height = 2;
                 line.Background = Brushes.Transparent;
@@ -1074,7 +1074,7 @@ namespace ALDADOR.UI.Views
             Border Chip(Border chip, TextBlock text, string tag, string label)
             {
                 chip.Tag = tag;
-                return Clickable(Box(chip, F(text, label, 11.5, "TextSecondaryBrush"), "SurfaceBrush", 5, 12), null, null);
+                return Clickable(Box(chip, FieldText(text, label, 11.5, "TextSecondaryBrush"), "SurfaceBrush", 5, 12), null, null);
             }
             // The FilterChip*Style that OnTextureFavSubFilterClicked switches decides the look of
             // these chips, so no local brush, padding or corner is set on them.
@@ -1082,7 +1082,7 @@ namespace ALDADOR.UI.Views
             {
                 chip.Tag = tag;
                 chip.SetResourceReference(FrameworkElement.StyleProperty, active ? "FilterChipActiveStyle" : "FilterChipInactiveStyle");
-                chip.Child = F(text, label, 11.5, active ? "AccentBrush" : "TextSecondaryBrush", active);
+                chip.Child = FieldText(text, label, 11.5, active ? "AccentBrush" : "TextSecondaryBrush", active);
                 return Clickable(chip, null, null);
             }
             Border Dot(Border dot, string index)
