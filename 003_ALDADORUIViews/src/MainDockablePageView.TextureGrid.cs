@@ -65,7 +65,7 @@ namespace ALDADOR.UI.Views
                     {
                         new System.Windows.Shapes.Path
                         {
-                            Data = Geometry.Parse("M12,21.35L10.55,20.03C5.4,15.36 2,12.27 2,8.5C2,5.41 4.42,3 7.5,3C9.24,3 10.91,3.81 12,5.08C13.09,3.81 14.76,3 16.5,3C19.58,3 22,5.41 22,8.5C22,12.27 18.6,15.36 13.45,20.03L12,21.35Z"),
+                            Data = Geometry.Parse(HeartGeometry),
                             Width = 11, Height = 11,
                             Stretch = Stretch.Uniform,
                             Fill = isFavoritos ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68)) : secondaryBrush,
@@ -193,34 +193,34 @@ namespace ALDADOR.UI.Views
 
                     foreach (var child in TextureCategoriesContainer.Children)
                     {
-                        if (child is Border b)
+                        if (child is Border chipBorder)
                         {
                             // Each chip's state depends only on whether its Tag equals the new
                             // selection, ignoring case, so every chip whose Tag matches becomes
                             // active.
-                            bool isSel = string.Equals(b.Tag?.ToString(), _selectedTextureCategory, StringComparison.OrdinalIgnoreCase);
-                            b.Style = isSel ? activeStyle : inactiveStyle;
+                            bool isSel = string.Equals(chipBorder.Tag?.ToString(), _selectedTextureCategory, StringComparison.OrdinalIgnoreCase);
+                            chipBorder.Style = isSel ? activeStyle : inactiveStyle;
 
-                            if (b.Child is TextBlock tb)
+                            if (chipBorder.Child is TextBlock tb)
                             {
                                 tb.Foreground = isSel ? accent : secondary;
                                 tb.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
                             }
-                            else if (b.Child is StackPanel sp)
+                            else if (chipBorder.Child is StackPanel sp)
                             {
                                 // This branch covers the Favoritos chip: the Path gets the fixed
                                 // active fill and the TextBlock gets the accent brush and bold
                                 // weight.
                                 foreach (var item in sp.Children)
                                 {
-                                    if (item is System.Windows.Shapes.Path p)
+                                    if (item is System.Windows.Shapes.Path heartPath)
                                     {
-                                        p.Fill = isSel ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68)) : secondary;
+                                        heartPath.Fill = isSel ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68)) : secondary;
                                     }
-                                    else if (item is TextBlock itb)
+                                    else if (item is TextBlock chipLabel)
                                     {
-                                        itb.Foreground = isSel ? accent : secondary;
-                                        itb.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
+                                        chipLabel.Foreground = isSel ? accent : secondary;
+                                        chipLabel.FontWeight = isSel ? FontWeights.Bold : FontWeights.SemiBold;
                                     }
                                 }
                             }
