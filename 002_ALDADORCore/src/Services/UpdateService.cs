@@ -32,11 +32,11 @@ namespace ALDADOR.Core.Services
 
         private static HttpClient CreateHttpClient()
         {
-            var h = new HttpClient();
-            h.DefaultRequestHeaders.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
-            h.DefaultRequestHeaders.Accept.Add(
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
+            client.DefaultRequestHeaders.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json"));
-            return h;
+            return client;
         }
 
         private static readonly string VersionEndpoint =
@@ -53,19 +53,19 @@ namespace ALDADOR.Core.Services
                 var arr = JArray.Parse(resp);
                 if (arr.Count == 0) return null;
 
-                var o = arr[0];
-                var version = o["version"]?.ToString() ?? string.Empty;
+                var latest = arr[0];
+                var version = latest["version"]?.ToString() ?? string.Empty;
                 if (string.IsNullOrEmpty(version)) return null;
 
-                if (!IsNewerVersion(version, "1.36")) return null;
+                if (!IsNewerVersion(version, AldadorInfo.Version)) return null;
 
                 return new UpdateInfo
                 {
                     Version = version,
-                    DisplayVersion = o["display_version"]?.ToString() ?? $"V {version}",
-                    ReleaseNotes = o["release_notes"]?.ToString() ?? string.Empty,
-                    DownloadUrl = o["download_url"]?.ToString() ?? string.Empty,
-                    PublishedAt = DateTime.TryParse(o["published_at"]?.ToString(), out var dt)
+                    DisplayVersion = latest["display_version"]?.ToString() ?? $"V {version}",
+                    ReleaseNotes = latest["release_notes"]?.ToString() ?? string.Empty,
+                    DownloadUrl = latest["download_url"]?.ToString() ?? string.Empty,
+                    PublishedAt = DateTime.TryParse(latest["published_at"]?.ToString(), out var dt)
                         ? dt : DateTime.UtcNow
                 };
             }
