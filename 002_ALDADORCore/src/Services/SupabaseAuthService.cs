@@ -698,8 +698,8 @@ namespace ALDADOR.Core.Services
             var matchSeconds = System.Text.RegularExpressions.Regex.Match(msg, @"after\s+(\d+)\s+seconds?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (matchSeconds.Success)
             {
-                string s = matchSeconds.Groups[1].Value;
-                return $"Por motivos de segurança, aguarde {s} segundos para solicitar um novo código.";
+                string seconds = matchSeconds.Groups[1].Value;
+                return $"Por motivos de segurança, aguarde {seconds} segundos para solicitar um novo código.";
             }
 
             // Because the seconds pattern is tried first, a rate-limit message that also states a

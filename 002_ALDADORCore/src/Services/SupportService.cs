@@ -181,17 +181,17 @@ namespace ALDADOR.Core.Services
 
                 if (tickets != null && tickets.Count > 0)
                 {
-                    foreach (var t in tickets)
+                    foreach (var ticket in tickets)
                     {
                         // Only the exact status resolved gets the finished-fix text; every other
                         // non-open status gets the in-progress text.
-                        string statusMessage = t.Status == "resolved"
+                        string statusMessage = ticket.Status == "resolved"
                            ? "Seu relato foi analisado e a correção já foi concluída! A melhoria estará disponível na próxima versão do plugin."
                            : "Nossa equipe já está trabalhando no problema que você reportou e na próxima versão estará atualizado!";
 
-                        if (!string.IsNullOrWhiteSpace(t.AdminNotes))
+                        if (!string.IsNullOrWhiteSpace(ticket.AdminNotes))
                         {
-                            statusMessage += " Mensagem do suporte: " + t.AdminNotes;
+                            statusMessage += " Mensagem do suporte: " + ticket.AdminNotes;
                         }
 
                         // The notification is added before the flag is written, so a ticket whose
@@ -207,7 +207,7 @@ namespace ALDADOR.Core.Services
                         });
 
                         // Marcar o relato como notificado com sucesso
-                        await MarkTicketNotifiedAsync(t.Id);
+                        await MarkTicketNotifiedAsync(ticket.Id);
                     }
                 }
             }

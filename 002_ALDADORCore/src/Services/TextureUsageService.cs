@@ -49,8 +49,8 @@ namespace ALDADOR.Core.Services
                         {
                             foreach (var item in used)
                             {
-                                var t = item.ToString();
-                                if (!string.IsNullOrEmpty(t)) _usedTextureIds.Add(t);
+                                var id = item.ToString();
+                                if (!string.IsNullOrEmpty(id)) _usedTextureIds.Add(id);
                             }
                         }
 
