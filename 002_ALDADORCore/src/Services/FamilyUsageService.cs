@@ -341,7 +341,7 @@ public class FamilyUsageService
                 // count of 1.
                 var alreadyVoted = obj["already_voted"]?.Value<bool>() ?? false;
                 var responseMessage = obj["message"]?.ToString() ?? "Avaliação registrada!";
-                var newAvg = obj["rating_avg"]?.Value<double>() ?? (double)stars;
+                var newAvg = obj["rating_avg"]?.Value<double>() ?? stars;
                 var newCount = obj["rating_count"]?.Value<int>() ?? 1;
 
                 // The local rating is stored and the event raised even when the backend reports

@@ -605,16 +605,16 @@ namespace ALDADOR.Core.Services
                 // it keeps its value, blank or whitespace sends JSON null to clear it, and
                 // anything else is trimmed. For example, state " sp " is sent as SP. avatarUrl is
                 // sent untouched.
-                if (profession != null) payload["profession"] = string.IsNullOrWhiteSpace(profession) ? (object)null : profession.Trim();
-                if (cpfCnpj != null) payload["cpf_cnpj"] = string.IsNullOrWhiteSpace(cpfCnpj) ? (object)null : cpfCnpj.Trim();
-                if (phone != null) payload["phone"] = string.IsNullOrWhiteSpace(phone) ? (object)null : phone.Trim();
-                if (postalCode != null) payload["postal_code"] = string.IsNullOrWhiteSpace(postalCode) ? (object)null : postalCode.Trim();
-                if (street != null) payload["street"] = string.IsNullOrWhiteSpace(street) ? (object)null : street.Trim();
-                if (addressNumber != null) payload["address_number"] = string.IsNullOrWhiteSpace(addressNumber) ? (object)null : addressNumber.Trim();
-                if (complement != null) payload["complement"] = string.IsNullOrWhiteSpace(complement) ? (object)null : complement.Trim();
-                if (neighborhood != null) payload["neighborhood"] = string.IsNullOrWhiteSpace(neighborhood) ? (object)null : neighborhood.Trim();
-                if (city != null) payload["city"] = string.IsNullOrWhiteSpace(city) ? (object)null : city.Trim();
-                if (state != null) payload["state"] = string.IsNullOrWhiteSpace(state) ? (object)null : state.Trim().ToUpper();
+                if (profession != null) payload["profession"] = string.IsNullOrWhiteSpace(profession) ? null : profession.Trim();
+                if (cpfCnpj != null) payload["cpf_cnpj"] = string.IsNullOrWhiteSpace(cpfCnpj) ? null : cpfCnpj.Trim();
+                if (phone != null) payload["phone"] = string.IsNullOrWhiteSpace(phone) ? null : phone.Trim();
+                if (postalCode != null) payload["postal_code"] = string.IsNullOrWhiteSpace(postalCode) ? null : postalCode.Trim();
+                if (street != null) payload["street"] = string.IsNullOrWhiteSpace(street) ? null : street.Trim();
+                if (addressNumber != null) payload["address_number"] = string.IsNullOrWhiteSpace(addressNumber) ? null : addressNumber.Trim();
+                if (complement != null) payload["complement"] = string.IsNullOrWhiteSpace(complement) ? null : complement.Trim();
+                if (neighborhood != null) payload["neighborhood"] = string.IsNullOrWhiteSpace(neighborhood) ? null : neighborhood.Trim();
+                if (city != null) payload["city"] = string.IsNullOrWhiteSpace(city) ? null : city.Trim();
+                if (state != null) payload["state"] = string.IsNullOrWhiteSpace(state) ? null : state.Trim().ToUpper();
                 if (avatarUrl != null) payload["avatar_url"] = avatarUrl;
                 
                 string jsonBody = JsonConvert.SerializeObject(payload);

@@ -264,7 +264,7 @@ namespace ALDADOR.Core.Services
 
                 double newAvg = currentCount > 0
                                 ? ((currentAvg * currentCount) + stars) / (currentCount + 1)
-                                : (double)stars;
+                                : stars;
                 int newCount = currentCount + 1;
 
                 string patchUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
