@@ -96,8 +96,7 @@ namespace ALDADOR.Core.Services
                         if (response.IsSuccessStatusCode)
                         {
                             var json = await response.Content.ReadAsStringAsync();
-                            var textures = JsonConvert.DeserializeObject<List<BimTexture>>(json) ?? new List<BimTexture>();
-                            return textures;
+                            return JsonConvert.DeserializeObject<List<BimTexture>>(json) ?? new List<BimTexture>();
                         }
                     }
                 }
