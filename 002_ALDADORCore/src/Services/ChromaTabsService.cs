@@ -188,8 +188,7 @@ namespace ALDADOR.Core.Services
                             // Handle cases where configToken is returned as a string vs a direct JSON object
                             if (configToken.Type == JTokenType.String)
                             {
-                                string inner = configToken.ToString();
-                                cloudConfig = JsonConvert.DeserializeObject<ChromaTabsConfig>(inner);
+                                cloudConfig = JsonConvert.DeserializeObject<ChromaTabsConfig>(configToken.ToString());
                             }
                             else
                             {
