@@ -49,8 +49,8 @@ namespace ALDADOR.Core.Services
                         {
                             foreach (var item in used)
                             {
-                                var t = item.ToString();
-                                if (!string.IsNullOrEmpty(t)) _usedTextureIds.Add(t);
+                                var id = item.ToString();
+                                if (!string.IsNullOrEmpty(id)) _usedTextureIds.Add(id);
                             }
                         }
 
@@ -264,7 +264,7 @@ namespace ALDADOR.Core.Services
 
                 double newAvg = currentCount > 0
                                 ? ((currentAvg * currentCount) + stars) / (currentCount + 1)
-                                : (double)stars;
+                                : stars;
                 int newCount = currentCount + 1;
 
                 string patchUrl = $"{SupabaseConfig.Url}/rest/v1/textures?id=eq.{Uri.EscapeDataString(textureId)}";
