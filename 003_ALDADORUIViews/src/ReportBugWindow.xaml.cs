@@ -131,7 +131,7 @@ namespace ALDADOR.UI.Views
             // host label is used. BtnSubmit_Click builds the same string again for the ticket.
             string revitVer = revitVersion > 0 ? $"Revit {revitVersion}" : "Autodesk Revit";
 
-            TxtEnvironmentInfo.Text = $"{revitVer} • ALDADOR V 1.36";
+            TxtEnvironmentInfo.Text = $"{revitVer} • ALDADOR {Core.AldadorInfo.DisplayVersion}";
         }
 
         private void Header_MouseDown(object sender, MouseButtonEventArgs e)
@@ -387,7 +387,7 @@ namespace ALDADOR.UI.Views
                     email, 
                     name, 
                     revitVer, 
-                    "1.36", 
+                    Core.AldadorInfo.Version, 
                     desc, 
                     uploadedUrls);
 
