@@ -475,16 +475,16 @@ namespace ALDADOR.UI.Views
                 // with the content centred. The template defines no triggers, so nothing changes
                 // on hover or press.
                 var template = new ControlTemplate(typeof(Button));
-                var border2 = new FrameworkElementFactory(typeof(Border));
-                border2.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
-                border2.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-                border2.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Button.PaddingProperty));
+                var templateBorder = new FrameworkElementFactory(typeof(Border));
+                templateBorder.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
+                templateBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+                templateBorder.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Button.PaddingProperty));
                 
                 var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
                 presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
                 presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-                border2.AppendChild(presenter);
-                template.VisualTree = border2;
+                templateBorder.AppendChild(presenter);
+                template.VisualTree = templateBorder;
                 actionBtn.Template = template;
 
                 // Handled is set before the action runs; ExecuteNotificationAction marks the item
