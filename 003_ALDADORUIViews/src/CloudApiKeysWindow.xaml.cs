@@ -47,7 +47,7 @@ public partial class CloudApiKeysWindow : Window
             // exception has the same result.
             if (revitHandle != IntPtr.Zero)
             {
-                var helper = new WindowInteropHelper(this) { Owner = revitHandle };
+                _ = new WindowInteropHelper(this) { Owner = revitHandle };
             }
         }
         catch { }
