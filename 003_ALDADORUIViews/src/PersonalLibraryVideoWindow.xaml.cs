@@ -28,7 +28,7 @@ namespace ALDADOR.UI.Views
         /// These properties are static and settable, so a value passed to ShowOrActivate stays in
         /// effect for later calls that pass nothing and for PlayVideoExternally.
         /// </summary>
-        public static string VideoTutorialUrl { get; set; } = "https://www.youtube.com/watch?v=Xy12AbCd3Ef";
+        public static string VideoTutorialUrl { get; set; } = DefaultVideoUrl;
 
         public static string VideoTitle { get; set; } = DefaultTitle;
 
