@@ -291,17 +291,17 @@ namespace ALDADOR.UI.Views
         {
             // Setting IsChecked in code does not raise Click, so loading these values does not
             // send them back through the handlers.
-            var s = SoundSettingsService.Instance.Settings;
-            ChkMasterSounds.IsChecked = s.MasterEnabled;
-            ChkSoundBilling.IsChecked = s.BillingEnabled;
-            ChkSoundNewFamily.IsChecked = s.NewFamilyEnabled;
-            ChkSoundAnnouncement.IsChecked = s.AnnouncementEnabled;
-            ChkSoundAuth.IsChecked = s.AuthEnabled;
-            ChkSoundFamilyLoaded.IsChecked = s.FamilyLoadedEnabled;
-            ChkSoundTutorial.IsChecked = s.TutorialEnabled;
-            ChkSoundOther.IsChecked = s.OtherEnabled;
+            var settings = SoundSettingsService.Instance.Settings;
+            ChkMasterSounds.IsChecked = settings.MasterEnabled;
+            ChkSoundBilling.IsChecked = settings.BillingEnabled;
+            ChkSoundNewFamily.IsChecked = settings.NewFamilyEnabled;
+            ChkSoundAnnouncement.IsChecked = settings.AnnouncementEnabled;
+            ChkSoundAuth.IsChecked = settings.AuthEnabled;
+            ChkSoundFamilyLoaded.IsChecked = settings.FamilyLoadedEnabled;
+            ChkSoundTutorial.IsChecked = settings.TutorialEnabled;
+            ChkSoundOther.IsChecked = settings.OtherEnabled;
 
-            UpdateSubCategoriesState(s.MasterEnabled);
+            UpdateSubCategoriesState(settings.MasterEnabled);
         }
 
         private void UpdateSubCategoriesState(bool masterEnabled)
